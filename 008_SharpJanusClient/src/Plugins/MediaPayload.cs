@@ -1,0 +1,20 @@
+namespace Sharp.Janus.Client.Plugins
+{
+    /// <summary>
+    /// The second factory argument is stored in muted despite being named record.
+    /// </summary>
+    public class MediaPayload
+    {
+        public string request { get; set; }
+        public bool muted { get; set; }
+
+
+        public static MediaPayload GetMediaPayload(string request, bool record)
+        {
+            MediaPayload msg = new MediaPayload();
+            msg.request = request;
+            msg.muted = record;
+            return msg;
+        }
+    }
+}
