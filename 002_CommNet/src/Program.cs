@@ -1,0 +1,43 @@
+using System;
+using Alpha.Logging;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.ReactiveUI;
+using Comm.Net.Configuration;
+
+namespace Comm.Net
+{
+    public static class Program
+    {
+        /// <summary>
+        /// args[2] is the call-argument file the web app writes (read by ArgumentParser).
+        /// </summary>
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            LogHandler.SetupLogging(Globals.AppName, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), LogLevel.Information);
+            try
+            {
+                ConfigLoader.Init();
+                ConfigLoader.LoadConfig(Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") ?? "Production");
+
+                BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
+            }
+            catch (Exception ex)
+            {
+                Log.Fatal("CommNet stopped", ex, nameof(Main));
+                throw;
+            }
+            finally
+            {
+                LogHandler.Shutdown();
+            }
+        }
+
+        public static AppBuilder BuildAvaloniaApp()
+            => AppBuilder.Configure<App>()
+                .UsePlatformDetect()
+                .WithInterFont()
+                .UseReactiveUI();
+    }
+}
