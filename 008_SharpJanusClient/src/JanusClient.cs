@@ -28,7 +28,7 @@ public class JanusClient : IDisposable
 
     private List<RTCIceServer> _iceServers=null;
 
-    public JanusClient(JanusTransport transport,List<RTCIceServer> iceServers, string apiSecret, string token, bool stringIds = false, bool usePlanB = false, bool isUnifiedPlan = true, int maxEvent = 10, double refreshIntervalInSeconds = 7, bool withCredentials = false)
+    public JanusClient(JanusTransport transport,List<RTCIceServer> iceServers, string apiSecret = null, string token = null, bool stringIds = false, bool usePlanB = false, bool isUnifiedPlan = true, int maxEvent = 10, double refreshIntervalInSeconds = 7, bool withCredentials = false)
     {
         _stringIds = stringIds;
         _transport = transport;

@@ -91,7 +91,7 @@ public class JanusSession: IDisposable
 
 
 
-        public JanusBaseResponse GetServerResponse(string request,long? handledId,Method method)
+        public JanusBaseResponse GetServerResponse(string request,long? handledId,Method method = Method.Post)
         {
             if(_transport is RestJanusTransport)
             {
@@ -104,7 +104,7 @@ public class JanusSession: IDisposable
         }
 
         /// <summary>
-        /// Only these four plugin types are supported; any other type throws.
+        /// Only these five plugin types are supported; any other type throws.
         /// </summary>
         private JanusPlugin GetPlugin(JanusPlugin plugin)
         {
@@ -123,6 +123,10 @@ public class JanusSession: IDisposable
             else if (plugin is JanusEchoTestPlugin)
             {
                 return new JanusEchoTestPlugin(_context, _transport, this);
+            }
+            else if (plugin is JanusSIPPlugin)
+            {
+                return new JanusSIPPlugin(_context, _transport, this);
             }
             else
             {

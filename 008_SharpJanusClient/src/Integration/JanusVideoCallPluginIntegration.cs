@@ -1,4 +1,5 @@
 using CSharp.WebRTC.Interfaces;
+using Sharp.Janus.Client.AbstractClasses;
 using Sharp.Janus.Client.Plugins;
 using Sharp.Janus.Client.ResponseRequest;
 using Sharp.Janus.Client.Transports;

@@ -411,7 +411,7 @@ namespace Sharp.Janus.Client.Integration
             // handle.
             var subscriberPlugin = GetPlugInBySubscriberId(sub_id);
             var streams = new List<JanusStream>();
-            streams.Add(new JanusStream() { feed = sub_id });
+            streams.Add(new JanusStream() { feed = sub_id, mid = "0" });
             subscriberPlugin.UnSubscribe(_publisherId, streams.ToArray());
         }
 
@@ -548,7 +548,7 @@ namespace Sharp.Janus.Client.Integration
             if (p is JanusVideoRoomPlugin)
             {
                 var streams = new List<JanusStream>();
-                streams.Add(new JanusStream() { feed = p.Id });
+                streams.Add(new JanusStream() { feed = p.Id, mid = "0" });
                 ((JanusVideoRoomPlugin)p).Subscribe("subscribe", streams.ToArray());
             }
         }
@@ -677,6 +677,7 @@ namespace Sharp.Janus.Client.Integration
             ice_candidate_message.session_id = (long)_janusSession.SessionId;
             ice_candidate_message.handle_id = pluginId;
             ice_candidate_message.token = _janusClient.Token;
+            _janusSession.Plugins[pluginId].SendIceCandidate(ice_candidate_message);
         }
         #endregion
 

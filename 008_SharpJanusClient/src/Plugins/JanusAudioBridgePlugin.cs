@@ -244,6 +244,7 @@ namespace Sharp.Janus.Client.Plugins
 
     public class JoinAudioRoomMessage
     {
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string codec { get; set; }
         public string request { get; set; }
         public string pin { get; set; }

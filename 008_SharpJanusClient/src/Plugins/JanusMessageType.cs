@@ -19,15 +19,8 @@ namespace Sharp.Janus.Client.Plugins
     public class EventType
     {
         public const string SIP_REGISTERED = "registered";
-        /// <summary>
-        /// This string ends in a trailing space, so an exact comparison with a server "registering"
-        /// event will not match.
-        /// </summary>
-        public const string SIP_REGISTERING = "registering ";
-        /// <summary>
-        /// The value is "unregister", not the past tense used by the registered constant.
-        /// </summary>
-        public const string SIP_UNREGISTERED = "unregister";
+        public const string SIP_REGISTERING = "registering";
+        public const string SIP_UNREGISTERED = "unregistered";
         public const string SIP_CALLING = "calling";
         public const string SIP_INCOMING_CALL = "incomingcall";
         public const string SIP_RINGING = "ringing";

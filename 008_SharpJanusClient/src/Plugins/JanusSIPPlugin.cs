@@ -53,6 +53,9 @@ namespace Sharp.Janus.Client.Plugins
         {
 
             var sipPluginEventMessage = JsonConvert.DeserializeObject<SipPluginEventMessage>(eventMessage);
+            // Janus sends "sip" and "result" under plugindata.data.
+            var data = Newtonsoft.Json.Linq.JObject.Parse(eventMessage)["plugindata"]?["data"];
+            if (data != null) JsonConvert.PopulateObject(data.ToString(), sipPluginEventMessage);
 
             sipPluginEventMessage.JanusMessage = eventMessage;
 

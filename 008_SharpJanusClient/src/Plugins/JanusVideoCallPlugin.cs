@@ -1,11 +1,9 @@
 using CSharp.WebRTC.Interfaces;
-using Sharp.Janus.Client.Arguments;
 using Sharp.Janus.Client.Plugins;
 using Sharp.Janus.Client.ResponseRequest;
 using Newtonsoft.Json;
 using System;
 using Sharp.Janus.Client.AbstractClasses;
-using Alpha.Logging.Models;
 namespace Sharp.Janus.Client.Plugins
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using Sharp.Janus.Client.ResponseRequest;
-using Alpha.Logging.Models;
 using Newtonsoft.Json;
 using CSharp.WebRTC.Interfaces;
 using RestSharp;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Net.WebSockets;
 using Newtonsoft.Json.Linq;
 using Sharp.Janus.Client.AbstractClasses;
-using Message = Phoenix.Message;
 
 namespace Sharp.Janus.Client.Transports;
 
@@ -118,6 +117,7 @@ public class WebSocketJanusTransport : JanusTransport
         // delay.
         reconnectAttempts = 0; // Reset reconnect attempts on successful connection
         Log.Information("Web socket Connected successfully");
+        FireWebSocketConnectedEvent();
     }
 
     private void OnCloseCallback(ushort code,string message)

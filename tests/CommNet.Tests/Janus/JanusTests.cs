@@ -1,0 +1,215 @@
+using CSharp.WebRTC.Interfaces;
+using Newtonsoft.Json.Linq;
+using Sharp.Janus.Client;
+using Sharp.Janus.Client.Integration;
+using Sharp.Janus.Client.Plugins;
+using Sharp.Janus.Client.ResponseRequest;
+using Sharp.Janus.Client.Transports;
+using Xunit;
+
+namespace CommNet.Tests.Janus;
+
+[Collection("Janus")]
+public class JanusTests
+{
+    private static long NewId() => Random.Shared.NextInt64(1_000_000, 1_000_000_000);
+
+    [Fact]
+    public void Session_is_created_and_kept_alive()
+    {
+        var transport = new WebSocketJanusTransport(JanusFixture.Url);
+        var client = new JanusClient(transport, new List<RTCIceServer>(), null, null, refreshIntervalInSeconds: 0.3);
+        var created = new Inbox<JanusBaseResponse>();
+        var received = new Inbox<JanusMsgRcvdEventArgs>();
+        transport.MessageReveivedEvent += received.Add;
+        // Subscribed after CreateSession, as 002 does: the reply comes back over the socket later.
+        var session = client.CreateSession();
+        session.Session_Created += created.Add;
+        try
+        {
+            var id = created.Next(_ => true, "Session_Created").data.id;
+            Assert.Equal(id, session.SessionId);
+            session.StartKeepAlive();
+            for (var i = 0; i < 2; i++)
+                received.Next(m => JObject.Parse(m.Response).Value<string>("janus") == "ack" &&
+                                   JObject.Parse(m.Response).Value<long?>("session_id") == session.SessionId, "keepalive ack");
+            Assert.True(session.IsServerUp);
+        }
+        finally { session.Dispose(); }
+    }
+
+    [Fact]
+    public void Unreachable_server_is_reported_as_down()
+    {
+        var transport = new WebSocketJanusTransport("ws://127.0.0.1:1");
+        var down = new Inbox<JanusError>();
+        transport.Janus_Server_Down += down.Add;
+        var session = new JanusClient(transport, new List<RTCIceServer>()).CreateSession();
+        Assert.Contains("not connected", down.Next(_ => true, "Janus_Server_Down").ErrorMessage);
+        Assert.False(session.IsServerUp);
+        session.Dispose();
+    }
+
+    [Fact]
+    public async Task AudioBridge_room_is_created_joined_answered_muted_and_left()
+    {
+        using var janus = new JanusConnection();
+        // A second participant on the same session, attached before the integration listens for handles.
+        var bob = janus.Attach<JanusAudioBridgePlugin>();
+        var audio = new AudioBridge();
+        var events = new Inbox<AudioBridgeEventMessage>();
+        audio.ROOM_CREATED += events.Add;
+        audio.ROOM_JOINED_EVENT += events.Add;
+        audio.JOIN_SUCCESS_EVENT += events.Add;
+        audio.LEFT_ROOM += events.Add;
+        var muted = new Inbox<AudioBridgeMutedEventMessage>();
+        audio.AUDIO_MUTED_EVENT += muted.Add;
+        janus.Session.Plugin_Ready += audio.PluginReady;
+        audio.Init(janus.Transport, janus.Client, janus.Session);
+        audio.AttachAudioBridgePlugin();
+        Wait.Until(() => audio.AudioBridgeHandleId != 0, "audiobridge attached");
+
+        long room = NewId(), me = NewId();
+        audio.CreateRoom(room);
+        events.Next(e => e.plugindata.data.audiobridge == "created" && e.plugindata.data.room == room, "created");
+        audio.Join(me, "alice", room, false);
+        events.Next(e => e.plugindata.data.audiobridge == "joined" && e.plugindata.data.id == me, "joined");
+
+        await audio.SendOffer();
+        var answered = events.Next(e => e.jsep != null, "JOIN_SUCCESS_EVENT");
+        Assert.Equal("answer", answered.jsep.type);
+        Wait.Until(() => audio.Peer.Remote != null, "remote description set");
+        // The offer carries no audio-level extension: SendMedia adds it, and Janus takes it up.
+        Assert.Contains("urn:ietf:params:rtp-hdrext:ssrc-audio-level", audio.Peer.Remote.sdp);
+
+        // Janus tells the others about a mute, so alice sees bob's.
+        long other = NewId();
+        bob.Join("bob", room, other, false);
+        bob.Mute(true);
+        muted.Next(m => m.participants.Any(p => p.id == other && p.muted), "AUDIO_MUTED_EVENT");
+
+        audio.Leave();
+        events.Next(e => e.plugindata.data.audiobridge == "left", "left");
+        audio.DestroyRoom();
+    }
+
+    [Fact]
+    public void VideoRoom_publisher_joins_and_its_offer_is_answered()
+    {
+        using var janus = new JanusConnection();
+        var video = janus.Attach<JanusVideoRoomPlugin>();
+        var events = new Inbox<VideoRoomEventMessage>();
+        video.Message_Handler += events.Add;
+        long room = NewId(), me = NewId();
+
+        video.CreateRoom(room);
+        events.Next(e => e.plugindata?.data.videoroom == VideoRoomEventType.CREATED, "created");
+        video.JoinAsPublisher("alice", me, VideoRoomRequestType.PUBLISHER, false);
+        Assert.Equal(me, events.Next(e => e.plugindata?.data.videoroom == VideoRoomEventType.JOINED, "joined").plugindata.data.id);
+
+        video.SendMedia(Sdp.OfferOf(video: true));
+        var answered = events.Next(e => e.jsep != null, "publish answer");
+        Assert.Equal("ok", answered.plugindata.data.configured);
+        Assert.Equal("answer", answered.jsep.type);
+        Assert.Contains("m=video", answered.jsep.sdp);
+        video.DestroyRoom();
+        events.Next(e => e.plugindata?.data.videoroom == VideoRoomEventType.DESTROYED, "destroyed");
+    }
+
+    [Fact]
+    public void Joining_a_missing_room_reaches_the_caller_as_an_error()
+    {
+        using var janus = new JanusConnection();
+        var video = janus.Attach<JanusVideoRoomPlugin>();
+        var events = new Inbox<VideoRoomEventMessage>();
+        video.Message_Handler += events.Add;
+        video.RoomId = NewId();
+
+        video.JoinAsPublisher("alice", NewId(), VideoRoomRequestType.PUBLISHER, false);
+        var error = events.Next(e => e.plugindata?.data.error_code != null, "error event").plugindata.data;
+        Assert.Equal("426", error.error_code);
+        Assert.Contains("No such room", error.error);
+    }
+
+    [Fact]
+    public void VideoCall_registers_and_lists_peers()
+    {
+        using var janus = new JanusConnection();
+        var call = janus.Attach<JanusVideoCallPlugin>();
+        var events = new Inbox<EventMessage>();
+        call.Message_Handler += events.Add;
+        var me = "alice-" + NewId();
+
+        call.Register(me);
+        Assert.Equal(me, events.Next(e => e.plugindata?.data.result?.@event == "registered", "registered").plugindata.data.result.username);
+        call.GetPeerList();
+        Assert.Contains(me, events.Next(e => e.plugindata?.data.result?.list != null, "list").plugindata.data.result.list);
+    }
+
+    [Fact]
+    public void EchoTest_call_is_answered()
+    {
+        using var janus = new JanusConnection();
+        var echo = janus.Attach<JanusEchoTestPlugin>();
+        var events = new Inbox<EchoTestEventMessage>();
+        echo.Message_Handler += events.Add;
+
+        echo.SendMedia(Sdp.OfferOf(video: false));
+        var answered = events.Next(e => e.jsep != null, "echotest answer");
+        Assert.Equal(EchoTestEventType.OK, answered.plugindata.data.result);
+        Assert.Equal("answer", answered.jsep.type);
+    }
+
+    [Fact]
+    public void Sip_attaches_and_register_reaches_registering_then_fails()
+    {
+        using var janus = new JanusConnection();
+        var sip = janus.Attach<JanusSIPPlugin>();
+        var events = new Inbox<SipPluginEventMessage>();
+        sip.Message_Handler += events.Add;
+
+        // No SIP server listens on this machine, so the registration cannot succeed.
+        sip.Register("sip:alice@127.0.0.1", "secret");
+        Assert.Equal("event", events.Next(e => e.result?.@event == EventType.SIP_REGISTERING, "registering").sip);
+        events.Next(e => e.result?.@event == "registration_failed", "registration_failed");
+    }
+
+    /// <summary>The audio integration with a peer that only hands out a fixed offer and keeps the answer.</summary>
+    private sealed class AudioBridge : JanusAudioBridgePluginIntegration
+    {
+        public OfferPeer Peer => (OfferPeer)_webRTC;
+
+        protected override void InitWebRTC()
+        {
+            _webRTC = new OfferPeer();
+            _webRTC.LocalSdpReadytoSend += _webRTC_LocalSdpReadytoSend;
+        }
+
+        protected override void _webRTC_OnPeerConnectionClose(object sender, EventArgs e) { }
+        protected override void _webRTC_OnPeerConnectionConnected(object sender, EventArgs e) { }
+        protected override void CreateAudioDevice() { }
+        public override Task ChangeAudioOutputDevice(string newAudioOutput) => Task.CompletedTask;
+        public override Task ChangeAudioInputDevice(string newAudioInput) => Task.CompletedTask;
+        protected override Task StartAudioVideoDevice() => Task.CompletedTask;
+        public override Task Dispose() => Task.CompletedTask;
+    }
+
+    private sealed class OfferPeer : IWebRtc
+    {
+        public event EventHandler<WebRtcSdp> LocalSdpReadytoSend;
+        public event EventHandler<WebRtcIce> IceCandidateReadytoSend;
+        public event EventHandler<EventArgs> OnPeerConnectionConnected;
+        public event EventHandler<EventArgs> OnPeerConnectionClose;
+        public long PlugInId { get; set; }
+        public string Description { get; set; }
+        public object PeerConnection => null;
+        public volatile Jsep Remote;
+
+        public void CreatePeerConnection() { }
+        public Task CreateOffer() { LocalSdpReadytoSend?.Invoke(this, Sdp.OfferOf(video: false)); return Task.CompletedTask; }
+        public Task SetRemoteDescription(Jsep jsep) { Remote = jsep; return Task.CompletedTask; }
+        public Task CreateAnswer() => Task.CompletedTask;
+        public void AddIceCandidate(WebRtcIce iceCandidate) { }
+        public void Dispose() { }
+    }
+}
