@@ -33,7 +33,7 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration;
         /// <param name="pubId">The publisher Id to publish video.</param>
         /// <param name="roomId">The video room Id to create, publish and join to publish.</param>
         /// <param name="iceServers">STUN and TURN severs credentials for WebRTC.</param>
-        public VideoRoomCrossPlatformIntegration(long pubId, long roomId, List<RTCIceServer> iceServers) 
+        public VideoRoomCrossPlatformIntegration(long pubId, long roomId, List<CSharp.WebRTC.Interfaces.RTCIceServer> iceServers) 
         {
             RoomId = roomId;
             _publisherId = pubId;
@@ -287,7 +287,8 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration;
                 await CloseVideoSource();
 
                 _videoSource = videoSource;
-                _videoSource.OnVideoSourceEncodedSample += _pub_peerConnection.SendVideo;
+                if (_pub_peerConnection != null)
+                    _videoSource.OnVideoSourceEncodedSample += _pub_peerConnection.SendVideo;
                 _videoSource.OnVideoSourceRawSampleFaster += _videoSource_OnVideoSourceRawSampleFaster;
 
                 // The unpublish event is raised after the placeholder has replaced the previous
@@ -347,12 +348,12 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration;
         /// <param name="isMute"></param>
         public override void MuteVideo(bool isMute)
         {
-            // Muting pauses the source, and unmuting resumes the same source; neither call checks
-            // _videoSource for null.
+            // Muting pauses the source, and unmuting resumes the same source; without a source
+            // there is nothing to pause.
             if (isMute) 
-                _videoSource.Pause();
+                _videoSource?.Pause();
             else
-                _videoSource.ResumeVideo();
+                _videoSource?.ResumeVideo();
         }
 
         /// <summary>
@@ -610,8 +611,10 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration;
                 if (_videoSource != null)
                 {
                     // CloseVideoSource reads _pub_peerConnection while unhooking, so Unpublish
-                    // calls it before that field is set to null.
-                    _videoSource.OnVideoSourceEncodedSample -= _pub_peerConnection.SendVideo;
+                    // calls it before that field is set to null; without a connection the source
+                    // is still closed.
+                    if (_pub_peerConnection != null)
+                        _videoSource.OnVideoSourceEncodedSample -= _pub_peerConnection.SendVideo;
                     _videoSource.OnVideoSourceRawSampleFaster -= _videoSource_OnVideoSourceRawSampleFaster;
                     await _videoSource.CloseVideo();
                     _videoSource = null;
