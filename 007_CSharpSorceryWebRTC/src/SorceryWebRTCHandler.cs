@@ -52,7 +52,7 @@ namespace CSharp.Sorcery.WebRTC
             await _peerConnection.setLocalDescription(new RTCSessionDescriptionInit
             {
                 type = RTCSdpType.offer,
-                sdp = offerSdp.ToString()
+                sdp = offerSdp.sdp
             }).ConfigureAwait(false);
 
             WebRtcSdp args = new WebRtcSdp
@@ -70,7 +70,7 @@ namespace CSharp.Sorcery.WebRTC
             await _peerConnection.setLocalDescription(new RTCSessionDescriptionInit
             {
                 type = RTCSdpType.answer,
-                sdp = answerSdp.ToString()
+                sdp = answerSdp.sdp
             }).ConfigureAwait(false);
 
             WebRtcSdp args = new WebRtcSdp
@@ -96,9 +96,8 @@ namespace CSharp.Sorcery.WebRTC
             // description.
             if (jsep == null) return;
 
-            // The remote description is always applied as an answer, so this only completes a call
-            // where this side created the offer; a remote offer passed here would be mislabelled.
-            var result = _peerConnection.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = jsep.sdp });
+            // The remote description is applied as the type the jsep names, an offer or an answer.
+            var result = _peerConnection.setRemoteDescription(new RTCSessionDescriptionInit { type = jsep.type == VideoCallType.OFFER ? RTCSdpType.offer : RTCSdpType.answer, sdp = jsep.sdp });
             if (result == SetDescriptionResultEnum.OK)
             {
                 Log.Information("Starting peer connection.", nameof(SetRemoteDescription));
