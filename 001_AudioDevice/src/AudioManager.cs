@@ -131,6 +131,8 @@ namespace AudioDevice
                 if (_previousInputDevices == null || _previousOutputDevices == null)
                     return;
 
+                // libsoundio refreshes its devices, and so the defaults, only when its events are flushed.
+                SoundIOManager.SoundioFlushEvents(soundio);
                 var (currentInputDevices, currentOutputDevices) = GetAllAudioDevices();
                 RaiseAudioInputDeviceEvent(currentInputDevices);
                 RaiseAudioOutputDeviceEvent(currentOutputDevices);

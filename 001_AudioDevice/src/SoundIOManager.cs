@@ -27,14 +27,17 @@ namespace AudioDevice
         static extern bool FreeLibrary(IntPtr hModule);
 
         /// <summary>
-        /// The library path is fixed once, from this assembly's folder; the DLL must be deployed
-        /// beside it.
+        /// The library path is fixed once, from this assembly's folder; on Windows the DLL must be
+        /// deployed beside it.
         /// </summary>
         static SoundIOManager()
         {
             string callingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
             string folderPath = Path.GetDirectoryName(callingAssemblyLocation);
             libPath = Path.Combine(folderPath, SoundIOLibrary);
+            // On Linux the DllImports bind to the system's libsoundio (Debian libsoundio2).
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                NativeLibrary.SetDllImportResolver(typeof(SoundIOManager).Assembly, (name, assembly, path) => name == SoundIOLibrary ? NativeLibrary.Load("libsoundio.so.2") : IntPtr.Zero);
         }
 
         /// <summary>
@@ -43,6 +46,8 @@ namespace AudioDevice
         /// </summary>
         private static void LoadLibraryDynamic()
         {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                return;
             if (!File.Exists(libPath))
             {
                 throw new Exception($"Library {libPath} does not exist");
