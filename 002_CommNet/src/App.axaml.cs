@@ -1,5 +1,7 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Comm.Net.ViewModels;
 
 namespace Comm.Net
 {
@@ -10,8 +12,18 @@ namespace Comm.Net
             AvaloniaXamlLoader.Load(this);
         }
 
+        /// <summary>
+        /// The tray icon binds to the AppViewModel (Settings, Exit); the call view model starts the
+        /// TCP server and MQTT, and its window stays hidden until a call starts or arrives.
+        /// </summary>
         public override void OnFrameworkInitializationCompleted()
         {
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                DataContext = new AppViewModel { Title = Globals.AppName };
+                ViewModelBase.ShowAudioCallWindow(desktop.Args, new AudioCallViewModel(desktop.Args));
+            }
+
             base.OnFrameworkInitializationCompleted();
         }
     }

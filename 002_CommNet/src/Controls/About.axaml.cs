@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using Alpha.Logging;
 using Avalonia;
