@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CSharp.WebRTC.Interfaces;
+using MQTT.Client;
 
 namespace Comm.Net
 {
@@ -19,5 +20,8 @@ namespace Comm.Net
 
         /// <summary>STUN/TURN servers handed to the Janus integrations.</summary>
         public static List<RTCIceServer> IceServers { get; set; } = new List<RTCIceServer>();
+
+        /// <summary>MQTT broker settings, from ./config.yaml by MqttConfigurationLoader at start-up.</summary>
+        public static MqttConfiguration MqttConfiguration { get; set; }
     }
 }

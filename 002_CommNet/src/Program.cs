@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.ReactiveUI;
 using Comm.Net.Configuration;
+using MQTT.Client;
 
 namespace Comm.Net
 {
@@ -20,6 +21,9 @@ namespace Comm.Net
             {
                 ConfigLoader.Init();
                 ConfigLoader.LoadConfig(Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") ?? "Production");
+                Globals.MqttConfiguration = new MqttConfigurationLoader().LoadMqttConfiguration();
+                Utility.ConfigChecker.CheckConfig();
+                Utility.Utility.InitializeDevices();
 
                 BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
             }

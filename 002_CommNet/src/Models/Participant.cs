@@ -22,5 +22,6 @@ namespace Comm.Net.Models
         public string added_by { get; set; }
         public string device_type { get; set; }
         public int sequence { get; set; }
+        public long duration { get; set; }
     }
 }

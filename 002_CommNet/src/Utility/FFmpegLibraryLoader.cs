@@ -24,7 +24,7 @@ namespace Comm.Net.Utility
                 {
                     // This sets the console log level to Trace, and FFmpeg is also initialised at
                     // TRACE below, so output is verbose.
-                    builder.AddSimpleConsole().SetMinimumLevel(LogLevel.Trace);
+                    builder.AddSimpleConsole().SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
                 });
                 if (Directory.Exists(ffmpegLibPath))
                 {

@@ -5,7 +5,6 @@ using Lordezo.Wrapper.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Views;
 using CSharp.WebRTC.Interfaces;
 using Sharp.Janus.Client.Plugins;
 using System;
@@ -15,7 +14,6 @@ using MsBox.Avalonia.Dto;
 using MsBox.Avalonia.Base;
 using MsBox.Avalonia.Models;
 using ReactiveUI;
-using CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Helpers;
 using MsBox.Avalonia;
 using System.IO;
 using System.Linq;
@@ -27,10 +25,8 @@ using Comm.Net.Models;
 using Comm.Net.Services;
 using Comm.Net.Utility;
 using Avalonia.Input;
-using SharpGen.Runtime;
 using Avalonia.Rendering;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using ApplicationLoader = CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.ApplicationLoader;
 using System.Runtime.CompilerServices;
 using Avalonia.Platform;
 using System.Collections.Specialized;
@@ -128,7 +124,7 @@ namespace Comm.Net.ViewModels
                 IsShowingPopup = false;
 
             });
-            CloseBannerCommand = ReactiveCommand.Create(() => IsShowBanner = false);
+            CloseBannerCommand = ReactiveCommand.Create(() => { IsShowBanner = false; });
 
             ShowParticipantsCommand = ReactiveCommand.Create(() =>
             {
@@ -356,7 +352,7 @@ namespace Comm.Net.ViewModels
             {
                 await UpdateVideoWebRTCUp(true);
                 await UpdateParticipantData(!IsVideoMuted);
-                if (!IsVideoMuted && RequestedCallType == CallRequestType.VIDEO)
+                if (!IsVideoMuted && RequestedCallType == CallTypeConstants.Video)
                 {
                     await _videoRoomService.StartVideoSource();
                 }
@@ -432,16 +428,16 @@ namespace Comm.Net.ViewModels
             
             // Video calls publish the camera only when outgoing and unmuted. Incoming or muted
             // video calls only send an offer. Audio calls always send an offer without a camera.
-            if (RequestedCallType == CallRequestType.VIDEO)          
+            if (RequestedCallType == CallTypeConstants.Video)          
                 if(IsVideoMuted) await _videoRoomService.SendVideoSourceOffer();               
                 else
                 {
                     var callerId = VideoViewModels.FirstOrDefault(w => w.PublisherId == Caller);
-                    if (CallDirection == CallType.INCOMING) await _videoRoomService.SendVideoSourceOffer();
+                    if (CallDirection == (int)CallDirectionEnum.Incoming) await _videoRoomService.SendVideoSourceOffer();
                     else await _videoRoomService.PublishVideo(callerId, SelectedCameraDevice);
                 }            
 
-            if (RequestedCallType == CallRequestType.AUDIO)
+            if (RequestedCallType == CallTypeConstants.Audio)
                 await _videoRoomService.SendVideoSourceOffer();
             
         }
@@ -459,7 +455,7 @@ namespace Comm.Net.ViewModels
                 _audioBridgeService.IsMediaReady();
                 msg = e.type.ToUpper() + " media is on.";
                 Log.Information(msg, "_audioBridgeService_AUDIO_MEDIA_RECEIVING_STATUS");
-                if (CallDirection == CallType.INCOMING)
+                if (CallDirection == (int)CallDirectionEnum.Incoming)
                 {
                     if (!IsInCall)
                     {
@@ -635,7 +631,7 @@ namespace Comm.Net.ViewModels
             if (mqttStatus.call_type == "audio")
             {
                 RoomResponse.CallType = CallType.Audio;
-                RequestedCallType = CallRequestType.AUDIO;
+                RequestedCallType = CallTypeConstants.Audio;
                 IsVideoCall = false;
                 IsAudioCall = true;
                 IsVideoMuted = true;
@@ -643,7 +639,7 @@ namespace Comm.Net.ViewModels
             else
             {                
                 RoomResponse.CallType = CallType.Video;
-                RequestedCallType = CallRequestType.VIDEO;
+                RequestedCallType = CallTypeConstants.Video;
                 IsVideoCall = true;
                 IsAudioCall = false;
                 IsVideoMuted = false;

@@ -10,6 +10,7 @@ using System.IO;
 using Alpha.Logging;
 using Avalonia;
 using Avalonia.Input;
+using Lordezo.Wrapper;
 using Lordezo.Wrapper.Services;
 using Lordezo.Wrapper.Models;
 using Comm.Net.Helpers;
@@ -43,6 +44,7 @@ using ReactiveUI;
 using SIPSorceryMedia.FFmpeg;
 using SIPSorceryMedia.SDL2;
 using Log = Alpha.Logging.Log;
+using Participant = Comm.Net.Models.Participant;
 
 namespace Comm.Net.ViewModels;
 
@@ -264,7 +266,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             {
                 // The own tile takes every status except Connected. Connected is shown as an empty
                 // status through UpdateStatusViaMQTT.
-                if (p.c_id == _userArg.pwaUserId && status.ToLower() != "Connected".ToLower())
+                if (p.user_id == _userArg.pwaUserId && status.ToLower() != "Connected".ToLower())
                 {
                     Log.Information("Updating _pubViewModel Status:" + status + " Duration: " + p.duration);
                     _pubViewModel.Status = status;
@@ -282,7 +284,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
                     {
                         if (vm.WebUserId == null)
                         {
-                            if (vm.UserId == p.c_id)
+                            if (vm.UserId == p.user_id)
                             {
                                 Log.Information(
                                     $"Updating UserId: {vm.UserId}, Status: {status}, UserName: {vm.UserName}, Duration: {p.duration}.");
@@ -292,7 +294,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
                                 vm.Status = status;
 
                                 // The caller's own feed is never subscribed to.
-                                if (p.c_id != _userArg.pwaUserId)
+                                if (p.user_id != _userArg.pwaUserId)
                                 {
                                     if (!IsDisconnected(status))
                                     {
@@ -346,6 +348,10 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             }
         });
     }
+
+    /// <summary>True for a Declined or Disconnected status, in any letter case.</summary>
+    private static bool IsDisconnected(string status) =>
+        string.Equals(status, "Declined", StringComparison.OrdinalIgnoreCase) || string.Equals(status, "Disconnected", StringComparison.OrdinalIgnoreCase);
 
     private async Task UpdateScreenShareView()
     {
@@ -728,8 +734,8 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
                 {
                     if (!RoomResponse.AlwaysOn)
                     {
-                        _ = _globalMqtt.Publish(_relayTopicUpstream, callRelayMessage.ToJsonString());
-                        _ = _globalMqtt.Publish(_relayTopicDownstream, callRelayMessage.ToJsonString());
+                        _globalMqtt.Publish(_relayTopicUpstream, callRelayMessage.ToJsonString());
+                        _globalMqtt.Publish(_relayTopicDownstream, callRelayMessage.ToJsonString());
                     }
                 }
             }

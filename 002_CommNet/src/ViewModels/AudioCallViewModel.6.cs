@@ -79,7 +79,7 @@ namespace Comm.Net.ViewModels
                     ParticipantListModels.Clear();
                     GridParticipants.Clear();
                     InitializeCallRelatedVariables();
-                    _ = ShowUI(true);
+                    ShowUI(true);
                     // IsInACall is set before any await, so a room-created message that arrives
                     // during setup is treated as busy instead of as a second incoming call.
                     IsInACall = true;
@@ -138,7 +138,7 @@ namespace Comm.Net.ViewModels
                     // Always-on rooms start without a ringtone.
                     if (!data.always_on && IsInACall)
                     {
-                        _ = PlayRingtoneAsync();
+                        PlayRingtoneAsync();
                         StartRingtoneTimer();
                     }
 
@@ -258,7 +258,7 @@ namespace Comm.Net.ViewModels
                     _pubViewModel.IsVideoMuted = IsVideoMuted;
                     AddToObservableCollectionAsync(_pubViewModel);
 
-                    _ = ShowUI(true);
+                    ShowUI(true);
                     IsInACall = true;
                     // Here Callee is built from participant id, while outgoing calls use linkId.
                     Callee = string.Join(',', data.participantList.Select(s => s.id));

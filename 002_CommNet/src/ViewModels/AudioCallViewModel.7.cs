@@ -7,13 +7,10 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Lordezo.Wrapper;
-using Lordezo.Wrapper.Common;
-using Lordezo.Wrapper.EventArgs;
 using Lordezo.Wrapper.Models;
 using Lordezo.Wrapper.Services;
 using Comm.Net.Helpers;
 using Comm.Net.Interfaces;
-using Comm.Net.Logging;
 using Comm.Net.Messages;
 using Comm.Net.Models;
 using Comm.Net.Services;
@@ -24,7 +21,6 @@ using Microsoft.Extensions.Configuration;
 using MQTTnet.Protocol;
 using SIPSorceryMedia.FFmpeg;
 using ReactiveUI;
-using Configuration = Comm.Net.Common.Configuration;
 
 namespace Comm.Net.ViewModels
 {

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Lordezo.Wrapper.Models;
+using Lordezo.Wrapper;
 using Lordezo.Wrapper.Services;
 using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json;
@@ -247,7 +248,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         SelectDevices();
         CheckDeviceConfiguration();
         CreateGlobalLordezoService();
-        _ = Task.Run(() => InitializeMqtt());
+        _ = Task.Run(() => ConnectToGlobalMQTT());
         
         StartCommNetTcpServer();
     }
@@ -693,12 +694,12 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             // below compare against what is plugged in now rather than the list from call start.
             InitDeviceList(false);
             SelectDevices();
-            if (e.DeviceType == DeviceType.Input)
+            if (e.DeviceType == AudioDevice.DeviceType.AudioInput)
             {
                 HandleAudioInputDeviceChange(e);
             }
 
-            if (e.DeviceType == DeviceType.Output)
+            if (e.DeviceType == AudioDevice.DeviceType.AudioOutput)
             {
                 HandleAudioOutputDeviceChange(e);
             }
@@ -715,7 +716,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         {
             // When the selected microphone is unplugged, the bridge switches to the system default
             // input so the call keeps sending audio.
-            if (e.DeviceState == AudioDeviceState.Removed)
+            if (e.DeviceState == AudioDeviceState.NotPresent)
             {
                 Log.Information("Selected Audio Input Device (" + e.DeviceName + ") has been unplugged.",
                     nameof(HandleAudioInputDeviceChange));

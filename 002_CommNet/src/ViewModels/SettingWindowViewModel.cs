@@ -557,7 +557,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
         if (IsOpen)
         {
             Log.Information($"Device Changed Event Fired: {e.DeviceName} ({e.DeviceType}) has changed. Status: {e.DeviceState}, IsDefault: {e.IsDefault}\n");
-            if (e.DeviceType == AudioDevice.DeviceType.Capture)
+            if (e.DeviceType == AudioDevice.DeviceType.AudioInput)
             {
                 // The list is cleared and the selection reset before re-enumerating, so the
                 // selection logic runs again against the new list.
@@ -574,7 +574,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
                 SelectAudioInputDevice();
             }
 
-            if (e.DeviceType == AudioDevice.DeviceType.Render)
+            if (e.DeviceType == AudioDevice.DeviceType.AudioOutput)
             {
                 ListOfAudioOutputDevice?.Clear();
                 SelectedAudioOutputDevice = null;

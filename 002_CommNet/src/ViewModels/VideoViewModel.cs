@@ -185,6 +185,12 @@ public class VideoViewModel : ReactiveObject, IAudioStatus, IDisposable
     }
     #endregion Properties
 
+    /// <summary>
+    /// Starts this tile's call clock at the duration (seconds) the room status reports for it.
+    /// </summary>
+    public DateTimeOffset TimerStart { get; private set; }
+    public void StartTimer(long duration) => TimerStart = DateTimeOffset.Now.AddSeconds(-duration);
+
     public void Dispose()
     {
         // Releases the bitmap and then sets the property to null, so bound views stop referencing
