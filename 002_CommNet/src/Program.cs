@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Alpha.Logging;
 using Avalonia;
 using Avalonia.Controls;
@@ -24,8 +25,12 @@ namespace Comm.Net
                 Globals.MqttConfiguration = new MqttConfigurationLoader().LoadMqttConfiguration();
                 Utility.ConfigChecker.CheckConfig();
                 Utility.Utility.InitializeDevices();
+                Caches.BaseCache.Init(Path.GetDirectoryName(ConfigLoader.ConfigPath));
+                var gcManager = new Services.GCManager();
 
                 BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
+                gcManager.StopGCTimer();
+                Utility.Utility.QuitSDL();
             }
             catch (Exception ex)
             {

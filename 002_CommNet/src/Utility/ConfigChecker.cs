@@ -62,7 +62,7 @@ namespace Comm.Net.Utility
             if (cams != null && cams.Count > 0)
             {
                 // The first listed camera is taken as the default.
-                videoSourceDevice = cams[0].Path;
+                videoSourceDevice = cams[0].Name;
             }
 
             DeviceConfig device_config = new DeviceConfig
