@@ -12,7 +12,7 @@ start_pulseaudio() {
   pulseaudio --daemonize=yes --exit-idle-time=-1 -n --load=module-native-protocol-unix \
     --load="module-null-sink sink_name=speaker sink_properties=device.description=Speaker" \
     --load="module-null-source source_name=mic description=Microphone" 2>>"$run/pulseaudio.log" || true
-  pulseaudio --check
+  pulseaudio --check && touch "$run/pulseaudio.started"
 }
 
 start_xvfb() {
@@ -59,7 +59,10 @@ stop_all() {
     kill "$(cat "$f")" 2>/dev/null || true
     rm -f "$f"
   done
-  pulseaudio --kill 2>/dev/null || true
+  if [ -e "$run/pulseaudio.started" ]; then
+    pulseaudio --kill 2>/dev/null || true
+    rm -f "$run/pulseaudio.started"
+  fi
 }
 
 case "${1:-start}" in
