@@ -74,8 +74,8 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             case JanusAudioBridgePlugin:
                 Log.Information($"\nAudio Bridge Plugin Id is {id}");
                 _audioBridgeService.PluginReady(sender, e, AudioBridgeRoomId, Caller, IsAudioMuted);
-                // Outbox calls do not join the room here.
-                if (CallDirection != (int)CallIncomingType.Outbox)
+                // Incoming calls join the room when they are accepted (IncomingCallAccepted).
+                if (CallDirection != (int)Models.CallDirectionEnum.Incoming)
                 {
                     _audioBridgeService.JoinToAudioRoom(Caller, IsAudioMuted);
                 }

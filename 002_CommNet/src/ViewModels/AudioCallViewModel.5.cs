@@ -488,6 +488,7 @@ namespace Comm.Net.ViewModels
                 StopTimeCalculation();
                 StopRingtoneTimer();
                 StopBusyTimer();
+                StopGroupCallTimer();
                 IsVideoMuted = false;
                 IsVideoCall = false;
                 IsAudioCall = false;

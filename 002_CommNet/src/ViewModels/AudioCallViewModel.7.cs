@@ -171,6 +171,10 @@ namespace Comm.Net.ViewModels
                         }
                         else
                         {
+                            // A participant with no tile yet (the caller of an incoming call, a later
+                            // joiner) gets one before its details are updated.
+                            if (VideoViewModels.All(v => v.LinkId != p.link_id))
+                                AddToCollection(p.sequence, p.link_id, p.user_id, p.user_name, p.avatar, p.publisher_id, Utility.Utility.GetStatusInProperCase(p.status), false, p.audio, p.screen_share, p.device_type, p.web_user_id);
                             await UpdateUserDetails(p);
                         }
                     }

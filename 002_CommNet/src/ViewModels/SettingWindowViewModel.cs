@@ -554,6 +554,8 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
 
     private void OnAudioDeviceChanged(object? sender, DeviceInfoArgs e)
     {
+        // The watcher raises this on its timer thread; the bound lists change on the UI thread.
+        if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) { Avalonia.Threading.Dispatcher.UIThread.Post(() => OnAudioDeviceChanged(sender, e)); return; }
         if (IsOpen)
         {
             Log.Information($"Device Changed Event Fired: {e.DeviceName} ({e.DeviceType}) has changed. Status: {e.DeviceState}, IsDefault: {e.IsDefault}\n");
