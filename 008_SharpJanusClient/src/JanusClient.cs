@@ -55,7 +55,8 @@ public class JanusClient : IDisposable
 
     public void Dispose()
     {
-        // Throws if the client was built with a null ice server list.
-        _iceServers.Clear();
+        // The list is the caller's (the app hands every call its one shared list), so it is let go,
+        // not cleared.
+        _iceServers = null;
     }
 }

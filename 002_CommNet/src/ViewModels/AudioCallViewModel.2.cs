@@ -66,7 +66,7 @@ namespace Comm.Net.ViewModels
                 // When the selected output disappears, audio moves to the system default output.
                 // SelectedAudioOutputDevice is left unchanged, so the Active branch below can
                 // switch back once the same device returns.
-                if (e.DeviceState == AudioDeviceState.Unplugged)
+                if (e.DeviceState is AudioDeviceState.NotPresent or AudioDeviceState.Unplugged)
                 {                  
                     Log.Information("Selected Audio Output Device (" + e.DeviceName + ") has been unplugged.", "HandleAudioOutputDeviceChange");
                     string? outputDevice = _deviceManager.GetDefaultAudioOutputDevice();

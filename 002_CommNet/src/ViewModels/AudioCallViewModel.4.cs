@@ -167,6 +167,8 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         {
             return;
         }
+        // The frame's buffer is its source's only during this callback, so it is converted here.
+        Bitmap? bitmap = GetAvaloniaBitmap(rawImage, isLocal);
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             // A null local frame clears the publisher's own view and touches no tile.
@@ -185,7 +187,6 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
                         videoViewModel.PublishingVideo = true;
                     }
 
-                    Bitmap? bitmap = GetAvaloniaBitmap(rawImage, isLocal);
                     // Frames from the selected participant go to the large ScreenShareFeed instead
                     // of their tile.
                     if ((videoViewModel.UserId != null && videoViewModel.UserId == SelectedParticipant?.UserId) || (videoViewModel.WebUserId != null && videoViewModel.WebUserId == SelectedParticipant?.WebUserId))

@@ -192,16 +192,16 @@ namespace Comm.Net.ViewModels
                 Log.Warning("Empty message received from PWA", nameof(_commNetServer_RECEIVED_MESSAGE));
                 return;
             }
-            // Config and device lists are refreshed on every message, before the request type is
-            // known, so each command works with current device settings.
-            ReadConfig();
-            SelectDevices();
             // Deserialization throws on malformed JSON. As an async void handler, that exception
             // is not caught here.
             var data = JsonSerializer.Deserialize<Models.PwaRequest>(e.Message);
             // Reads payload.callType before the switch, so every request, Shutdown included, must
             // carry a payload.
             InitDeviceList(data.payload.callType == Models.CallTypeConstants.Video);
+            // Config and device selection are refreshed on every message, after the device lists,
+            // so each command works with current device settings.
+            ReadConfig();
+            SelectDevices();
             switch (data.requestType)
             {
                 case Models.PwaMessageCode.Shutdown:

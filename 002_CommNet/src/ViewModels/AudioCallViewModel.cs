@@ -691,9 +691,14 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         {
             Log.Information("Audio Device Changed. Sending Offer to Janus Server.", nameof(OnAudioDeviceChanged));
             // The device lists are refreshed before the selection is checked, so the handlers
-            // below compare against what is plugged in now rather than the list from call start.
-            InitDeviceList(false);
-            SelectDevices();
+            // below compare against what is plugged in now rather than the list from call start;
+            // a removal keeps the selection, so the call can leave the removed device (and come
+            // back to it when it returns).
+            if (e.DeviceState != AudioDeviceState.NotPresent)
+            {
+                InitDeviceList(false);
+                SelectDevices();
+            }
             if (e.DeviceType == AudioDevice.DeviceType.AudioInput)
             {
                 HandleAudioInputDeviceChange(e);

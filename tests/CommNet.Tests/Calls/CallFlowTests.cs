@@ -88,7 +88,7 @@ public class CallFlowTests : IClassFixture<LordezoFixture>
         bob.JanusNotice<JanusAudioBridgePlugin>("media", new { type = "audio", receiving = true });
         await Until(() => bob.Vm.CallTime == "00:02", "the call timer", 10);
 
-        await bob.Vm.EndCallCommand.Execute();
+        await bob.Vm.EndCallCommand.Execute().FirstAsync();
         await aliceEvents.Next(room, Bob.UserId, "Disconnected");
         await bob.Ended();
         Assert.Equal(("Alice", "Call Ended"), (bob.Vm.CallerName, bob.Vm.RoomType));
@@ -176,7 +176,7 @@ public class CallFlowTests : IClassFixture<LordezoFixture>
             Assert.Equal(second, alice.Vm.RoomResponse.RoomId);
 
             // The End button before anyone answered: the caller ends the room for everyone.
-            await alice.Vm.EndCallCommand.Execute();
+            await alice.Vm.EndCallCommand.Execute().FirstAsync();
             await bobEvents.Next(second, Bob.UserId, "Disconnected");
             await alice.Ended();
             Assert.Equal("Call Ended", alice.Vm.RoomType);

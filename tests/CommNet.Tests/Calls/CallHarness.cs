@@ -33,7 +33,6 @@ public sealed class CallHarness : IAsyncDisposable
     /// <summary>Call in an [AvaloniaFact]: the headless UI thread is the app's UI thread.</summary>
     public static async Task<CallHarness> Start((string Phone, string UserId, string LinkId, string Name) user)
     {
-        Alpha.Logging.LogHandler.SetupLogging(Globals.AppName, "/tmp/calls-testlog", Alpha.Logging.LogLevel.Information); // DEBUG
         MarkupTests.UseAppResources();
         ConfigLoader.Init();
         ConfigLoader.LoadConfig("Production");
