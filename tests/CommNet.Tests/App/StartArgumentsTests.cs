@@ -16,6 +16,7 @@ public class StartArgumentsTests
     [Fact]
     public void ParseArguments_ReadsTheCallArgumentFileAndDeletesIt()
     {
+        JsonConvert.DefaultSettings = null;   // as at start-up, before any Lordezo service sets snake_case
         string file = Path.GetTempFileName();
         File.WriteAllText(file, "{\"callType\":1,\"pwaName\":\"Ann\",\"roomId\":\"r1\",\"participantList\":[{}]}");
 

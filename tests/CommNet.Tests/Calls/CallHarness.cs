@@ -114,6 +114,7 @@ public sealed class CallHarness : IAsyncDisposable
     {
         await Vm.EndCall();
         Vm.Dispose();                              // stops the TCP server and MQTT in the background
+        CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.UnregisterAll(Vm);
         await Task.Delay(500);
     }
 }
