@@ -113,6 +113,7 @@ public sealed class CallHarness : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Vm.EndCall();
+        Vm.Window.Hide();                          // no window is left for the next test's headless session
         Vm.Dispose();                              // stops the TCP server and MQTT in the background
         CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.UnregisterAll(Vm);
         await Task.Delay(500);
