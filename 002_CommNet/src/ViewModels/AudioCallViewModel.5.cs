@@ -696,9 +696,11 @@ namespace Comm.Net.ViewModels
         private async Task CallRejected()
         {
             StopRingtoneTimer();
-            await SendDisconnectionMessage();
+            // Unlatched before the decline, so its own status echo over MQTT does not end the call a
+            // second time (CallEndedByOthers) while this one is ending it.
             _globalMqtt.IsDeclined = false;
             _globalMqtt.RoomId = null;
+            await SendDisconnectionMessage();
             // The room is only terminated when nobody ever connected; otherwise connected
             // participants stay in the room.
             if (VideoViewModels.All(w => w.OriginalStatus != "Connected"))

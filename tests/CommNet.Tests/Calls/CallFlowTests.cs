@@ -61,7 +61,7 @@ public class CallFlowTests : IClassFixture<LordezoFixture>
         Assert.Matches("^00:0[2-9]$", alice.Vm.LastCallDuration);
     }
 
-    [AvaloniaFact(Skip = "Open in issue 8: in a full run the accepted call sometimes ends with an empty call time (shown as Hang Up)")]
+    [AvaloniaFact]
     public async Task Incoming_call_rings_with_the_caller_and_accepting_connects_both_sides()
     {
         var alice = await Peer.SignIn(Alice);
@@ -93,6 +93,26 @@ public class CallFlowTests : IClassFixture<LordezoFixture>
         await bob.Ended();
         Assert.Equal(("Alice", "Call Ended"), (bob.Vm.CallerName, bob.Vm.RoomType));
         Assert.Matches("^00:0[2-9]$", bob.Vm.LastCallDuration);
+    }
+
+    [AvaloniaFact]
+    public async Task Outgoing_call_to_a_busy_callee_ends_after_the_busy_tone_and_an_unanswered_one_after_a_minute()
+    {
+        var bob = await Peer.SignIn(Bob);
+        await using var alice = await Start(Alice);
+        await alice.Call(CallTypeConstants.Audio, CalleeOf(Bob));
+        await Until(() => alice.Vm.IsInAudioRoom, "the first call");
+        await bob.Post("janus-voip/busy-decline", new { room_id = alice.Vm.RoomResponse.RoomId });
+        await Until(() => alice.Field<System.Timers.Timer>("_ringtoneTimer") == null, "the ringtone stopped");
+        Assert.True(await TonePlaying(), "no busy tone");
+        await alice.Ended();                       // after five seconds of it
+        Assert.Equal("On another call", alice.Vm.LastCallDuration);
+
+        await alice.Call(CallTypeConstants.Audio, CalleeOf(Bob));
+        await Until(() => alice.Vm.IsInAudioRoom, "the second call");
+        alice.SetField("_ringtoneTime", 58);       // the ringtone timer's count: 58 of its 60 seconds gone
+        await alice.Ended();
+        Assert.Equal("No Answer", alice.Vm.LastCallDuration);
     }
 
     [AvaloniaFact]

@@ -76,6 +76,9 @@ public sealed class CallHarness : IAsyncDisposable
     public T Field<T>(string name) =>
         (T)typeof(AudioCallViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Vm);
 
+    public void SetField(string name, object value) =>
+        typeof(AudioCallViewModel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Vm, value);
+
     /// <summary>
     /// A Janus notice (webrtcup, media) for the app's AudioBridge handle, or its VideoRoom publisher handle,
     /// as Janus sends it once media flows: the stand-in peer connection carries no media, so Janus never does here.
