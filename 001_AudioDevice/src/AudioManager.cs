@@ -212,6 +212,7 @@ namespace AudioDevice
 
                 IntPtr defaultDevicePtr = SoundIOManager.SoundioGetInputDevice(soundio, defaultDeviceIndex);
                 var (deviceName, _) = GetAudioDeviceName(defaultDevicePtr);
+                SoundIOManager.SoundioDeviceUnref(defaultDevicePtr);
 
                 return deviceName;
             }
@@ -233,6 +234,7 @@ namespace AudioDevice
 
                 IntPtr defaultDevicePtr = SoundIOManager.SoundioGetOutputDevice(soundio, defaultDeviceIndex);
                 var (deviceName, _) = GetAudioDeviceName(defaultDevicePtr);
+                SoundIOManager.SoundioDeviceUnref(defaultDevicePtr);
 
                 return deviceName;
             }
@@ -271,6 +273,7 @@ namespace AudioDevice
                 IntPtr devicePtr = SoundIOManager.SoundioGetInputDevice(soundio, i);
 
                 var (deviceName, deviceID) = GetAudioDeviceName(devicePtr);
+                SoundIOManager.SoundioDeviceUnref(devicePtr);
                 var isDefault = deviceName == GetDefaultAudioInputDevice();
 
                 var deviceInfo = new DeviceInfoArgs(deviceID, deviceName, DeviceType.AudioInput, isDefault, AudioDeviceState.Active);
@@ -290,6 +293,7 @@ namespace AudioDevice
                 IntPtr devicePtr = SoundIOManager.SoundioGetOutputDevice(soundio, i);
 
                 var (deviceName, deviceID) = GetAudioDeviceName(devicePtr);
+                SoundIOManager.SoundioDeviceUnref(devicePtr);
                 var isDefault = deviceName == GetDefaultAudioOutputDevice();
 
                 var deviceInfo = new DeviceInfoArgs(deviceID, deviceName, DeviceType.AudioOutput, isDefault, AudioDeviceState.Active);

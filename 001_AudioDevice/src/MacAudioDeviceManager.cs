@@ -231,6 +231,7 @@ namespace AudioDevice
                 {
                     IntPtr defaultDevicePtr = MacSoundIOManager.SoundioGetInputDevice(soundio, defaultDeviceIndex);
                     var (deviceName, _) = GetAudioDeviceName(defaultDevicePtr);
+                    MacSoundIOManager.SoundioDeviceUnref(defaultDevicePtr);
 
                     return deviceName;
                 }
@@ -253,6 +254,7 @@ namespace AudioDevice
                 {
                     IntPtr defaultDevicePtr = MacSoundIOManager.SoundioGetOutputDevice(soundio, defaultDeviceIndex);
                     var (deviceName, _) = GetAudioDeviceName(defaultDevicePtr);
+                    MacSoundIOManager.SoundioDeviceUnref(defaultDevicePtr);
                     return deviceName;
                 }
                 else
@@ -282,6 +284,7 @@ namespace AudioDevice
             {
                 IntPtr devicePtr = MacSoundIOManager.SoundioGetInputDevice(soundio, i);
                 var (deviceName, deviceID) = GetAudioDeviceName(devicePtr);
+                MacSoundIOManager.SoundioDeviceUnref(devicePtr);
                 var isDefault = deviceName == GetDefaultAudioInputDevice();
 
                 var deviceInfo = new DeviceInfoArgs(deviceID, deviceName, DeviceType.AudioInput, isDefault, AudioDeviceState.Active);
@@ -299,6 +302,7 @@ namespace AudioDevice
             {
                 IntPtr devicePtr = MacSoundIOManager.SoundioGetOutputDevice(soundio, i);
                 var (deviceName, deviceID) = GetAudioDeviceName(devicePtr);
+                MacSoundIOManager.SoundioDeviceUnref(devicePtr);
                 var isDefault = deviceName == GetDefaultAudioOutputDevice();
 
                 var deviceInfo = new DeviceInfoArgs(deviceID, deviceName, DeviceType.AudioOutput, isDefault, AudioDeviceState.Active);

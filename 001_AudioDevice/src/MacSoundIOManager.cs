@@ -194,6 +194,9 @@ namespace AudioDevice
         [DllImport(SoundIOLibrary, CallingConvention = CallingConvention.Cdecl)]
         private static extern void soundio_wakeup(IntPtr soundio);
 
+        [DllImport(SoundIOLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern void soundio_device_unref(IntPtr device);
+
         /// <summary>
         /// Every public wrapper calls LoadLibraryDynamic first, so a missing or unloadable library
         /// surfaces as an Exception from any entry point, not a DllNotFoundException.
@@ -286,6 +289,16 @@ namespace AudioDevice
         {
             LoadLibraryDynamic();
             soundio_wait_events(soundio);
+        }
+
+        /// <summary>
+        /// Releases the reference that SoundioGetInputDevice and SoundioGetOutputDevice take on a
+        /// device; read the device before releasing it.
+        /// </summary>
+        public static void SoundioDeviceUnref(IntPtr device)
+        {
+            LoadLibraryDynamic();
+            soundio_device_unref(device);
         }
     }
 }

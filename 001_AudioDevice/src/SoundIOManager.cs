@@ -186,6 +186,9 @@ namespace AudioDevice
         [DllImport(SoundIOLibrary, CallingConvention = CallingConvention.Cdecl)]
         private static extern void soundio_wakeup(IntPtr soundio);
 
+        [DllImport(SoundIOLibrary, CallingConvention = CallingConvention.Cdecl)]
+        private static extern void soundio_device_unref(IntPtr device);
+
         /// <summary>
         /// Every wrapper loads the library first, so a missing DLL surfaces as an Exception from
         /// whichever call runs first.
@@ -269,6 +272,16 @@ namespace AudioDevice
         {
             LoadLibraryDynamic();
             soundio_wait_events(soundio);
+        }
+
+        /// <summary>
+        /// Releases the reference that SoundioGetInputDevice and SoundioGetOutputDevice take on a
+        /// device; read the device before releasing it.
+        /// </summary>
+        public static void SoundioDeviceUnref(IntPtr device)
+        {
+            LoadLibraryDynamic();
+            soundio_device_unref(device);
         }
 
         /// <summary>
