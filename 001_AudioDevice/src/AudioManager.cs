@@ -328,9 +328,9 @@ namespace AudioDevice
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     Log.Information("Error in WaitForDeviceChanges: " + ex.Message, "WaitForDeviceChanges");
-                    // The error code 7 is passed only so that a message can be looked up for the
-                    // log.
-                    OnBackendDisconnect(soundio, 7);
+                    // The backend-disconnected code is passed only so that a message can be looked
+                    // up for the log.
+                    OnBackendDisconnect(soundio, (int)SoundIOManager.SoundIOError.SoundIoErrorBackendDisconnected);
                 }
             }
         }

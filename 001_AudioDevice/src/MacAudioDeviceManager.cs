@@ -154,7 +154,7 @@ namespace AudioDevice
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     Log.Information("Error in WaitForDeviceChanges: " + ex.Message, "WaitForDeviceChanges");
-                    OnBackendDisconnect(soundio, 7);
+                    OnBackendDisconnect(soundio, (int)MacSoundIOManager.SoundIOError.SoundIoErrorBackendDisconnected);
                 }
             }
         }

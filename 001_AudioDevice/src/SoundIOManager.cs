@@ -94,16 +94,21 @@ namespace AudioDevice
             SoundIoErrorOpeningDevice = 4,
             SoundIoErrorNoSuchDevice = 5,
             SoundIoErrorInvalid = 6,
-            SoundIoErrorBackendDisconnected = 7,
-            SoundIoErrorInterrupted = 8,
-            SoundIoErrorUnderflow = 9,
-            SoundIoErrorEncodingString = 10
+            SoundIoErrorBackendUnavailable = 7,
+            SoundIoErrorStreaming = 8,
+            SoundIoErrorIncompatibleDevice = 9,
+            SoundIoErrorNoSuchClient = 10,
+            SoundIoErrorIncompatibleBackend = 11,
+            SoundIoErrorBackendDisconnected = 12,
+            SoundIoErrorInterrupted = 13,
+            SoundIoErrorUnderflow = 14,
+            SoundIoErrorEncodingString = 15
         }
 
         public enum SoundIODeviceAim
         {
-            SoundIoDeviceAimInput = 1,
-            SoundIoDeviceAimOutput = 2
+            SoundIoDeviceAimInput = 0,
+            SoundIoDeviceAimOutput = 1
         }
 
         /// <summary>

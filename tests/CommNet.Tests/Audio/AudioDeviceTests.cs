@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using AudioDevice;
 using CommNet.Tests.Janus;
 using Xunit;
@@ -50,6 +51,27 @@ public partial class AudioDeviceTests
         Assert.Equal((DeviceType.AudioOutput, AudioDeviceState.NotPresent), (unplugged.DeviceType, unplugged.DeviceState));
         // The app moves to the default output when its own is unplugged: that must be the system's new one.
         Assert.Equal("Speaker", manager.GetDefaultAudioOutputDevice());
+    }
+
+    [Fact]
+    public void SoundIO_devices_read_as_input_and_output()
+    {
+        var soundio = SoundIOManager.SoundioCreate();
+        try
+        {
+            Assert.Equal(0, SoundIOManager.SoundioConnect(soundio));
+            SoundIOManager.SoundioFlushEvents(soundio);
+            var input = SoundIOManager.SoundioGetInputDevice(soundio, 0);
+            var output = SoundIOManager.SoundioGetOutputDevice(soundio, 0);
+            Assert.Equal(SoundIOManager.SoundIODeviceAim.SoundIoDeviceAimInput, Marshal.PtrToStructure<SoundIOManager.SoundIODevice>(input).aim);
+            Assert.Equal(SoundIOManager.SoundIODeviceAim.SoundIoDeviceAimOutput, Marshal.PtrToStructure<SoundIOManager.SoundIODevice>(output).aim);
+            SoundIOManager.SoundioDeviceUnref(input);
+            SoundIOManager.SoundioDeviceUnref(output);
+        }
+        finally
+        {
+            SoundIOManager.SoundioDestroy(soundio);
+        }
     }
 
     private static DeviceInfoArgs Next(BlockingCollection<DeviceInfoArgs> changes, string what)
