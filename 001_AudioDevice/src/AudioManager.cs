@@ -32,28 +32,29 @@ namespace AudioDevice
             InitializeSoundIO();
         }
         /// <summary>
-        /// On failure soundio is either zero or left created but unconnected; callers see no error,
-        /// only the log entry.
+        /// On failure soundio is either zero or left created but unconnected and false is returned;
+        /// the constructor ignores it, so its callers see only the log entry.
         /// </summary>
-        private void InitializeSoundIO()
+        private bool InitializeSoundIO()
         {
             soundio = SoundIOManager.SoundioCreate();
             if (soundio == IntPtr.Zero)
             {
                 Log.Information("Out of memory in SoundIO Library.","InitializeSoundIO");
-                return;
+                return false;
             }
 
             int err = SoundIOManager.SoundioConnect(soundio);
             if (err != 0)
             {
                 Log.Information("Error connecting to backend: " + Marshal.PtrToStringAnsi(SoundIOManager.SoundioStrerror(err)), "InitializeSoundIO");
-                return;
+                return false;
             }
 
             // Flushing once after connecting loads the device list, so the default-device queries
             // below have data to read.
             SoundIOManager.SoundioFlushEvents(soundio);
+            return true;
         }
         /// <summary>
         /// The snapshots must be set before the timer starts, because OnDevicesChange returns early
@@ -128,7 +129,7 @@ namespace AudioDevice
             // the snapshot swap and event order serial.
             lock (_lockObject)
             {
-                if (_previousInputDevices == null || _previousOutputDevices == null)
+                if (_previousInputDevices == null || _previousOutputDevices == null || soundio == IntPtr.Zero)
                     return;
 
                 // libsoundio refreshes its devices, and so the defaults, only when its events are flushed.
@@ -358,19 +359,17 @@ namespace AudioDevice
             while (_retryCount < _maxRetries)
             {
                 Log.Information($"Attempting to reconnect... (Attempt {_retryCount + 1})", "ReconnectBackend");
-                // Cleanup also stops the poll timer, and nothing here starts it again after
-                // reconnecting.
+                // Cleanup also stops the poll timer, so it is started again after reconnecting.
                 Cleanup();
-                InitializeSoundIO();
 
-                // Only a non-zero handle is checked, so a context whose connect call failed still
-                // counts as reconnected.
-                if (soundio != IntPtr.Zero)
+                // Only a context whose connect call succeeded counts as reconnected.
+                if (InitializeSoundIO())
                 {
                     Log.Information("Reconnected successfully.", "ReconnectBackend");
                     isReconnecting = false;
                     _retryCount = 0; // Reset retry count on successful reconnect
                     StartMonitoring();
+                    StartWatching();
                     return;
                 }
 
@@ -384,13 +383,16 @@ namespace AudioDevice
 
         private void Cleanup()
         {
-            if (soundio != IntPtr.Zero)
-            {
-                SoundIOManager.SoundioDisconnect(soundio);
-                SoundIOManager.SoundioDestroy(soundio);
-                soundio = IntPtr.Zero;
-            }
             StopWatching();
+            lock (_lockObject)
+            {
+                if (soundio != IntPtr.Zero)
+                {
+                    SoundIOManager.SoundioDisconnect(soundio);
+                    SoundIOManager.SoundioDestroy(soundio);
+                    soundio = IntPtr.Zero;
+                }
+            }
         }
 
         /// <summary>
