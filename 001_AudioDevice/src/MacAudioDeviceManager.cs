@@ -21,29 +21,31 @@ namespace AudioDevice
         private MacSoundIOManager.SoundIODeviceChangeCallback deviceChangeCallback;
         private MacSoundIOManager.SoundIOBackendDisconnectCallback backendDisconnectCallback;
         private CancellationTokenSource cancellationTokenSource;
+        private Task monitoringTask;
         private bool isReconnecting = false;
 
         public MacAudioDeviceManager()
         {
             InitializeSoundIO();
         }
-        private void InitializeSoundIO()
+        private bool InitializeSoundIO()
         {
             soundio = MacSoundIOManager.SoundioCreate();
             if (soundio == IntPtr.Zero)
             {
                 Log.Information("Out of memory in MacSoundIOManager", "InitializeSoundIO");
-                return;
+                return false;
             }
 
             int err = MacSoundIOManager.SoundioConnect(soundio);
             if (err != 0)
             {
                 Log.Information("Error connecting to backend: " + Marshal.PtrToStringAnsi(MacSoundIOManager.SoundioStrerror(err)), "InitializeSoundIO");
-                return;
+                return false;
             }
 
             MacSoundIOManager.SoundioFlushEvents(soundio);
+            return true;
         }
 
         public override void RegisterNotificationClient()
@@ -136,7 +138,7 @@ namespace AudioDevice
         private void StartMonitoring()
         {
             cancellationTokenSource = new CancellationTokenSource();
-            Task.Run(new Action(() => WaitForDeviceChanges(cancellationTokenSource.Token)), cancellationTokenSource.Token);
+            monitoringTask = Task.Run(new Action(() => WaitForDeviceChanges(cancellationTokenSource.Token)), cancellationTokenSource.Token);
         }
 
         public void WaitForDeviceChanges(CancellationToken cancellationToken)
@@ -178,24 +180,25 @@ namespace AudioDevice
 
         /// <summary>
         /// A local retry counter gives each disconnect a fresh budget of 5 attempts, 2000 ms apart.
+        /// The old context is destroyed only after the cancelled wait loop has left its native wait.
         /// </summary>
         private void ReconnectBackend()
         {
             int retryCount = 0;
+            monitoringTask?.Wait();
 
             while (retryCount < 5)
             {
                 Log.Information($"Attempting to reconnect... (Attempt {retryCount + 1})", "ReconnectBackend");
-                // The new context has no callbacks written into it; only
-                // RegisterNotificationClient writes them.
+                // The new context has no callbacks written into it; RegisterNotificationClient
+                // writes them and starts monitoring again.
                 Cleanup();
-                InitializeSoundIO();
 
-                if (soundio != IntPtr.Zero)
+                if (InitializeSoundIO())
                 {
                     Log.Information("Reconnected successfully.", "ReconnectBackend");
                     isReconnecting = false;
-                    StartMonitoring();
+                    RegisterNotificationClient();
                     return;
                 }
 
@@ -320,6 +323,12 @@ namespace AudioDevice
 
         public override void Dispose()
         {
+            // The wait loop is cancelled and woken, and the context destroyed only after it exits.
+            cancellationTokenSource?.Cancel();
+            if (soundio != IntPtr.Zero)
+                MacSoundIOManager.SoundioWakeup(soundio);
+            if (monitoringTask != null)
+                Task.WaitAny(monitoringTask);
             Cleanup();
             GC.SuppressFinalize(this);
         }

@@ -297,6 +297,15 @@ namespace AudioDevice
         }
 
         /// <summary>
+        /// Makes a pending SoundioWaitEvents on another thread return.
+        /// </summary>
+        public static void SoundioWakeup(IntPtr soundio)
+        {
+            LoadLibraryDynamic();
+            soundio_wakeup(soundio);
+        }
+
+        /// <summary>
         /// Releases the reference that SoundioGetInputDevice and SoundioGetOutputDevice take on a
         /// device; read the device before releasing it.
         /// </summary>
