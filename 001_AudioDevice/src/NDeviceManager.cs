@@ -243,7 +243,7 @@ namespace AudioDevice
             {
                 // TargetInstance holds the Win32_PnPEntity that was added or removed.
                 ManagementBaseObject newEvent = (ManagementBaseObject)e.NewEvent["TargetInstance"];
-                String temp = newEvent["Name"].ToString();
+                String temp = newEvent["Name"]?.ToString();
                 return temp;
             }
 
@@ -282,6 +282,7 @@ namespace AudioDevice
         public override void Dispose()
         {
             StopWatchers();
+            _enumerator.Dispose();
             GC.SuppressFinalize(this);
         }
     }
