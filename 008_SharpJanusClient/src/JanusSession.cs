@@ -285,10 +285,9 @@ public class JanusSession: IDisposable
                 Log.Information("JanusSession Dispose");
                 _keepAliveTimer?.Stop();
                 _keepAliveTimer?.Dispose();
-                // Unsubscribed before the transport is disposed so no message arrives while
-                // plugins are torn down.
+                // Unsubscribed so no message arrives while plugins are torn down. The transport is
+                // shared by every session of the client and is left to its owner to dispose.
                 _transport.MessageReveivedEvent -= JanusSession_MessageReceivedEvent;
-                _transport?.Dispose();
                 if (Plugins != null)
                 {
                     foreach (var plugin in Plugins?.Values)

@@ -93,7 +93,8 @@ public class WebSocketJanusTransport : JanusTransport
         }
         else
         {
-            // Sending before OnOpen has run is reported as server down and the data is discarded.
+            // Sending before OnOpen has run, or after the socket closed, is reported as server down
+            // and the data is discarded.
             FireServerDownEvent("Send: Janus Server not connected.");
         }
     }
@@ -124,6 +125,7 @@ public class WebSocketJanusTransport : JanusTransport
     {
         var m = $"OnCloseCallback -> Code: {code}, Message: {message} {Environment.NewLine}Janus Server not connected.";
         Log.Information(m);
+        isConnected = false;
         Log.Information($"Trying to reconnect {shouldReconnect}");
         // Cleared by StopReconnect and Dispose so an intended close does not start reconnecting.
         if (shouldReconnect)
@@ -143,8 +145,8 @@ public class WebSocketJanusTransport : JanusTransport
             Log.Information($"Reconnection attempt {reconnectAttempts} in {delay.TotalSeconds} seconds...");
 
             // Connect runs on a thread pool thread after the delay and builds a new socket each
-            // time.
-            Task.Delay(delay).ContinueWith(_ => Connect());
+            // time, unless the transport was disposed while it waited.
+            Task.Delay(delay).ContinueWith(_ => { if (!isDisposing) Connect(); });
         }
         else
         {

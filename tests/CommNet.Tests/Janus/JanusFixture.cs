@@ -77,7 +77,11 @@ public sealed class JanusConnection : IDisposable
         return plugin;
     }
 
-    public void Dispose() => Session.Dispose();
+    public void Dispose()
+    {
+        Session.Dispose();
+        Transport.Dispose();
+    }
 }
 
 public static class Wait
