@@ -97,6 +97,7 @@ namespace Sharp.Janus.Client.Integration
             {
                 JanusError error = new JanusError();
                 string error_message = $"Janus Server is Down. Error: {Environment.NewLine} {e.Message}";
+                error.ErrorMessage = error_message;
                 FireJanusServerDownEvent(error);
             }
         }
@@ -122,6 +123,7 @@ namespace Sharp.Janus.Client.Integration
         public void Init(JanusTransport socket_transport, JanusClient janusClient, JanusSession janusSession)
         {
             _web_socket_transport = socket_transport;
+            _web_socket_transport.Janus_Server_Down += _web_socket_transport_Janus_Server_Down;
             _janusClient = janusClient;
             _janusSession = janusSession;
         }
@@ -171,7 +173,6 @@ namespace Sharp.Janus.Client.Integration
 
             if (e.janus == "media")
             {
-                IsRoomleft = false;
                 FireMediaReceivingStatusEvent(e);
                 return;
 
@@ -229,7 +230,7 @@ namespace Sharp.Janus.Client.Integration
                         RoomDestroyed(e);
                         break;
                     case "event":
-                        HandleAudioBridgeEvent(e);
+                        await HandleAudioBridgeEvent(e);
                         break;
                     // Participant lists are ignored; mute state reaches the UI only through
                     // "event" messages carrying participants.
@@ -255,13 +256,13 @@ namespace Sharp.Janus.Client.Integration
         /// An "ok" result that carries a jsep is the server's answer to our offer. It is applied as
         /// the remote description before JOIN_SUCCESS_EVENT is raised.
         /// </summary>
-        private void HandleAudioBridgeEvent(AudioBridgeEventMessage e)
+        private async Task HandleAudioBridgeEvent(AudioBridgeEventMessage e)
         {
             if (e.plugindata.data.result == "ok")
             {
                 if (e.jsep != null)
                 {
-                    SetRemoteDescription(e);
+                    await SetRemoteDescription(e);
                     FireJoinEvent(e);
                 }
                 // A successful result after a "left" counts as a rejoin; the flag is cleared so
@@ -499,10 +500,10 @@ namespace Sharp.Janus.Client.Integration
 
 
         /// <summary>
-        /// async void: callers do not wait, so JOIN_SUCCESS_EVENT may be raised before the remote
-        /// description is applied.
+        /// Awaited by HandleAudioBridgeEvent, so JOIN_SUCCESS_EVENT is raised after the remote
+        /// description is applied, and a failure reaches JANUS_EXCEPTION_OCCURED instead.
         /// </summary>
-        private async void SetRemoteDescription(AudioBridgeEventMessage e)
+        private async Task SetRemoteDescription(AudioBridgeEventMessage e)
         {
             if (_webRTC != null)
             {

@@ -59,8 +59,8 @@ namespace Sharp.Janus.Client.Plugins
 
             this.RoomId = roomId;
 
-            // The joinType and muted arguments never reach the message: the factory always sends
-            // request "join" and no muted flag.
+            // The joinType argument never reaches the message: the factory always sends request
+            // "join".
             JoinAudioRoomMessage roomMessage = JoinAudioRoomMessage.GetJoinAudioRoomMessage(this.RoomId, userName, publisherId, "join", muted);
 
             JoinAudioRoomRequest roomRequest = JoinAudioRoomRequest.GetJoinRoomRequest(roomMessage);
@@ -253,6 +253,7 @@ namespace Sharp.Janus.Client.Plugins
         public int volume { get; set; }
         public int quality { get; set; }
         public string display { get; set; }
+        public bool muted { get; set; }
 
         public static JoinAudioRoomMessage GetJoinAudioRoomMessage(long roomId, string displayName, long publisherId, string joinType, bool muted)
         {
@@ -265,6 +266,7 @@ namespace Sharp.Janus.Client.Plugins
                 room = roomId,
                 display = displayName,
                 id = publisherId,
+                muted = muted,
             };
             return message;
         }
