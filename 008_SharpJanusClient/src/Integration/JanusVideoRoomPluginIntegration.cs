@@ -77,6 +77,7 @@ namespace Sharp.Janus.Client.Integration
         public void Init(JanusTransport socket_transport, JanusClient janusClient, JanusSession janusSession)
         {
             _web_socket_transport = socket_transport;
+            _web_socket_transport.Janus_Server_Down += _web_socket_transport_Janus_Server_Down;
             _janusClient = janusClient;
             _janusSession = janusSession;
         }
@@ -197,7 +198,7 @@ namespace Sharp.Janus.Client.Integration
                         RoomDestroyed(e);
                         break;
                     case "event":
-                        HandleVideoRoomEvent(e);
+                        await HandleVideoRoomEvent(e);
                         break;
                     case "updated":
 
@@ -220,7 +221,7 @@ namespace Sharp.Janus.Client.Integration
         }
 
         // Handles an inner event from the main Video Room event.
-        private async void HandleVideoRoomEvent(VideoRoomEventMessage e )
+        private async Task HandleVideoRoomEvent(VideoRoomEventMessage e )
         {
             // The answer to the publisher's offer comes back with the configure acknowledgement;
             // without a jsep there is nothing to apply.
