@@ -27,6 +27,7 @@ namespace Sharp.Janus.Client.Integration
 
         protected List<RTCIceServer> _iceServers;
         protected JanusClient _janusClient;
+        private JanusTransport _webSocketTransport;
         protected JanusVideoCallPlugin _janus_video_call_plugin;
         protected JanusSession _janusSession;
         protected IWebRtc _webRTC;
@@ -45,17 +46,21 @@ namespace Sharp.Janus.Client.Integration
         }
 
         /// <summary>
-        /// Unlike the audio class, the plugin is attached here right away. A JanusException is only
-        /// written to the console, which leaves the session and plugin possibly null.
+        /// Unlike the audio class, the plugin is attached here, as soon as the session is created. A
+        /// JanusException is written to the console and thrown on to the caller.
         /// </summary>
         private void InitJanus(string url)
         {
-            JanusTransport _webSocketTransport = new WebSocketJanusTransport(url);
+            _webSocketTransport = new WebSocketJanusTransport(url);
             _janusClient = new JanusClient(_webSocketTransport, _iceServers);
 
             try
             {
                 _janusSession = _janusClient.CreateSession();
+                // The session id comes back over the socket, and attaching needs it; when the
+                // server is down the session is marked so, and Attach returns without attaching.
+                SpinWait.SpinUntil(() => !_janusSession.IsServerUp || _janusSession.SessionId.HasValue);
+                _janusSession.StartKeepAlive();
                 _janus_video_call_plugin = _janusSession.Attach<JanusVideoCallPlugin>(new JanusVideoCallPlugin(_janusClient, _webSocketTransport, _janusSession));
 
                 _janus_video_call_plugin.Message_Handler += _janus_video_call_plagin_Message_Handler;
@@ -63,6 +68,7 @@ namespace Sharp.Janus.Client.Integration
             catch (JanusException e)
             {
                 Console.WriteLine($"Error Occured: {e.Message}");
+                throw;
             }
         }
 
@@ -128,17 +134,19 @@ namespace Sharp.Janus.Client.Integration
         }
 
         /// <summary>
-        /// The Participant objects built here are not stored, and the raised args carry no list.
+        /// The peer list replaces the participants, keyed by display; the raised args carry no list,
+        /// since they hold ids only.
         /// </summary>
         private void AddParticipants(EventMessage e)
         {
+            _participants.Clear();
             foreach (string display_number in e.plugindata.data.result.list)
             {
                 Participant participant = new Participant()
                 {
                     display = display_number
                 };
-
+                _participants[display_number] = participant;
             }
 
             FireUpdateParticipantListEvent();
@@ -211,7 +219,7 @@ namespace Sharp.Janus.Client.Integration
 
         public void EndCall()
         {
-            _webRTC.Dispose();
+            _webRTC?.Dispose();
             Console.WriteLine("Call Ended.");
         }
 
@@ -233,7 +241,7 @@ namespace Sharp.Janus.Client.Integration
         {
             if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
             {
-                System.Drawing.Bitmap bmpImage = new System.Drawing.Bitmap(new_image.Width, new_image.Height, new_image.Stride, System.Drawing.Imaging.PixelFormat.Format24bppRgb, new_image.Sample);
+                using System.Drawing.Bitmap bmpImage = new System.Drawing.Bitmap(new_image.Width, new_image.Height, new_image.Stride, System.Drawing.Imaging.PixelFormat.Format24bppRgb, new_image.Sample);
 
                 UpdateVideoFrameEventArgs args = new UpdateVideoFrameEventArgs();
                 args.PluginId = pluginId;
@@ -248,14 +256,14 @@ namespace Sharp.Janus.Client.Integration
         #endregion
         #region Dispose Resources
         /// <summary>
-        /// EndCall already disposes _webRTC, so the peer is disposed twice. Both calls throw if no
-        /// call was ever set up.
+        /// EndCall disposes _webRTC, if a call was ever set up; the session and then the transport
+        /// made by Init follow.
         /// </summary>
         public void Dispose()
         {
             EndCall();
-            _webRTC.Dispose();
             _janusSession.Dispose();
+            _webSocketTransport.Dispose();
         }
         #endregion
     }
