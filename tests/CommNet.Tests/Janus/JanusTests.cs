@@ -5,6 +5,7 @@ using Sharp.Janus.Client.Integration;
 using Sharp.Janus.Client.Plugins;
 using Sharp.Janus.Client.ResponseRequest;
 using Sharp.Janus.Client.Transports;
+using System.Reflection;
 using Xunit;
 
 namespace CommNet.Tests.Janus;
@@ -35,7 +36,7 @@ public class JanusTests
                                    JObject.Parse(m.Response).Value<long?>("session_id") == session.SessionId, "keepalive ack");
             Assert.True(session.IsServerUp);
         }
-        finally { session.Dispose(); }
+        finally { session.Dispose(); transport.Dispose(); }
     }
 
     [Fact]
@@ -48,6 +49,134 @@ public class JanusTests
         Assert.Contains("not connected", down.Next(_ => true, "Janus_Server_Down").ErrorMessage);
         Assert.False(session.IsServerUp);
         session.Dispose();
+    }
+
+    [Fact]
+    public void Disposing_one_session_leaves_the_other_sessions_of_the_client_working()
+    {
+        using var janus = new JanusConnection();
+        var other = janus.Client.CreateSession();
+        Wait.Until(() => other.SessionId.HasValue, "second session created");
+        other.Dispose();
+        janus.Attach<JanusEchoTestPlugin>();
+    }
+
+    [Fact]
+    public void Transport_disposed_while_a_reconnect_waits_does_not_connect_again()
+    {
+        var transport = new WebSocketJanusTransport(JanusFixture.Url);
+        var connected = 0;
+        transport.WEB_SOCKET_CONNECTED += (_, _) => connected++;
+        // The socket closes (as when the connection drops), which schedules a reconnect a second later.
+        var socket = typeof(WebSocketJanusTransport).GetField("_socket", BindingFlags.NonPublic | BindingFlags.Static)!;
+        ((Phoenix.Socket)socket.GetValue(null)!).Disconnect();
+        transport.Dispose();
+        Thread.Sleep(2000);
+        Assert.Equal(0, connected);
+        Assert.Null(socket.GetValue(null));
+    }
+
+    [Fact]
+    public void Server_down_reaches_the_room_integrations()
+    {
+        var transport = new WebSocketJanusTransport("ws://127.0.0.1:1");
+        var video = new VideoRoom();
+        var audio = new AudioBridge();
+        var down = new List<JanusError>();
+        video.Janus_Server_Down += (_, e) => down.Add(e);
+        audio.JANUS_SERVER_DOWN += (_, e) => down.Add(e);
+        video.Init(transport, null, null);
+        audio.Init(transport, null, null);
+        transport.Send("{}");
+        Assert.Equal(2, down.Count);
+    }
+
+    [Fact]
+    public void AudioBridge_join_muted_is_muted_in_the_room()
+    {
+        using var janus = new JanusConnection();
+        var alice = janus.Attach<JanusAudioBridgePlugin>();
+        var events = new Inbox<AudioBridgeEventMessage>();
+        alice.Message_Handler += events.Add;
+        long room = NewId(), me = NewId();
+        alice.CreateRoom(room);
+        events.Next(e => e.plugindata?.data.audiobridge == "created", "created");
+        alice.Join("alice", room, me, true);
+        events.Next(e => e.plugindata?.data.audiobridge == "joined", "joined");
+        alice.GetParticipants(room);
+        var listed = events.Next(e => e.plugindata?.data.audiobridge == "participants", "participants");
+        Assert.True(listed.plugindata.data.participants.Single(p => p.id == me).muted);
+        alice.DestroyRoom();
+    }
+
+    [Fact]
+    public void AudioBridge_rejoin_after_left_is_reported_though_a_media_notice_came_between()
+    {
+        using var janus = new JanusConnection();
+        var audio = new AudioBridge();
+        var rejoined = new Inbox<AudioBridgeEventMessage>();
+        audio.RE_JOIN_SUCCESS += rejoined.Add;
+        janus.Session.Plugin_Ready += audio.PluginReady;
+        audio.Init(janus.Transport, janus.Client, janus.Session);
+        audio.AttachAudioBridgePlugin();
+        Wait.Until(() => audio.AudioBridgeHandleId != 0, "audiobridge attached");
+
+        // Left, then the media of the old peer stops, then the rejoin's configure is acknowledged.
+        var data = "'plugindata':{'plugin':'janus.plugin.audiobridge','data':{'room':1,";
+        foreach (var notice in new[] { "{'janus':'event'," + data + "'audiobridge':'left','id':2}}}",
+                                       "{'janus':'media','type':'audio','receiving':false}",
+                                       "{'janus':'event'," + data + "'audiobridge':'event','result':'ok'}}}" })
+            janus.Session.Plugins[audio.AudioBridgeHandleId].OnEventMessageHandle(notice);
+        rejoined.Next(_ => true, "RE_JOIN_SUCCESS");
+    }
+
+    [Fact]
+    public async Task Rejected_answers_reach_the_exception_events()
+    {
+        using var janus = new JanusConnection();
+        long room = NewId(), me = NewId();
+        var audio = new AudioBridge { Reject = true };
+        var audioFailed = new Inbox<AudioBridgeEventMessage>();
+        audio.JANUS_EXCEPTION_OCCURED += audioFailed.Add;
+        var video = new VideoRoom { RoomId = room };
+        var videoFailed = new Inbox<VideoRoomEventMessage>();
+        video.Janus_Exception_Occured += videoFailed.Add;
+        var joined = new Inbox<VideoRoomEventMessage>();
+        video.ROOM_JOINED_EVENT += joined.Add;
+        janus.Session.Plugin_Ready += audio.PluginReady;
+        janus.Session.Plugin_Ready += video.Plugin_Ready;
+        audio.Init(janus.Transport, janus.Client, janus.Session);
+        video.Init(janus.Transport, janus.Client, janus.Session);
+        audio.AttachAudioBridgePlugin();
+        video.AttachVideoPlugin(me);
+        Wait.Until(() => audio.AudioBridgeHandleId != 0 && janus.Session.Plugins.Count == 2, "plugins attached");
+
+        audio.CreateRoom(room);
+        video.CreateRoom(room);
+        audio.Join(me, "alice", room, false);
+        video.JoinAsPublisher(me, "alice", room, false);
+        joined.Next(_ => true, "videoroom joined");
+        await audio.SendOffer();
+        await video.SendOffer();
+        Assert.Equal("rejected", audioFailed.Next(e => e.jsep != null, "audio exception").ExceptionMessage);
+        Assert.Equal("rejected", videoFailed.Next(e => e.jsep != null, "video exception").ExceptionMessage);
+        audio.DestroyRoom();
+        video.DestroyRoom();
+    }
+
+    [Fact]
+    public void VideoCall_peer_list_is_kept_and_dispose_without_a_call_works()
+    {
+        var call = new VideoCall();
+        call.Init(JanusFixture.Url);
+        var lists = new Inbox<UpdateParticipantListEventArgs>();
+        call.Update_Participant_List += lists.Add;
+        var me = "alice-" + NewId();
+        call.Register(me);
+        call.GetPeerList();
+        lists.Next(_ => true, "peer list");
+        Assert.Contains(me, call.Participants);
+        call.Dispose();
     }
 
     [Fact]
@@ -178,10 +307,11 @@ public class JanusTests
     private sealed class AudioBridge : JanusAudioBridgePluginIntegration
     {
         public OfferPeer Peer => (OfferPeer)_webRTC;
+        public bool Reject;
 
         protected override void InitWebRTC()
         {
-            _webRTC = new OfferPeer();
+            _webRTC = new OfferPeer { Reject = Reject };
             _webRTC.LocalSdpReadytoSend += _webRTC_LocalSdpReadytoSend;
         }
 
@@ -194,8 +324,48 @@ public class JanusTests
         public override Task Dispose() => Task.CompletedTask;
     }
 
+    /// <summary>The video room integration with a publisher peer that rejects the answer.</summary>
+    private sealed class VideoRoom : JanusVideoRoomPluginIntegration
+    {
+        protected override void InitWebRTC4Pub()
+        {
+            _pub_webRTC = new OfferPeer { Reject = true };
+            _pub_webRTC.LocalSdpReadytoSend += _pub_webRTC_LocalSdpReadytoSend;
+        }
+
+        protected override void CreateVideoCameraDevice() { }
+        protected override void CreateVideoSource() { }
+        public override Task ChangeVideoSource() => Task.CompletedTask;
+        public override Task ChangeVideoCameraDevice(string newDeviceName) => Task.CompletedTask;
+        public override Task StartVideoSource() => Task.CompletedTask;
+        public override Task ShowScreenShare(string monitorName, int width = 1280, int height = 720) => Task.CompletedTask;
+        public override void UpdateDecoderFrameRate(long pluginId, bool isScreenShare) { }
+        public override void MuteVideo(bool isMute) { }
+        protected override void InitSubPeerConnection(long pluginId) { }
+        protected override void SetupRemoteVideoTrack(long pluginId) { }
+        protected override void _pub_webRTC_OnPeerConnectionClose(object sender, EventArgs e) { }
+        protected override void _pub_webRTC_OnPeerConnectionConnected(object sender, EventArgs e) { }
+        protected override void _sub_webRTC_OnPeerConnectionConnected(object sender, EventArgs e) { }
+        protected override void _sub_webRTC_OnPeerConnectionClose(object sender, EventArgs e) { }
+        protected override Task RemoveSubscriber(long pluginId) => Task.CompletedTask;
+        protected override Task Unpublish() => Task.CompletedTask;
+        public override Task Dispose() => Task.CompletedTask;
+    }
+
+    /// <summary>The video call integration without media; it shows the peers it keeps.</summary>
+    private sealed class VideoCall : JanusVideoCallPluginIntegration
+    {
+        public IEnumerable<string> Participants => _participants.Keys;
+        protected override void InitWebRTC() { }
+        protected override void _webRTC_OnPeerConnectionClose(object sender, EventArgs e) { }
+        protected override void CreateAudioCaptureDevice() { }
+        protected override void CreateVideoCaptureDevice() { }
+        protected override void StartAudioVideoDevice() { }
+    }
+
     private sealed class OfferPeer : IWebRtc
     {
+        public bool Reject;
         public event EventHandler<WebRtcSdp> LocalSdpReadytoSend;
         public event EventHandler<WebRtcIce> IceCandidateReadytoSend;
         public event EventHandler<EventArgs> OnPeerConnectionConnected;
@@ -207,7 +377,7 @@ public class JanusTests
 
         public void CreatePeerConnection() { }
         public Task CreateOffer() { LocalSdpReadytoSend?.Invoke(this, Sdp.OfferOf(video: false)); return Task.CompletedTask; }
-        public Task SetRemoteDescription(Jsep jsep) { Remote = jsep; return Task.CompletedTask; }
+        public Task SetRemoteDescription(Jsep jsep) => Reject ? throw new InvalidOperationException("rejected") : Task.FromResult(Remote = jsep);
         public Task CreateAnswer() => Task.CompletedTask;
         public void AddIceCandidate(WebRtcIce iceCandidate) { }
         public void Dispose() { }
