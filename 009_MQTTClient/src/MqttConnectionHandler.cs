@@ -28,8 +28,7 @@ namespace MQTT.Client
         }
         private async Task ConnectAsync(bool isPersistence)
         {
-             // IsTcp picks the builder, but both builders configure a WebSocket server; only the
-             // path differs.
+             // IsTcp picks the builder: a TCP server, or a WebSocket server with the configured path.
              var managedOptions = _config.IsTcp ? LoadTcpConfig(isPersistence) : LoadWebSocketConfig(isPersistence);
 
             //create new client
@@ -48,14 +47,14 @@ namespace MQTT.Client
             var builder = new MqttClientOptionsBuilder()
                         .WithClientId(_config.MqttClient)
                         .WithCredentials(_config.User , _config.Password)
-                        .WithWebSocketServer($"{_config.Url}:{_config.Port}/mqtt", null)
-                        .WithCleanSession(isPersistence);
+                        .WithTcpServer(_config.Url, (int)_config.Port)
+                        .WithKeepAlivePeriod(TimeSpan.FromSeconds(_config.BrokerKeepAlivePeriod))
+                        .WithCleanSession(!isPersistence || string.IsNullOrEmpty(_config.MqttClient));
 
              var options = ( _config.Ssl ? builder.WithTls().Build() : builder.Build());
 
-             //managed options with definition of keepalive
+             //managed options; the keepalive is set on the client options above
              var managedOptions = new ManagedMqttClientOptionsBuilder()
-                        .WithAutoReconnectDelay(TimeSpan.FromSeconds(_config.BrokerKeepAlivePeriod))
                         .WithClientOptions(options)
                         .Build();
 
@@ -68,13 +67,13 @@ namespace MQTT.Client
                         .WithClientId(_config.MqttClient)
                         .WithCredentials(_config.User , _config.Password)
                         .WithWebSocketServer($"{_config.Url}:{_config.Port}{_config.ServerPath}", null)
-                        .WithCleanSession(isPersistence);
+                        .WithKeepAlivePeriod(TimeSpan.FromSeconds(_config.BrokerKeepAlivePeriod))
+                        .WithCleanSession(!isPersistence || string.IsNullOrEmpty(_config.MqttClient));
 
              var options = ( _config.Ssl ? builder.WithTls().Build() : builder.Build());
 
-             //managed options with definition of keepalive
+             //managed options; the keepalive is set on the client options above
              var managedOptions = new ManagedMqttClientOptionsBuilder()
-                        .WithAutoReconnectDelay(TimeSpan.FromSeconds(_config.BrokerKeepAlivePeriod))
                         .WithClientOptions(options)
                         .Build();
 

@@ -144,6 +144,37 @@ public class MqttConnectionHandlerTests
     }
 
     [Fact]
+    public async Task TcpConfig_Connects_AndPersistentSessionKeepsWhatCameWhileOffline()
+    {
+        string topic = $"commnet/0/{Guid.NewGuid():N}/call_events";
+        var config = new MqttConfiguration
+        {
+            Url = "ws://127.0.0.1", Port = MosquittoFixture.Port, ServerPath = "/mqtt", MqttClient = $"commnet-test-{Guid.NewGuid():N}",
+            QosLevel = MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce, BrokerKeepAlivePeriod = 10, TopicPrefix = topic
+        };
+        var callee = await Start(config, topic);
+        await callee.Handler.Stop();
+        // The caller over plain MQTT (127.0.0.1:1883) of the same broker.
+        var caller = await Start(new MqttConfiguration { Url = "127.0.0.1", Port = 1883, IsTcp = true, BrokerKeepAlivePeriod = 10 }, topic + "/other");
+        await caller.Handler.PublishMessageAsync(topic, "sent while offline");
+        await caller.Handler.Stop();
+
+        callee = await Start(config, topic);
+        try
+        {
+            Assert.Equal("sent while offline", Encoding.UTF8.GetString((await callee.NextMessage()).Messages));
+        }
+        finally
+        {
+            await callee.Handler.Stop();
+            var clean = new Client(config); // ends the session kept on the shared broker
+            await clean.Handler.InitializeMqttConnection(false);
+            await clean.Connected.WaitAsync(Wait);
+            await clean.Handler.Stop();
+        }
+    }
+
+    [Fact]
     public void Loader_WithoutConfigYaml_GivesDefaults()
     {
         string folder = Directory.CreateTempSubdirectory("commnet-mqtt-").FullName;
