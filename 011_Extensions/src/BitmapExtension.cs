@@ -10,8 +10,8 @@ public static class BitmapExtension
     {
         Bitmap bitmapOut;
         using ResourcesTracker tracker = new ResourcesTracker();
-        // The source Mat is created outside the tracker.
-        var sourceMat = BitmapConverter.ToMat(bitmap);
+        // The source Mat is tracked too, so it is released with the others.
+        var sourceMat = tracker.T(BitmapConverter.ToMat(bitmap));
         var processMat = tracker.NewMat();
         // Output size is fixed by the arguments, so aspect ratio is not kept.
         Cv2.Resize(sourceMat, processMat, new OpenCvSharp.Size(videoWidth, videoHeight), 0, 0, InterpolationFlags.Linear);

@@ -4,12 +4,12 @@ public static class DateTimeExtension
 {
     public static long ToUnixMilliseconds(this DateTime date)
     {
-        // The epoch has unspecified kind, so the input is not converted to UTC first.
-        return (long)(date - new DateTime(1970, 1, 1)).TotalMilliseconds;
+        // A local time is converted to UTC first; an unspecified one is taken as UTC.
+        return (long)((date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date) - new DateTime(1970, 1, 1)).TotalMilliseconds;
     }
 
     public static long ToUnixSeconds(this DateTime date)
     {
-        return (long)(date - new DateTime(1970, 1, 1)).TotalSeconds;
+        return (long)((date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date) - new DateTime(1970, 1, 1)).TotalSeconds;
     }
 }

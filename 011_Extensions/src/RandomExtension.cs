@@ -5,8 +5,8 @@ public static class RandomExtension
     public static long Next16DigitLong(this Random random)
     {
         const long max = 9007199254740991L;
-        // The passed-in generator is replaced, so its seed and state never affect the result.
-        random = new ();
+        // The passed-in generator is used; only a null one is replaced.
+        random ??= new ();
         long result = 0L;
         do
         {

@@ -13,6 +13,22 @@ public class ExtensionsTests
         var date = new DateTime(1970, 1, 2, 0, 0, 1, 500);
         Assert.Equal(86_401_500L, date.ToUnixMilliseconds());
         Assert.Equal(86_401L, date.ToUnixSeconds());
+
+        // A local time (here UTC+3) counts from the same instant.
+        string tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/GMT-3");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var local = DateTime.SpecifyKind(date, DateTimeKind.Utc).ToLocalTime();
+            Assert.Equal(86_401_500L, local.ToUnixMilliseconds());
+            Assert.Equal(86_401L, local.ToUnixSeconds());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
