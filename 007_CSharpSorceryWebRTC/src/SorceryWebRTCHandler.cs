@@ -149,10 +149,9 @@ namespace CSharp.Sorcery.WebRTC
             }
             else if (state == RTCPeerConnectionState.failed)
             {
-                // A failed connection is closed here, and closing is expected to raise the closed
-                // state as well, so listeners may receive OnPeerConnectionClose twice.
+                // A failed connection is closed here; closing raises the closed state, which
+                // tells the listeners once.
                 _peerConnection.Close("ice disconnection");
-                FirePeerConnectionCloseEvent();
             }
             else if (state == RTCPeerConnectionState.closed)
             {
@@ -184,13 +183,14 @@ namespace CSharp.Sorcery.WebRTC
 
         public void Dispose()
         {
-            // Only detaches the handlers; the connection itself is not closed here, so Dispose
-            // before CreatePeerConnection does nothing.
+            // Detaches the handlers, then closes the connection, so no close event is raised;
+            // Dispose before CreatePeerConnection does nothing.
             if (_peerConnection != null)
             {
                 _peerConnection.onconnectionstatechange -= _peerConnection_onconnectionstatechange;
                 _peerConnection.onicecandidate -= _peerConnection_onicecandidate;
                 _peerConnection.oniceconnectionstatechange -= _peerConnection_oniceconnectionstatechange;
+                _peerConnection.Close("disposed");
             }
         }
     }

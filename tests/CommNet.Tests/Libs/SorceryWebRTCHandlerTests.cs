@@ -72,6 +72,17 @@ public class SorceryWebRTCHandlerTests
         Assert.Equal(new[] { "connected", "closed" }, events);
     }
 
+    [Fact]
+    public async Task Dispose_closes_the_connected_peer_connection()
+    {
+        var (handler, pc, _, _) = NewHandler(MediaStreamStatusEnum.RecvOnly);
+        await handler.SetRemoteDescription(Jsep.GetJsep(VideoCallType.OFFER, RemotePeer(MediaStreamStatusEnum.SendOnly).createOffer(null).sdp));
+
+        handler.Dispose();
+
+        Assert.Equal(RTCPeerConnectionState.closed, pc.connectionState);
+    }
+
     [Theory]
     [InlineData("answer", "not an sdp")]
     [InlineData("answer", "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\nm=video 9 UDP/TLS/RTP/SAVPF 96\r\na=rtpmap:96 VP8/90000\r\n")]
