@@ -46,6 +46,7 @@ namespace Lordezo.Wrapper.Net.Http
                 request.Headers.Remove("Authorization");
                 request.Headers.Add("Authorization", "Bearer " + accessToken);
                 // Resent only once; a second failure is returned without another refresh.
+                response.Dispose();
                 response = await base.SendAsync(request, cancellationToken);
             }
             return response;
