@@ -120,9 +120,13 @@ public class MqttService : ReactiveObject
                     if (RoomId != mqttStatus.room_id)
                         return;
 
-                    PrintParticipantStatus(mqttStatus);
-                    MakeDecisionBasedOnStatus(mqttStatus);
-                    RaiseUserUpdatedEvent(mqttStatus);
+                    // A status without a participants list carries no participant changes.
+                    if (mqttStatus.participants is not null)
+                    {
+                        PrintParticipantStatus(mqttStatus);
+                        MakeDecisionBasedOnStatus(mqttStatus);
+                        RaiseUserUpdatedEvent(mqttStatus);
+                    }
 
                     // The server can send the literal text "null" as well as a real null, so both
                     // mean no share link.
@@ -147,8 +151,8 @@ public class MqttService : ReactiveObject
     /// </summary>
     public async Task ConnectToMqtt(MqttConfiguration mqttConfig, string serviceName, ServiceType type, bool isPersistence)
     {
-        // Failures are logged, not thrown, so a caller cannot tell from the returned task that the
-        // connection failed.
+        // Failures are logged and thrown again, so the returned task shows that the connection
+        // failed.
         try
         {
             ServiceName = serviceName;
@@ -173,6 +177,7 @@ public class MqttService : ReactiveObject
         {
             Log.Error($"[{serviceName}] There was an error while connecting to the mqtt",
                 ex, nameof(ConnectToMqtt));
+            throw;
         }
     }
 

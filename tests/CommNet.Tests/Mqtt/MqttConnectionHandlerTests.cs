@@ -144,6 +144,43 @@ public class MqttConnectionHandlerTests
     }
 
     [Fact]
+    public async Task MqttService_WithoutConfigYaml_FailsToConnect()
+    {
+        string folder = Directory.CreateTempSubdirectory("commnet-mqtt-").FullName;
+        await Assert.ThrowsAnyAsync<Exception>(() => new Comm.Net.Services.MqttService()
+            .ConnectToMqtt(AppConfig(LoadFrom(folder), "t"), "t", Comm.Net.Services.MqttService.ServiceType.Default, true));
+        Directory.Delete(folder);
+    }
+
+    [Fact]
+    public async Task MqttService_RaisesTheGroupShareOfARoomStatusWithoutParticipants()
+    {
+        var loaded = LoadFrom(Path.Combine(MosquittoFixture.RepoRoot(), "002_CommNet"));
+        string topic = $"{loaded.TopicPrefix}/0/{Guid.NewGuid():N}/call_events";
+        var service = new Comm.Net.Services.MqttService { RoomId = "r1" };
+        var groups = Channel.CreateUnbounded<string>();
+        service.GroupAvailable += (_, url) => groups.Writer.TryWrite(url);
+        await service.ConnectToMqtt(AppConfig(loaded, topic), "t", Comm.Net.Services.MqttService.ServiceType.Default, true);
+        var web = await Start(AppConfig(loaded, topic + "/web"), topic + "/web");
+        try
+        {
+            using var cts = new CancellationTokenSource(Wait);
+            for (string got = null; got != "g0"; groups.Reader.TryRead(out got))   // until the service is subscribed
+            {
+                await web.Handler.PublishMessageAsync(topic, "{\"room_id\":\"r1\",\"participants\":[],\"group_share_url\":\"g0\"}");
+                await Task.Delay(200, cts.Token);
+            }
+            await web.Handler.PublishMessageAsync(topic, "{\"room_id\":\"r1\",\"group_share_url\":\"g1\"}");
+            while (await groups.Reader.ReadAsync(cts.Token) != "g1") { }
+        }
+        finally
+        {
+            await web.Handler.Stop();
+            await service.Disconnect();
+        }
+    }
+
+    [Fact]
     public void Loader_WithoutConfigYaml_GivesDefaults()
     {
         string folder = Directory.CreateTempSubdirectory("commnet-mqtt-").FullName;
