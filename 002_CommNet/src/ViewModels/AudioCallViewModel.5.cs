@@ -192,9 +192,18 @@ namespace Comm.Net.ViewModels
                 Log.Warning("Empty message received from PWA", nameof(_commNetServer_RECEIVED_MESSAGE));
                 return;
             }
-            // Deserialization throws on malformed JSON. As an async void handler, that exception
-            // is not caught here.
-            var data = JsonSerializer.Deserialize<Models.PwaRequest>(e.Message);
+            // Malformed JSON is logged and ignored, as the handler is async void and an exception
+            // here would tear down the application.
+            Models.PwaRequest data;
+            try
+            {
+                data = JsonSerializer.Deserialize<Models.PwaRequest>(e.Message);
+            }
+            catch (JsonException exc)
+            {
+                Log.Warning("Malformed message received from PWA: " + exc.Message, nameof(_commNetServer_RECEIVED_MESSAGE));
+                return;
+            }
             // Reads payload.callType before the switch, so every request, Shutdown included, must
             // carry a payload.
             InitDeviceList(data.payload.callType == Models.CallTypeConstants.Video);
@@ -654,11 +663,16 @@ namespace Comm.Net.ViewModels
                         IncomingCallAccepted();
                         break;
                     case CallReceiveStatus.Rejected:
+                        // The pending decline of this room is cleared first, as CallRejected does.
+                        _globalMqtt.IsDeclined = false;
+                        _globalMqtt.RoomId = null;
                         await SendDisconnectionMessage();
-                        // Declined before pickup: the server is told and local state is reset, but
-                        // EndCall is not called because no call UI is showing.
+                        // Declined before pickup: the server is told, local state is reset and the
+                        // Janus session is released, but EndCall is not called because no call UI
+                        // is showing.
                         ClearCollection();
                         InitializeCallRelatedVariables();
+                        DisposeJanus();
                         break;
                     case CallReceiveStatus.CallNotReceived:
                         await SendDisconnectionMessage();
@@ -792,7 +806,7 @@ namespace Comm.Net.ViewModels
                     // room rather than creating a new one.
                     await CreateLordezoRoom(RoomResponse.RoomId, null);
                     // Marks the room as pending so a decline from elsewhere can be matched against
-                    // it; EndCall and CallRejected clear both values.
+                    // it; EndCall, CallRejected and a decline before pickup clear both values.
                     _globalMqtt.IsDeclined = true;
                     _globalMqtt.RoomId = RoomResponse.RoomId;
                     InitDeviceList(mqttStatus?.call_type == "video");

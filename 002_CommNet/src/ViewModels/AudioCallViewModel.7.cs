@@ -206,6 +206,9 @@ namespace Comm.Net.ViewModels
                         // The caller's name is listed first. For example, caller "Ann" with others
                         // ["Bo","Cy"] gives "Ann, Bo, Cy".
                         userNames = userInfo.Count == 0 ? callerUserName : $"{callerUserName}, {string.Join(", ", userInfo)}";
+                        // The caller counts among the names announced, for the group flag and the
+                        // avatar below.
+                        userInfo.Insert(0, callerUserName);
                     }
                     else
                     {

@@ -139,6 +139,44 @@ public class CallFlowTests : IClassFixture<LordezoFixture>
     }
 
     [AvaloniaFact]
+    public async Task Incoming_call_from_the_caller_with_one_more_rings_as_a_group_and_declining_it_releases_Janus()
+    {
+        var alice = await Peer.SignIn(Alice);
+        await using var aliceEvents = await alice.Events();
+        await using var bob = await Start(Bob);
+        string room = (string)(await alice.CreateRoom("audio", Bob.LinkId, "l-dave"))["room_id"];
+        await Until(() => bob.Field<IncomingCallView>("_incomingCallView") != null, "the incoming-call window");
+        var view = bob.Field<IncomingCallView>("_incomingCallView");
+        await alice.Status(room, "CONNECTED");
+        await Until(() => bob.Vm.VideoViewModels.Any(v => v.UserName == "Alice"), "Alice's tile");
+        await Task.Delay(1000);                    // the names of the same status
+        var incoming = (IncomingCallViewModel)view.DataContext;
+        Assert.Equal(("Alice, Dave", true), (incoming.Name, incoming.IsGroupCall));
+
+        view.Closed_Button_Clicked(null, null);
+        await aliceEvents.Next(room, Bob.UserId, "Declined");
+        await Until(() => bob.Vm.RoomResponse == null, "Bob's call state reset");
+        Assert.Null(bob.Field<Sharp.Janus.Client.JanusSession>("_janusSession"));
+        Assert.Null(bob.Field<Comm.Net.Services.MqttService>("_globalMqtt").RoomId);
+    }
+
+    [AvaloniaFact]
+    public async Task A_request_that_is_not_json_is_ignored_and_the_next_one_is_served()
+    {
+        using var config = InCall.InCallApp.KeepConfig();
+        await using var alice = await Start(Alice);
+        using (var client = new System.Net.Sockets.TcpClient())
+        {
+            await client.ConnectAsync("127.0.0.1", alice.Port);
+            await client.GetStream().WriteAsync("not json"u8.ToArray());
+        }
+        await Task.Delay(500);
+        await alice.Send(PwaMessageCode.ShowConfig, new CallArgument());
+        await Until(() => alice.Field<SettingWindow>("_settingWindow")?.IsVisible == true, "the settings window");
+        alice.Field<SettingWindow>("_settingWindow").Close();
+    }
+
+    [AvaloniaFact]
     public async Task Joined_from_continuity_the_app_is_in_the_call_and_answers_another_call_busy()
     {
         var bobOnTheWeb = await Peer.SignIn(Bob);
