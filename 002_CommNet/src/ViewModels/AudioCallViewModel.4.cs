@@ -296,9 +296,9 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             IsAudioMuted = !IsAudioMuted;
             _pubViewModel.IsAudioMuted = IsAudioMuted;
             _audioBridgeService.Mute(IsAudioMuted);
-            // The current video and screen-share state are sent again so the payload reflects the
-            // new mute.
-            await UpdateParticipantData(!IsVideoMuted, IsSharingScreen);
+            // The current video and own screen-share state are sent again so the payload reflects
+            // the new mute.
+            await UpdateParticipantData(!IsVideoMuted, !IsLocalScreenShareOff);
         }
     }
 

@@ -842,8 +842,8 @@ namespace Comm.Net.ViewModels
         {
             // For another room the stored count is returned. For this room the count is of
             // distinct link_id values, so the same user joined from several devices counts once.
-            // RoomResponse must not be null here.
-            if (e.room_id != RoomResponse.RoomId)
+            // Before a room is known, the update's room is taken as this room.
+            if (RoomResponse != null && e.room_id != RoomResponse.RoomId)
             {
                 return TotalUniqueParticipants;
             }

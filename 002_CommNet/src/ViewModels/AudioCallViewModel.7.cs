@@ -89,7 +89,7 @@ namespace Comm.Net.ViewModels
                     // everyone.
                     if (participants.Any(p => p.screen_share))
                     {
-                        if (self.screen_share)
+                        if (self?.screen_share == true)
                         {
                             IsAllowedScreenShare = true;
                         }
@@ -152,7 +152,7 @@ namespace Comm.Net.ViewModels
                                 p.status = " is on another call";
                                 try
                                 {
-                                    var response = await _globalLordezoService?.RemoveParticipantAsync(RoomResponse.RoomId, p.user_id);
+                                    var response = await _globalLordezoService?.RemoveParticipantAsync(e.room_id, p.user_id);
                                     Alpha.Logging.Log.Information("Remove participant called: " + response.Message, nameof(CallMqtt_UserUpdated));
                                 }
                                 catch (Exception ex)

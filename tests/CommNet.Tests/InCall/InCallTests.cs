@@ -107,6 +107,33 @@ public class InCallTests : IClassFixture<LordezoFixture>
     }
 
     [AvaloniaFact]
+    public async Task Share_of_a_joiner_in_a_status_without_Carol_is_shown_and_her_mute_reports_no_share_of_hers()
+    {
+        await using var dave = await DavesEvents();
+        var app = await Start(Carol);
+        string room = await app.CallAnswered(CallTypeConstants.Audio, "dave");
+        app.MediaUp();
+        var status = await dave.Next(room, Carol.UserId, "Connected");
+        await Until(() => app.Vm.IsCallConnected, "connected");
+
+        // Erin joins sharing her screen, in a status of the room that leaves Carol out.
+        var erin = (Newtonsoft.Json.Linq.JObject)status["participants"]!.First(p => (string)p["user_id"] == "u-dave").DeepClone();
+        erin["user_id"] = "u-erin";
+        erin["link_id"] = "l-erin";
+        erin["user_name"] = "Erin";
+        erin["screen_share"] = true;
+        status["participants"] = new Newtonsoft.Json.Linq.JArray(status["participants"]!.Where(p => (string)p["user_id"] != Carol.UserId).Append(erin));
+        string prefix = new MQTT.Client.MqttConfigurationLoader().LoadMqttConfiguration().TopicPrefix;
+        await using var carols = await CallEvents.Subscribe(prefix, Carol.UserId);
+        await ((MQTT.Client.MqttConnectionHandler)Field(carols, "_handler")).PublishMessageAsync($"{prefix}/0/{Carol.UserId}/call_events", status.ToString());
+        await Until(() => app.Vm.IsSharingScreen && !app.Vm.IsAllowedScreenShare, "Erin's share shown");
+
+        await app.Vm.MuteCommand.Execute().FirstAsync();
+        Assert.True(Carols("screen_share", false)(await dave.Next(Carols("audio", false), "Carol muted")));
+        await app.Stop();
+    }
+
+    [AvaloniaFact]
     public async Task Owner_removes_a_participant_from_the_participants_panel()
     {
         var app = await Start(Carol);
