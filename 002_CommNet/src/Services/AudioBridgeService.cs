@@ -226,9 +226,6 @@ namespace Comm.Net.Services
             }
         }
 
-        /// <summary>
-        /// The source and sink error handlers are not detached here.
-        /// </summary>
         private void RemoveEventHandlers()
         {
             _audio_integration.WEB_RTC_UP -= _audio_integration_WEB_RTC_UP;
@@ -240,6 +237,8 @@ namespace Comm.Net.Services
             _audio_integration.HANG_UP -= _audio_integration_HANG_UP;
             _audio_integration.JANUS_EXCEPTION_OCCURED -= _audio_integration_JANUS_EXCEPTION_OCCURED;
             _audio_integration.JANUS_SERVER_DOWN -= _audio_integration_JANUS_SERVER_DOWN;
+            _audio_integration.ON_AUDIO_SOURCE_ERROR -= _audio_integration_ON_AUDIO_SOURCE_ERROR;
+            _audio_integration.ON_AUDIO_SINK_ERROR -= _audio_integration_ON_AUDIO_SINK_ERROR;
         }
     }
 }

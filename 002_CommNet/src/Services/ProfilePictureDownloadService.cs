@@ -38,7 +38,7 @@ public class ProfilePictureDownloadService
     /// <summary>
     /// The 1 ms wait means a second caller leaves straight away when a loop is already running, and
     /// that loop will take its item. An item enqueued just after the loop sees an empty queue and
-    /// before the release can wait until the next Download call.
+    /// before the release is taken by a new run started after the release.
     /// </summary>
     private async void ProcessQueue()
     {
@@ -63,6 +63,9 @@ public class ProfilePictureDownloadService
         {
             _processingSemaphore.Release();
         }
+
+        if (!_downloadQueue.IsEmpty)
+            ProcessQueue();
     }
 
     private async Task ProcessDownloadTask(VideoViewModel user, string imageUrl)

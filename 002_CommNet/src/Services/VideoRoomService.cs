@@ -192,7 +192,7 @@ public class VideoRoomService
     public async Task ShowScreenShare(string monitorName)
     {
         // Screen share is always requested at 1280 by 720.
-        await _video_integration?.ShowScreenShare(monitorName, 1280, 720);
+        await (_video_integration?.ShowScreenShare(monitorName, 1280, 720) ?? Task.CompletedTask);
     }
 
     public async Task ChangeVideoCameraDevice(string newDeviceName)

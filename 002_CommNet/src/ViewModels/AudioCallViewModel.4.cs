@@ -349,9 +349,14 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             if (!hasPermission)
             {
                 List<SIPSorceryMedia.FFmpeg.Monitor>? monitors = FFmpegMonitorManager.GetMonitorDevices();
-                // This takes the first monitor; selectedMonitor is dereferenced below without a
-                // null check.
+                // This takes the first monitor. With none listed there is nothing to probe, so only
+                // the popup is shown.
                 SIPSorceryMedia.FFmpeg.Monitor? selectedMonitor = monitors?.FirstOrDefault();
+                if (selectedMonitor == null)
+                {
+                    ShowMonitorPopup();
+                    return;
+                }
 
                 // Define capture parameters for the selected monitor
                 Rectangle captureBounds = selectedMonitor.Rect;
@@ -497,14 +502,13 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             }
             Log.Information($"\nVideo Mute has been called with {IsVideoMuted}");
 
-            // After a device change, the new camera is applied and the method returns early,
-            // skipping the tile and participant updates below.
+            // After a device change, the new camera is applied before the tile and participant
+            // updates below.
             if (IsVideoDeviceChanged)
             {
                 await _videoRoomService.ChangeVideoCameraDevice(SelectedCameraDevice);
                 _videoRoomService.MutePubVideo(!IsVideoMuted);
                 IsVideoDeviceChanged = false;
-                return;
             }
             else
             {
