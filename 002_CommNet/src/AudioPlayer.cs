@@ -2,6 +2,7 @@ using Alpha.Logging;
 using ManagedBass;
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 
 public class AudioPlayer
@@ -53,8 +54,10 @@ public class AudioPlayer
 
     private void PlaybackEndedCallback(int handle, int channel, int data, IntPtr user)
     {
-        // This method is called when the playback of the audio completes
-        FreeStream();
+        // This method is called when the playback of the audio completes, on BASS's sync thread,
+        // where BASS must not be freed; so the stream is freed on the thread pool, unless another
+        // one has been started by then
+        ThreadPool.QueueUserWorkItem(_ => { if (currentStream == channel) FreeStream(); });
 
         // We also Trigger an event if needed
 
@@ -109,19 +112,20 @@ public class AudioPlayer
     public Dictionary<string, int> GetDevices()
     {
         var deviceDictionary = new Dictionary<string, int>();
-        Bass.Init(-1, 44100, DeviceInitFlags.Default, IntPtr.Zero, IntPtr.Zero); // Initialize with default device
+        // Initialize with default device; while a sound plays BASS is already initialized and stays so
+        bool initialized = Bass.Init(-1, 44100, DeviceInitFlags.Default, IntPtr.Zero, IntPtr.Zero);
         int deviceCount = 1;
 
         while (Bass.GetDeviceInfo(deviceCount, out DeviceInfo deviceInfo))
         {
             if (deviceInfo.IsEnabled)
             {
-                deviceDictionary.Add(deviceInfo.Name, deviceCount);
+                deviceDictionary.TryAdd(deviceInfo.Name, deviceCount);
             }
             deviceCount++;
         }
 
-        Bass.Free(); // Free BASS resources
+        if (initialized) Bass.Free(); // Free BASS resources
         return deviceDictionary;
     }
 
