@@ -204,8 +204,8 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
         foreach (var device in recordingDevices)
         {
             // Names that contain the default name are skipped, so the default device is not listed
-            // twice.
-            if (!device.Contains(defaultAudioDeviceName))
+            // twice; with no default name every device is listed.
+            if (string.IsNullOrEmpty(defaultAudioDeviceName) || !device.Contains(defaultAudioDeviceName))
             {
                 ListOfAudioInputDevice?.Add(new DeviceInfo()
                 {
@@ -237,8 +237,8 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
         foreach (string device in playbackDevices)
         {
             // Names that contain the default name are skipped, so the default device is not listed
-            // twice.
-            if (!device.Contains(defaultAudioOutputDeviceName))
+            // twice; with no default name every device is listed.
+            if (string.IsNullOrEmpty(defaultAudioOutputDeviceName) || !device.Contains(defaultAudioOutputDeviceName))
             {
                 ListOfAudioOutputDevice?.Add(new DeviceInfo()
                 {
@@ -316,7 +316,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
         {
             var defaultAudioDeviceName = _deviceManager.GetDefaultAudioInputDevice();
             selectedInputDevice = ListOfAudioInputDevice?
-                        .FirstOrDefault(d => d.Name.Replace("Default - ", "").IsStringMatched(defaultAudioDeviceName));
+                        .FirstOrDefault(d => d.Name.Replace("Default - ", "").IsStringMatched(defaultAudioDeviceName)) ?? ListOfAudioInputDevice.First();
             selectedInputDevice.IsSelected = true;
             SelectedAudioInputDevice = selectedInputDevice;
         }
@@ -344,7 +344,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
             var defaultAudioOutputDeviceName = _deviceManager.GetDefaultAudioOutputDevice();
 
             selectedOutputDevice = ListOfAudioOutputDevice?
-                                        .FirstOrDefault(d => d.Name.Replace("Default - ", "").IsStringMatched(defaultAudioOutputDeviceName));
+                                        .FirstOrDefault(d => d.Name.Replace("Default - ", "").IsStringMatched(defaultAudioOutputDeviceName)) ?? ListOfAudioOutputDevice.First();
             selectedOutputDevice.IsSelected = true;
             SelectedAudioOutputDevice = selectedOutputDevice;
         }
@@ -386,7 +386,11 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
         {
             var converter = new RawImageExtension();
             var bitmap = converter.ToAvaloniaBgr24BitmapUnsafe(e.RawImage, true);
+            var previous = LocalVideo;
             LocalVideo = bitmap;
+            // The view takes the new frame on the UI thread, so the replaced one is released there
+            // after it.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => previous?.Dispose());
         }
         catch (Exception ex)
         {
@@ -433,7 +437,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
         if (_cameras is not null && SelectedCameraDevice is not null)
         {
             var cameras = FFmpegCameraManager.GetCameraDevices();
-            var selectedCamera = cameras.FirstOrDefault(c => c.Name == SelectedCameraDevice.Name);
+            var selectedCamera = cameras?.FirstOrDefault(c => c.Name == SelectedCameraDevice.Name);
             return selectedCamera is null ? string.Empty : selectedCamera.Path;
         }
         else return string.Empty;
@@ -534,6 +538,9 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
 
     public void Dispose()
     {
+        ConfigLoader.DeviceConfigSaved -= OnDeviceConfigSaved;
+        _deviceManager.DeviceChanged -= OnAudioDeviceChanged;
+        _deviceManager.Dispose();
     }
 
     private void RegisterAudioDeviceChangeEvent()

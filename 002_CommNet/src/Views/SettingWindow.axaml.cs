@@ -21,6 +21,7 @@ public partial class SettingWindow : Window
         if (DataContext != null)
         {
             ((ViewModels.SettingWindowViewModel)DataContext).Close();
+            ((ViewModels.SettingWindowViewModel)DataContext).Dispose();
         }
     }
 
@@ -52,9 +53,10 @@ public partial class SettingWindow : Window
         {
             var ctx = (ViewModels.SettingWindowViewModel)DataContext;
             ctx.CloseVideo();
-            // SelectedItem is null when the list is emptied or the selection cleared, so this line
-            // would throw then.
+            // SelectedItem is null when the list is emptied or the selection cleared; then no camera
+            // is shown.
             var selectedItem = (sender as ComboBox).SelectedItem as Models.DeviceInfo;
+            if (selectedItem is null) return;
             selectedItem.IsSelected = true;
             ctx.SelectedCameraDevice = selectedItem;
             ctx.SaveVideoDevicesOnSelection();

@@ -1,7 +1,10 @@
 using System.Reactive.Linq;
+using System.Reflection;
+using AudioDevice;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using Comm.Net.Configuration;
 using Comm.Net.Controls;
@@ -199,11 +202,18 @@ public class InCallTests : IClassFixture<LordezoFixture>
         var app = await Start(Carol);
         await app.Send(PwaMessageCode.ShowConfig, new CallArgument());
         await Until(() => app.Field<SettingWindow>("_settingWindow")?.IsVisible == true, "the settings window");
+        var closed = (SettingWindowViewModel)app.Field<SettingWindow>("_settingWindow").DataContext!;
+        app.Field<SettingWindow>("_settingWindow").Close();         // opened and closed once before
+        await Until(() => app.Field<SettingWindow>("_settingWindow") == null, "the first window closed");
+        await app.Send(PwaMessageCode.ShowConfig, new CallArgument());
+        await Until(() => app.Field<SettingWindow>("_settingWindow")?.IsVisible == true, "the settings window");
         var window = app.Field<SettingWindow>("_settingWindow");
         var settings = (SettingWindowViewModel)window.DataContext!;
         Assert.Equal("Default - Speaker", settings.SelectedAudioOutputDevice.Name);
         Assert.Equal("Stand-in Camera", settings.SelectedCameraDevice.Name);
         await Until(() => settings.LocalVideo != null, "the camera preview");
+        var frame = settings.LocalVideo;
+        await Until(() => Released(frame), "the replaced preview frame released");
 
         using var headset = Plug("Headset");
         await Until(() => settings.ListOfAudioInputDevice.Count == 2, "the headset listed");
@@ -211,8 +221,54 @@ public class InCallTests : IClassFixture<LordezoFixture>
         Assert.Equal("Default - Microphone", (Combo(window, 1).SelectedItem as DeviceInfo)?.Name);
         Combo(window, 1).SelectedItem = settings.ListOfAudioInputDevice[1];
         Assert.Equal("Headset", ConfigLoader.LoadConfigFile().Device.AudioInputDeviceName);
+        await Task.Delay(1500);
+        Assert.Single(closed.ListOfAudioInputDevice);               // the closed window's model no longer follows the devices
+        Combo(window, 0).SelectedItem = null;                       // the camera selection cleared
+        Assert.Null(settings.SelectedCameraDevice);
         window.Close();
         await app.Stop();
+    }
+
+    /// <summary>With no default device reported, as when one is plugged or unplugged, every device is listed and the first is chosen.</summary>
+    [AvaloniaTheory]
+    [InlineData(null)]
+    [InlineData("")]
+    public void Settings_list_and_choose_the_devices_when_there_is_no_default(string none)
+    {
+        using var config = KeepConfig();
+        SIPSorceryMedia.SDL2.SDL2Helper.InitSDL();
+        ConfigLoader.SaveDeviceConfiguration(new DeviceConfig { AudioInputDeviceName = "Gone", AudioOutputDeviceName = "Gone" });
+        var settings = new SettingWindowViewModel();
+        var manager = typeof(SettingWindowViewModel).GetField("_deviceManager", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var real = manager.GetValue(settings);
+        manager.SetValue(settings, new NoDefaults(none));
+        SettingWindowViewModel.IsOpen = true;
+        try
+        {
+            foreach (var type in new[] { AudioDevice.DeviceType.AudioInput, AudioDevice.DeviceType.AudioOutput })
+                typeof(SettingWindowViewModel).GetMethod("OnAudioDeviceChanged", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(settings, [null, new DeviceInfoArgs("x", "x", type, false, AudioDeviceState.Active)]);
+            Assert.Equal(["Microphone"], settings.ListOfAudioInputDevice.Select(d => d.Name));
+            Assert.Equal(["Speaker"], settings.ListOfAudioOutputDevice.Select(d => d.Name));
+            Assert.Equal(("Microphone", "Speaker"), (settings.SelectedAudioInputDevice?.Name, settings.SelectedAudioOutputDevice?.Name));
+        }
+        finally
+        {
+            SettingWindowViewModel.IsOpen = false;
+            manager.SetValue(settings, real);
+            settings.Dispose();
+        }
+    }
+
+    private sealed class NoDefaults(string none) : IDeviceManager
+    {
+        public event EventHandler<DeviceInfoArgs> DeviceChanged { add { } remove { } }
+        public string GetDefaultAudioInputDevice() => none;
+        public string GetDefaultAudioOutputDevice() => none;
+        public void RegisterNotificationClient() { }
+        public List<DeviceInfoArgs> GetAllAudioInputDevices() => [];
+        public List<DeviceInfoArgs> GetAllAudioOutputDevices() => [];
+        public void Dispose() { }
     }
 
     [AvaloniaFact]
@@ -294,4 +350,7 @@ public class InCallTests : IClassFixture<LordezoFixture>
         Field(app.Field<object>("_audioBridgeService"), "_audio_integration") is Sharp.Janus.Client.Integration.JanusAudioBridgePluginIntegration a ? (a.AudioInputName, a.AudioOutputName) : default;
 
     private static ComboBox Combo(Window window, int index) => window.GetVisualDescendants().OfType<ComboBox>().ElementAt(index);
+
+    /// <summary>A disposed bitmap has let go of its pixels.</summary>
+    private static bool Released(Bitmap bitmap) => Record.Exception(() => bitmap.Size) is NullReferenceException;
 }
