@@ -8,6 +8,7 @@ using SIPSorceryMedia.FFmpeg;
 using System;
 using System.Collections.ObjectModel;
 using System.Reactive;
+using System.Threading;
 using System.Threading.Tasks;
 
 
@@ -18,6 +19,7 @@ public class SelectScreenWindowViewModel : ViewModelBase
 	public ObservableCollection<ScreenShareInfo> Screens { get; set; }
 
 	private FFmpegVideoSource _videoSource;
+	private readonly SemaphoreSlim _selectionChange = new(1, 1);
 	private ScreenShareInfo _selectedScreen;
 	public ScreenShareInfo SelectedScreen
 	{
@@ -88,11 +90,12 @@ public class SelectScreenWindowViewModel : ViewModelBase
 	}
 
 	/// <summary>
-	/// async void, so exceptions are caught here; rapid reselection can overlap runs that each
-	/// close and reopen the preview.
+	/// async void, so exceptions are caught here; runs one at a time, so a rapid reselection closes
+	/// the preview the previous run opened before it opens its own.
 	/// </summary>
 	private async void OnSelectionChanged()
 	{
+		await _selectionChange.WaitAsync();
 		try
 		{
 			if (SelectedScreen != null)
@@ -135,6 +138,10 @@ public class SelectScreenWindowViewModel : ViewModelBase
 			Alpha.Logging.Log.Error("Error occurred while showing the video", ex, "OnSelectionChanged");
 			await ShowMessage("Error occurred while showing the video");
 		}
+		finally
+		{
+			_selectionChange.Release();
+		}
 	}
 
 	public async void CancelShareScreen()
@@ -163,7 +170,10 @@ public class SelectScreenWindowViewModel : ViewModelBase
 		try
 		{
 			RawImageExtension converter = new RawImageExtension();
+			var previous = VideoFeed;
 			VideoFeed = converter.ToAvaloniaBgr24BitmapUnsafe(rawImage, false);
+			// The view takes the new frame on the UI thread, so the replaced one is released there after it.
+			Avalonia.Threading.Dispatcher.UIThread.Post(() => previous?.Dispose());
 		}
 		catch (Exception ex)
 		{

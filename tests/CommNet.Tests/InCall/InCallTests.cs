@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Comm.Net.Configuration;
 using Comm.Net.Controls;
@@ -107,6 +108,27 @@ public class InCallTests : IClassFixture<LordezoFixture>
         await dave.Next(Carols("screen_share", false), "the share stopped");
         Assert.True(app.Vm.IsLocalScreenShareOff);
         await app.Stop();
+    }
+
+    [AvaloniaFact]
+    public async Task Screen_picker_chosen_again_quickly_keeps_one_capture_and_releases_the_replaced_frames()
+    {
+        var picker = new SelectScreenWindowViewModel();
+        picker.SetDefaultScreen();
+        await Until(() => picker.VideoFeed != null, "the preview");
+        var frame = picker.VideoFeed;
+        await Until(() => Released(frame), "the replaced frame released");
+        int once = 0;
+        ((SIPSorceryMedia.FFmpeg.FFmpegVideoSource)Field(picker, "_videoSource")).OnVideoSourceRawSampleFaster += (_, _) =>
+        {
+            // chosen again twice while a frame is handed on, so the first restart waits for the capture to stop
+            if (Interlocked.Exchange(ref once, 1) == 0)
+                Dispatcher.UIThread.Invoke(() => { picker.SelectedScreen = picker.Screens[0]; picker.SelectedScreen = picker.Screens[0]; });
+        };
+        await Task.Delay(1000);
+        await picker.CloseVideoSource();
+        await Task.Delay(500);
+        Assert.Null(picker.VideoFeed);                              // no capture left running
     }
 
     [AvaloniaFact]
