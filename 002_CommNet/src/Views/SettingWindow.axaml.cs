@@ -20,8 +20,9 @@ public partial class SettingWindow : Window
     {
         if (DataContext != null)
         {
-            ((ViewModels.SettingWindowViewModel)DataContext).Close();
+            // Disposed first, so the save that Close makes does not select and preview a camera again.
             ((ViewModels.SettingWindowViewModel)DataContext).Dispose();
+            ((ViewModels.SettingWindowViewModel)DataContext).Close();
         }
     }
 
