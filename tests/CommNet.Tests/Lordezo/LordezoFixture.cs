@@ -24,12 +24,12 @@ public sealed class LordezoFixture : IDisposable
     public const string BaseUrl = "http://127.0.0.1:5080";
     private readonly string _run;
 
-    /// <summary>The prefix the app subscribes with: 002_CommNet/config.yaml.</summary>
+    /// <summary>The prefix the app subscribes with: Comm.Net/config.yaml.</summary>
     public readonly string TopicPrefix;
 
     public LordezoFixture()
     {
-        TopicPrefix = Regex.Match(File.ReadAllText(Path.Combine(RepoRoot(), "002_CommNet", "config.yaml")),
+        TopicPrefix = Regex.Match(File.ReadAllText(Path.Combine(RepoRoot(), "Comm.Net", "config.yaml")),
             @"(?m)^topicPrefix:\s*(\S+)").Groups[1].Value;
         var needed = new[] { ("start_janus", 8188), ("start_mosquitto", 9001), ("start_lordezo", 5080) }
             .Where(s => !IsListening(s.Item2)).Select(s => s.Item1).ToList();

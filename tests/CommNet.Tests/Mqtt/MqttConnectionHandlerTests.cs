@@ -74,7 +74,7 @@ public class MqttConnectionHandlerTests
     [Fact]
     public async Task ShippedConfig_Connects_DeliversPublishAsTopicAndBytes_AndStopDisconnects()
     {
-        var loaded = LoadFrom(Path.Combine(MosquittoFixture.RepoRoot(), "002_CommNet"));
+        var loaded = LoadFrom(Path.Combine(MosquittoFixture.RepoRoot(), "Comm.Net"));
         string topic = $"{loaded.TopicPrefix}/0/{Guid.NewGuid():N}/call_events";
         var callee = await Start(AppConfig(loaded, topic), topic);
         var caller = await Start(AppConfig(loaded, topic + "/other"), topic + "/other");
@@ -186,7 +186,7 @@ public class MqttConnectionHandlerTests
     [Fact]
     public async Task MqttService_RaisesTheGroupShareOfARoomStatusWithoutParticipants()
     {
-        var loaded = LoadFrom(Path.Combine(MosquittoFixture.RepoRoot(), "002_CommNet"));
+        var loaded = LoadFrom(Path.Combine(MosquittoFixture.RepoRoot(), "Comm.Net"));
         string topic = $"{loaded.TopicPrefix}/0/{Guid.NewGuid():N}/call_events";
         var service = new Comm.Net.Services.MqttService { RoomId = "r1" };
         var groups = Channel.CreateUnbounded<string>();
