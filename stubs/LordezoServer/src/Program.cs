@@ -1,5 +1,5 @@
 // LordezoServer: a stand-in for the product's Lordezo REST backend, which cannot be had. It serves
-// every endpoint that 010_LordezoWrapper's ServiceManager calls, with the wire shapes the wrapper sends
+// every endpoint that Lordezo.Wrapper's ServiceManager calls, with the wire shapes the wrapper sends
 // and parses (snake_case, initiate-call camelCase, v1 {"message"} and v2 {"error":{"detail"}} errors).
 // Sign-in is a plain stand-in: SMS login for the users in appsettings.json and a fixed OTP; tokens are
 // random strings kept in memory, and an unknown or expired one gets 401. Rooms and participants are
