@@ -23,7 +23,7 @@ start_xvfb() {
   fi
 }
 
-start_janus() {           # issue 3: Debian's janus from stubs/janus, ws 127.0.0.1:8188, http 127.0.0.1:8088
+start_janus() {           # Debian's janus from stubs/janus, ws 127.0.0.1:8188, http 127.0.0.1:8088
   if ! (exec 3<>/dev/tcp/127.0.0.1/8188) 2>/dev/null; then
     # Runs in $run so recordings a room create may ask for land there.
     (cd "$run" && exec janus -F "$here/janus" -o) >"$run/janus.log" 2>&1 &
@@ -35,14 +35,14 @@ start_janus() {           # issue 3: Debian's janus from stubs/janus, ws 127.0.0
   done
   echo "janus did not start, see $run/janus.log" >&2; return 1
 }
-start_mosquitto() {        # issue 4: websockets 127.0.0.1:9001, MQTT 127.0.0.1:1883
+start_mosquitto() {        # websockets 127.0.0.1:9001, MQTT 127.0.0.1:1883
   (exec 3<>/dev/tcp/127.0.0.1/9001) 2>/dev/null && return 0
   PATH=$PATH:/usr/sbin mosquitto -c "$here/mosquitto/mosquitto.conf" >"$run/mosquitto.log" 2>&1 &
   echo $! >"$run/mosquitto.pid"
   for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/9001) 2>/dev/null && return 0; sleep 0.1; done
   echo "mosquitto did not start, see $run/mosquitto.log" >&2; return 1
 }
-start_lordezo() {          # issue 5: the Lordezo stand-in (stubs/LordezoServer), http://127.0.0.1:5080
+start_lordezo() {          # the Lordezo stand-in (stubs/LordezoServer), http://127.0.0.1:5080
   if ! ss -ltn | grep -q '127.0.0.1:5080 '; then
     dotnet build "$here/LordezoServer/LordezoServer.csproj" --artifacts-path "$run/lordezo" -v q -nologo >"$run/lordezo-build.log" 2>&1 \
       || { echo "the Lordezo stand-in did not build, see $run/lordezo-build.log" >&2; return 1; }

@@ -1,4 +1,4 @@
-// Stand-in for PhoenixSharp's Socket (namespace Phoenix), which is not served: only what 008's
+// Stand-in for PhoenixSharp's Socket (namespace Phoenix), which is not served: only what Sharp.Janus.Client's
 // WebSocketJanusTransport calls. Connect opens the WebSocket through the factory and returns with it
 // open (OnOpen has run); every text message then raises OnMessage, in order, and the end of the
 // connection raises OnClose once. No Phoenix channels or heartbeats: Janus speaks neither.

@@ -1,4 +1,4 @@
-// Stand-in for the WebSocket factory PhoenixSharp's Socket is built with (008 names it
+// Stand-in for the WebSocket factory PhoenixSharp's Socket is built with (Sharp.Janus.Client names it
 // WebsocketSharpFactory), over System.Net.WebSockets.ClientWebSocket instead of websocket-sharp.
 // It requests the janus-protocol subprotocol: Janus refuses a WebSocket without it.
 using System;

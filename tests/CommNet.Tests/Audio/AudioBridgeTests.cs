@@ -7,8 +7,8 @@ using Xunit;
 namespace CommNet.Tests.Audio;
 
 /// <summary>
-/// The audio counterpart of 006 (AudioBridgeCrossPlatformIntegration) on the real Janus, driven as
-/// 002's AudioBridgeService drives it: attach, create the room, join, send the offer when joined.
+/// The audio counterpart of CSharp.WebRTC.FFmpeg.CrossPlatform.Integration (AudioBridgeCrossPlatformIntegration) on the real Janus, driven as
+/// Comm.Net's AudioBridgeService drives it: attach, create the room, join, send the offer when joined.
 /// </summary>
 [Collection("Janus")]
 public class AudioBridgeTests

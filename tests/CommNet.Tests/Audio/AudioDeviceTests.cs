@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CommNet.Tests.Audio;
 
-/// <summary>001's AudioManager (the device manager the app picks off Windows) on the PulseAudio null devices.</summary>
+/// <summary>AudioDevice's AudioManager (the device manager the app picks off Windows) on the PulseAudio null devices.</summary>
 public partial class AudioDeviceTests
 {
     public AudioDeviceTests() => PulseAudio.EnsureRunning();

@@ -8,7 +8,7 @@ namespace CommNet.Tests.Audio;
 public partial class AudioDeviceTests
 {
     /// <summary>
-    /// 002's AudioPlayer (over ManagedBass), called as Helpers/RingtonePlayer calls it: the output is
+    /// Comm.Net's AudioPlayer (over ManagedBass), called as Helpers/RingtonePlayer calls it: the output is
     /// found by its name, the WAV plays on it, not on the default one, and PlaybackCompleted reports
     /// the end once the sound has been played out.
     /// </summary>

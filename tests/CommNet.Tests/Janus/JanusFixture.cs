@@ -55,7 +55,7 @@ public class JanusCollection : ICollectionFixture<JanusFixture>
 {
 }
 
-/// <summary>Transport, client and session on the local Janus, the way 002 builds them.</summary>
+/// <summary>Transport, client and session on the local Janus, the way Comm.Net builds them.</summary>
 public sealed class JanusConnection : IDisposable
 {
     public readonly WebSocketJanusTransport Transport;

@@ -23,7 +23,7 @@ public class JanusTests
         var created = new Inbox<JanusBaseResponse>();
         var received = new Inbox<JanusMsgRcvdEventArgs>();
         transport.MessageReveivedEvent += received.Add;
-        // Subscribed after CreateSession, as 002 does: the reply comes back over the socket later.
+        // Subscribed after CreateSession, as Comm.Net does: the reply comes back over the socket later.
         var session = client.CreateSession();
         session.Session_Created += created.Add;
         try

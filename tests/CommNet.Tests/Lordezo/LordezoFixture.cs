@@ -86,7 +86,7 @@ public class LordezoCollection : ICollectionFixture<LordezoFixture>
 }
 
 /// <summary>
-/// A user's call_events topic, subscribed through 009 over websockets as MqttService does; Next waits for a
+/// A user's call_events topic, subscribed through MQTT.Client over websockets as MqttService does; Next waits for a
 /// room status that matches.
 /// </summary>
 public sealed class CallEvents : IAsyncDisposable

@@ -11,7 +11,7 @@ using static CommNet.Tests.Lordezo.LordezoFixture;
 namespace CommNet.Tests.Lordezo;
 
 /// <summary>
-/// 010's ServiceManager, set up as the app sets it up, against the Lordezo stand-in, the local Janus and
+/// Lordezo.Wrapper's ServiceManager, set up as the app sets it up, against the Lordezo stand-in, the local Janus and
 /// mosquitto: the REST calls of a call's life and the room status each one publishes.
 /// </summary>
 [Collection("Lordezo")]

@@ -7,7 +7,7 @@ using Xunit;
 namespace CommNet.Tests.Mqtt;
 
 /// <summary>
-/// 009's MqttConnectionHandler driven as MqttService drives it (connect and subscribe started together,
+/// MQTT.Client's MqttConnectionHandler driven as MqttService drives it (connect and subscribe started together,
 /// isPersistence true) against mosquitto, with the settings of the config.yaml shipped beside the program.
 /// </summary>
 [Collection("Mqtt")]

@@ -30,7 +30,7 @@ public class VideoRoomTests
         Assert.True(monitor != null, "no X display: start Xvfb with stubs/services.sh");
         var camera = FFmpegCameraManager.GetCameraDevices().Single();
         long roomId = Random.Shared.NextInt64(1_000_000, 1_000_000_000), pubId = roomId + 1;
-        // 006 offers VP9 only, so the room is a VP9 room, as the rooms of a call are.
+        // CSharp.WebRTC.FFmpeg.CrossPlatform.Integration offers VP9 only, so the room is a VP9 room, as the rooms of a call are.
         await VideoRoomRequest(new { request = "create", room = roomId, videocodec = "vp9" });
 
         using var janus = new JanusConnection();
