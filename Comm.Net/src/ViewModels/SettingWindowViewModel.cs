@@ -39,9 +39,9 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
     /// Static, so every instance reads the camera list from the most recent enumeration.
     /// </summary>
     private static List<Camera> _cameras;
-    private DeviceInfo _cameraDeviceName;
-    private DeviceInfo _audioInputDeviceName;
-    private DeviceInfo _audioOutputDeviceName;
+    private DeviceInfo _selectedCameraDevice;
+    private DeviceInfo _selectedAudioInputDevice;
+    private DeviceInfo _selectedAudioOutputDevice;
     private string _statusMessage = string.Empty;
     private List<DeviceInfo> _listOfCameras = [];
     private ObservableCollection<DeviceInfo> _sdlInputDevices = [];
@@ -72,28 +72,28 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
 
     public DeviceInfo? SelectedCameraDevice
     {
-        get => _cameraDeviceName;
+        get => _selectedCameraDevice;
         set
         {
-            this.RaiseAndSetIfChanged(ref _cameraDeviceName, value);
+            this.RaiseAndSetIfChanged(ref _selectedCameraDevice, value);
         }
     }
 
     public DeviceInfo? SelectedAudioInputDevice
     {
-        get => _audioInputDeviceName;
+        get => _selectedAudioInputDevice;
         set
         {
-            this.RaiseAndSetIfChanged(ref _audioInputDeviceName, value);
+            this.RaiseAndSetIfChanged(ref _selectedAudioInputDevice, value);
         }
     }
 
     public DeviceInfo? SelectedAudioOutputDevice
     {
-        get => _audioOutputDeviceName;
+        get => _selectedAudioOutputDevice;
         set
         {
-            this.RaiseAndSetIfChanged(ref _audioOutputDeviceName, value);
+            this.RaiseAndSetIfChanged(ref _selectedAudioOutputDevice, value);
         }
     }
 
@@ -251,7 +251,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
     
     private void SelectDevices()
     {
-        SelectedCamera();
+        SelectCamera();
         SelectAudioInputDevice();
         SelectAudioOutputDevice();
     }
@@ -260,7 +260,7 @@ public class SettingWindowViewModel : ViewModelBase, IDisposable
     /// Picks the camera saved in config if it is still connected; otherwise picks the first camera
     /// in the list.
     /// </summary>
-    private void SelectedCamera()
+    private void SelectCamera()
     {
         string? cameraName = null;
 
