@@ -11,7 +11,7 @@ namespace Comm.Net.Views;
 
 public partial class AudioCallWindow : Window
 {
-    private readonly Popup _myPopup;
+    private readonly Popup _errorPopup;
     private readonly Button _closeBtn;
 
     /// <summary>
@@ -26,8 +26,8 @@ public partial class AudioCallWindow : Window
 
         Closing += OnClosing;
 
-        _myPopup = this.FindControl<Popup>("ErrorPopup");
-        _myPopup.Closed += OnPopupClosed;
+        _errorPopup = this.FindControl<Popup>("ErrorPopup");
+        _errorPopup.Closed += OnPopupClosed;
 
         _closeBtn = this.FindControl<Button>("CloseErrorPopup");
         _closeBtn.Click += CloseButton_Click;
