@@ -23,7 +23,7 @@ public class VideoViewModel : ReactiveObject, IAudioStatus, IDisposable
     private long? _pluginId;
     private long? _pubId;
     private bool _isTalking = false;
-    private bool _isMuted = false;
+    private bool _isAudioMuted = false;
     private bool _isNotMutedNotTalking = false;
     private bool _isNotSelf = false;
     private string? _userName;
@@ -110,8 +110,8 @@ public class VideoViewModel : ReactiveObject, IAudioStatus, IDisposable
 
     public bool IsAudioMuted
     {
-        get => _isMuted;
-        set => this.RaiseAndSetIfChanged(ref _isMuted, value);
+        get => _isAudioMuted;
+        set => this.RaiseAndSetIfChanged(ref _isAudioMuted, value);
     }
 
     public bool IsNotMutedNotTalking
