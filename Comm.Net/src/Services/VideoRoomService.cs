@@ -91,8 +91,7 @@ public class VideoRoomService
 
     private void _video_integration_CAMERA_IN_USE(object sender, EventArgs e)
     {
-        var tmp = CAMERA_IN_USE;
-        tmp?.Invoke(this, new EventArgs());
+        CAMERA_IN_USE?.Invoke(this, new EventArgs());
     }
 
     private void _video_integration_ROOM_JOINED_EVENT(object sender, VideoRoomEventMessage e)
@@ -149,20 +148,20 @@ public class VideoRoomService
     /// The plugin is looked up by the response's id, so that id must already be in the session's
     /// plugin table or the indexer throws.
     /// </summary>
-    public void PluginReady(object sender, JanusBaseResponse e, bool isScreenShare, VideoViewModel r, long caller, long videoRoomId, bool isVideoMuted)
+    public void PluginReady(object sender, JanusBaseResponse e, bool isScreenShare, VideoViewModel videoViewModel, long caller, long videoRoomId, bool isVideoMuted)
     {
         var p = (JanusVideoRoomPlugin)_janusSession.Plugins[e.data.id];
 
         p.IsScreenShare = isScreenShare;
 
-        if (r is not null)
+        if (videoViewModel is not null)
         {
 
             _video_integration.Plugin_Ready(sender, e);
 
-            if (r.IsPublisher)
+            if (videoViewModel.IsPublisher)
             {
-                Log.Information($"\nPublisher's({r.UserName}-{r.PublisherId}) Video Plugin id - {r.PluginId}.", nameof(PluginReady));
+                Log.Information($"\nPublisher's({videoViewModel.UserName}-{videoViewModel.PublisherId}) Video Plugin id - {videoViewModel.PluginId}.", nameof(PluginReady));
 
                 _video_integration.JoinAsPublisher(caller, caller.ToString(), videoRoomId, isVideoMuted);
             }
@@ -170,14 +169,14 @@ public class VideoRoomService
             {
                 // Only subscribed participants whose status is exactly "Connected",
                 // case-sensitive, get a subscriber join.
-                if (r.OriginalStatus == "Connected" && r.IsSubscribed)
+                if (videoViewModel.OriginalStatus == "Connected" && videoViewModel.IsSubscribed)
                 {
-                    Log.Information($"\nSubscriber's({r.UserName}-{r.PublisherId}) Video Plugin id - {r.PluginId}.", nameof(PluginReady));
+                    Log.Information($"\nSubscriber's({videoViewModel.UserName}-{videoViewModel.PublisherId}) Video Plugin id - {videoViewModel.PluginId}.", nameof(PluginReady));
 
-                    if(r.PublisherId.HasValue)
+                    if(videoViewModel.PublisherId.HasValue)
                     {
-                        _video_integration.JoinAsSubscriber(r.PublisherId.Value);
-                        Log.Information($"Join As Subscriber message has been sent to Janus: {r.UserName}-{r.PublisherId}", nameof(PluginReady));
+                        _video_integration.JoinAsSubscriber(videoViewModel.PublisherId.Value);
+                        Log.Information($"Join As Subscriber message has been sent to Janus: {videoViewModel.UserName}-{videoViewModel.PublisherId}", nameof(PluginReady));
                     }
                 }
             }
@@ -250,14 +249,14 @@ public class VideoRoomService
         await _video_integration.StartVideoSource();
     }
 
-    public async Task PublishVideo(VideoViewModel r, string cameraDevice)
+    public async Task PublishVideo(VideoViewModel videoViewModel, string cameraDevice)
     {
-        // The camera name is set even when r is null, so a later source change uses it.
+        // The camera name is set even when videoViewModel is null, so a later source change uses it.
         _video_integration.WebCamName = cameraDevice;
 
-        if (r is not null)
+        if (videoViewModel is not null)
         {
-            if (r.PluginId.HasValue) await _video_integration.PublishVideo(r.PluginId.Value);
+            if (videoViewModel.PluginId.HasValue) await _video_integration.PublishVideo(videoViewModel.PluginId.Value);
         }
     }
 
