@@ -347,11 +347,9 @@ public class MqttService : ReactiveObject
     /// </summary>
     private bool IsDeclineStatus(List<Participant> participants)
     {
-        var others_declined_status = participants
+        return participants
             .AsQueryable()
             .All(p => p.status.ToLower() == "Disconnected".ToLower() || p.status.ToLower() == "Declined".ToLower());
-
-        return others_declined_status;
     }
     #endregion
 
