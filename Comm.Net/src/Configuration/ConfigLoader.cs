@@ -47,8 +47,7 @@ namespace Comm.Net.Configuration
                 .WithNamingConvention(CamelCaseNamingConvention.Instance).Build();
 
             var yamlString = File.ReadAllText(yamlLocation);
-            var initialChatroomRoutingKeys = deserializer.Deserialize<Config>(yamlString);
-            return initialChatroomRoutingKeys;
+            return deserializer.Deserialize<Config>(yamlString);
         }
 
         static void CreateConfigFile(string yamlLocation)
@@ -119,13 +118,13 @@ namespace Comm.Net.Configuration
 
             Log.Information($"App setting path: {appSettingPath}", nameof(LoadConfig));
 
-            var x = new ConfigurationBuilder()
+            var builder = new ConfigurationBuilder()
                 .SetBasePath(appSettingPath)
                 .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
                 .AddJsonFile($"appsettings.{environmentName}.json", optional: true)
                 .AddEnvironmentVariables();
 
-            IConfiguration configuration = x.Build();
+            IConfiguration configuration = builder.Build();
             var api_url = configuration.GetSection("LORDEZO").Value;
             // Port must be present and numeric, otherwise int.Parse throws.
             var portNumber =  int.Parse(configuration.GetSection("Port").Value!);
