@@ -29,8 +29,7 @@ namespace Comm.Net.Utility
         {
             try
             {
-                var result =Convert.ToInt64(value);
-                return result;
+                return Convert.ToInt64(value);
             }
             catch (Exception)
             {
@@ -41,8 +40,7 @@ namespace Comm.Net.Utility
         {
             try
             {
-                var result = Convert.ToInt32(value);
-                return result;
+                return Convert.ToInt32(value);
             }
             catch (Exception)
             {

@@ -49,8 +49,7 @@ namespace Comm.Net.Utility
             {
                 var baseDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-                var ffmpegPath = Path.Combine(baseDirectory, "ffmpeg", "lib");
-                return ffmpegPath;
+                return Path.Combine(baseDirectory, "ffmpeg", "lib");
             }
             else if (OperatingSystem.IsLinux())
             {
@@ -58,8 +57,7 @@ namespace Comm.Net.Utility
             }
             string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
             string basePath = Path.GetDirectoryName(path);
-            string ffmpegPath2 = Path.Combine(basePath, "ffmpeg");
-            return ffmpegPath2;
+            return Path.Combine(basePath, "ffmpeg");
         }
     }
 }
