@@ -14,7 +14,7 @@ public class AudioPlayer
     {
         get
         {
-            return Bass.ChannelIsActive(currentStream) == PlaybackState.Playing ? true : false;
+            return Bass.ChannelIsActive(currentStream) == PlaybackState.Playing;
         }
     }
 
