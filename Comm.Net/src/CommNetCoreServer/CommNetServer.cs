@@ -20,10 +20,10 @@ namespace Comm.Net.CommNetCoreServer
 
         protected override TcpSession CreateSession()
         {
-            var s = new CommNetSession(this);
+            var session = new CommNetSession(this);
             // Wired per session here, so handlers only subscribe on the server.
-            s.RECEIVED_MESSAGE += Session_RECEIVED_MESSAGE;
-            return s;
+            session.RECEIVED_MESSAGE += Session_RECEIVED_MESSAGE;
+            return session;
         }
 
         void Session_RECEIVED_MESSAGE(object? sender, CommNetEventArgs e)

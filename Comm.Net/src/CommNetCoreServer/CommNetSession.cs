@@ -28,8 +28,8 @@ namespace Comm.Net.CommNetCoreServer
         {
             // Each receive call is decoded and raised separately, so one sent message may arrive
             // in several events, or several messages in one event.
-            var filename = Encoding.UTF8.GetString(buffer, (int) offset, (int) size);
-            RECEIVED_MESSAGE?.Invoke(this, new CommNetEventArgs {Message = filename});
+            var message = Encoding.UTF8.GetString(buffer, (int) offset, (int) size);
+            RECEIVED_MESSAGE?.Invoke(this, new CommNetEventArgs {Message = message});
         }
 
         protected override void OnError(SocketError error)
