@@ -12,9 +12,9 @@ namespace Comm.Net.Converters
         /// </summary>
         public object? Convert(IList<object?> values, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
         {
-            if (values.Count == 2 && values[0] is bool isDevice4pp && values[1] is bool isDeviceTypeIos)
+            if (values.Count == 2 && values[0] is bool isScreenShare && values[1] is bool isDeviceTypeIos)
             {
-                return isDevice4pp && !isDeviceTypeIos;
+                return isScreenShare && !isDeviceTypeIos;
             }
             
             if (values.Count == 3 && values[0] is bool isScreenSharing && values[1] is bool isVideoOn && values[2] is bool isIosDevice)
