@@ -87,20 +87,20 @@ namespace AudioDevice
             {
                 // The default name is queried again for each device, so a list of n devices makes
                 // n default lookups.
-                foreach (var ciSequenceWithIndex in InputDevicelist)
+                foreach (var deviceName in InputDevicelist)
                 {
-                    var isDefault = ciSequenceWithIndex == this.GetDefaultAudioInputDevice();
-                    var devInfo = new DeviceInfoArgs(ciSequenceWithIndex, ciSequenceWithIndex, DeviceType.AudioInput, isDefault, AudioDeviceState.Active);
+                    var isDefault = deviceName == this.GetDefaultAudioInputDevice();
+                    var devInfo = new DeviceInfoArgs(deviceName, deviceName, DeviceType.AudioInput, isDefault, AudioDeviceState.Active);
                     InputDevices.Add(devInfo);
                 }
             }
 
             if (OutputDevicelist != null)
             {
-                foreach (var ciSequenceWithIndex in OutputDevicelist)
+                foreach (var deviceName in OutputDevicelist)
                 {
-                    var isDefault = ciSequenceWithIndex == this.GetDefaultAudioOutputDevice();
-                    var devInfo = new DeviceInfoArgs(ciSequenceWithIndex, ciSequenceWithIndex, DeviceType.AudioOutput, isDefault, AudioDeviceState.Active);
+                    var isDefault = deviceName == this.GetDefaultAudioOutputDevice();
+                    var devInfo = new DeviceInfoArgs(deviceName, deviceName, DeviceType.AudioOutput, isDefault, AudioDeviceState.Active);
                     OutputDevices.Add(devInfo);
                 }
             }
@@ -119,7 +119,7 @@ namespace AudioDevice
         {
             // A period of -1 stops further callbacks before the timer is disposed; both calls are
             // skipped when the timer was never started.
-            DeviceWatcher?.Change(-1, -1);
+            DeviceWatcher?.Change(Timeout.Infinite, Timeout.Infinite);
             DeviceWatcher?.Dispose();
         }
 

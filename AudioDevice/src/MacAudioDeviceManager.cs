@@ -138,7 +138,7 @@ namespace AudioDevice
         private void StartMonitoring()
         {
             cancellationTokenSource = new CancellationTokenSource();
-            monitoringTask = Task.Run(new Action(() => WaitForDeviceChanges(cancellationTokenSource.Token)), cancellationTokenSource.Token);
+            monitoringTask = Task.Run(() => WaitForDeviceChanges(cancellationTokenSource.Token), cancellationTokenSource.Token);
         }
 
         public void WaitForDeviceChanges(CancellationToken cancellationToken)
@@ -174,7 +174,7 @@ namespace AudioDevice
                 // Cancelling makes the wait loop exit after its current wait returns, before the
                 // old context is destroyed.
                 cancellationTokenSource.Cancel();
-                Task.Run(new Action(() => ReconnectBackend()));
+                Task.Run(() => ReconnectBackend());
             }
         }
 

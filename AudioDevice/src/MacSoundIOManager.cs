@@ -28,8 +28,8 @@ namespace AudioDevice
         /// </summary>
         static MacSoundIOManager()
         {
-            string callingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
-            string folderPath = Path.GetDirectoryName(callingAssemblyLocation);
+            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
+            string folderPath = Path.GetDirectoryName(assemblyLocation);
             libPath = Path.Combine(folderPath, SoundIOLibrary);
         }
 

@@ -243,8 +243,7 @@ namespace AudioDevice
             {
                 // TargetInstance holds the Win32_PnPEntity that was added or removed.
                 ManagementBaseObject newEvent = (ManagementBaseObject)e.NewEvent["TargetInstance"];
-                String temp = newEvent["Name"]?.ToString();
-                return temp;
+                return newEvent["Name"]?.ToString();
             }
 
             return null;

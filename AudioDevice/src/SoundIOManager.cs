@@ -32,8 +32,8 @@ namespace AudioDevice
         /// </summary>
         static SoundIOManager()
         {
-            string callingAssemblyLocation = Assembly.GetExecutingAssembly().Location;
-            string folderPath = Path.GetDirectoryName(callingAssemblyLocation);
+            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
+            string folderPath = Path.GetDirectoryName(assemblyLocation);
             libPath = Path.Combine(folderPath, SoundIOLibrary);
             // On Linux the DllImports bind to the system's libsoundio (Debian libsoundio2).
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
@@ -55,8 +55,7 @@ namespace AudioDevice
 
             if (!isLibraryLoaded)
             {
-                IntPtr libraryHandle = IntPtr.Zero;
-                libraryHandle = LoadLibrary(libPath);
+                IntPtr libraryHandle = LoadLibrary(libPath);
                 // LoadLibrary sets the Win32 last error, so the code reported here is meaningful.
                 if (libraryHandle == IntPtr.Zero)
                 {
