@@ -93,8 +93,8 @@ namespace Alpha.Logging
             var previousDate = DateTime.Today.AddDays(-7).Date;
             // The date is formatted as yyyyMMdd to match the rolling file name, for example the
             // 5th of January 2024 becomes "20240105".
-            var currentFileName = $"{previousDate.Year:d4}{previousDate.Month:d2}{previousDate.Day:d2}";
-            var logFilePath = Path.Combine(LogLocation, GetLogFileName() + "_" + currentFileName + ".log");
+            var fileDate = $"{previousDate.Year:d4}{previousDate.Month:d2}{previousDate.Day:d2}";
+            var logFilePath = Path.Combine(LogLocation, GetLogFileName() + "_" + fileDate + ".log");
             if (File.Exists(logFilePath))
                 File.Delete(logFilePath);
         }
