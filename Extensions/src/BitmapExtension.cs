@@ -8,7 +8,6 @@ public static class BitmapExtension
 {
     public static Bitmap GetRotatedBitmap(this Bitmap bitmap, int videoWidth = 380, int videoHeight = 324)
     {
-        Bitmap bitmapOut;
         using ResourcesTracker tracker = new ResourcesTracker();
         // The source Mat is tracked too, so it is released with the others.
         var sourceMat = tracker.T(BitmapConverter.ToMat(bitmap));
@@ -20,7 +19,6 @@ public static class BitmapExtension
         Cv2.Rotate(processMat, processMat, RotateFlags.Rotate180);
         
         Cv2.Flip(processMat, processMat, FlipMode.X);
-        bitmapOut = processMat.ToBitmap();
-        return bitmapOut;
+        return processMat.ToBitmap();
     }
 }
