@@ -39,13 +39,11 @@ namespace CSharp.WebRTC.Interfaces
         /// </summary>
         public Dictionary<string, object> GetDynamic()
         {
-            var pair = new Dictionary<string, object>()
+            return new Dictionary<string, object>()
             { { "username" , _username }
             , { "credential" , _credential }
             , { "urls" , _urls }
             };
-
-            return pair;
         }
 
         public int HashCode
