@@ -133,9 +133,7 @@ namespace CSharp.Sorcery.WebRTC
             ice.Content = candidate.candidate;
             // A missing sdpMid is sent on as an empty string so receivers never see null.
             ice.sdpMid = candidate.sdpMid == null ? string.Empty : candidate.sdpMid;
-            // The cast fails with an exception if the candidate carries no line index, and the
-            // candidate is then never forwarded.
-            ice.sdpMLineIndex = (int)candidate.sdpMLineIndex;
+            ice.sdpMLineIndex = candidate.sdpMLineIndex;
             IceCandidateReadytoSend?.Invoke(this, ice);
         }
 
