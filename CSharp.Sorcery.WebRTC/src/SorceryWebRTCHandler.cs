@@ -61,7 +61,7 @@ namespace CSharp.Sorcery.WebRTC
                 Content = offerSdp.sdp
             };
 
-            FireSdpReceivedEvent(args);
+            FireLocalSdpReadyEvent(args);
         }
 
         public async Task CreateAnswer()
@@ -78,10 +78,10 @@ namespace CSharp.Sorcery.WebRTC
                 MessageType = WebRTCMessageType.Answer,
                 Content = answerSdp.sdp
             };
-            FireSdpReceivedEvent(args);
+            FireLocalSdpReadyEvent(args);
         }
 
-        private void FireSdpReceivedEvent(WebRtcSdp args)
+        private void FireLocalSdpReadyEvent(WebRtcSdp args)
         {
             LocalSdpReadytoSend?.Invoke(this, args);
         }
