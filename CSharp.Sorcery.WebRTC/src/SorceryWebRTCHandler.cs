@@ -61,7 +61,7 @@ namespace CSharp.Sorcery.WebRTC
                 Content = offerSdp.sdp
             };
 
-            FireSdpReceivedEvent(args);
+            FireLocalSdpReadyEvent(args);
         }
 
         public async Task CreateAnswer()
@@ -78,10 +78,10 @@ namespace CSharp.Sorcery.WebRTC
                 MessageType = WebRTCMessageType.Answer,
                 Content = answerSdp.sdp
             };
-            FireSdpReceivedEvent(args);
+            FireLocalSdpReadyEvent(args);
         }
 
-        private void FireSdpReceivedEvent(WebRtcSdp args)
+        private void FireLocalSdpReadyEvent(WebRtcSdp args)
         {
             LocalSdpReadytoSend?.Invoke(this, args);
         }
@@ -133,9 +133,7 @@ namespace CSharp.Sorcery.WebRTC
             ice.Content = candidate.candidate;
             // A missing sdpMid is sent on as an empty string so receivers never see null.
             ice.sdpMid = candidate.sdpMid == null ? string.Empty : candidate.sdpMid;
-            // The cast fails with an exception if the candidate carries no line index, and the
-            // candidate is then never forwarded.
-            ice.sdpMLineIndex = (int)candidate.sdpMLineIndex;
+            ice.sdpMLineIndex = candidate.sdpMLineIndex;
             IceCandidateReadytoSend?.Invoke(this, ice);
         }
 
