@@ -59,7 +59,7 @@ public class JanusSession: IDisposable
             var payload = Utility.Utility.Stringify(request);
             // Over WebSocket this returns null; SessionId is set later in the message handler, so
             // callers must wait for Session_Created.
-            var response = GetServerResponse(payload, null, Method.Post);
+            GetServerResponse(payload, null, Method.Post);
             
             return this;
         }
@@ -68,25 +68,25 @@ public class JanusSession: IDisposable
         {
             // A fresh instance of the same plugin type is attached; the caller's object is only
             // used to pick the type.
-            var t=GetPlugin(plugin);
+            var newPlugin=GetPlugin(plugin);
             // When the server is down the new plugin is returned without attaching, so it has no
             // HandleId.
-            if (!IsServerUp) return t as T;
+            if (!IsServerUp) return newPlugin as T;
             
             var transaction = Guid.NewGuid().ToString();
-            t.TransactionId = transaction;
+            newPlugin.TransactionId = transaction;
             // Registered before sending so a fast reply can already find the plugin by
             // transaction.
-            _plugins_by_transaction[transaction] = t;
+            _plugins_by_transaction[transaction] = newPlugin;
             var request = JanusAttachRequest.GetAttachRequestObject("attach", transaction, _context.ApiSecret,
                 _context.Token);
             // Throws if called before Session_Created has set SessionId.
             request.session_id = this.SessionId.Value;
-            request.plugin = t.Plugin;
+            request.plugin = newPlugin.Plugin;
             var payload = JsonConvert.SerializeObject(request);
-            var response = GetServerResponse(payload, null, Method.Post);
+            GetServerResponse(payload, null, Method.Post);
 
-            return t as T;
+            return newPlugin as T;
         }
 
 
@@ -137,8 +137,7 @@ public class JanusSession: IDisposable
         private JanusBaseResponse GetViaRest(long? handledId, Method method, string request = null)
         {
             RestJanusTransport rest=_transport as RestJanusTransport;
-            JanusBaseResponse resonse = rest.Execute<JanusBaseResponse>(handledId, method,request);
-            return resonse;
+            return rest.Execute<JanusBaseResponse>(handledId, method,request);
         }
 
         private JanusBaseResponse GetViaWebSocket(string request, long? handledId)
@@ -167,13 +166,12 @@ public class JanusSession: IDisposable
             {
                 var transaction = Guid.NewGuid().ToString();
 
-                JanusBaseResponse resp=null;
                     if (_transport is RestJanusTransport)
                     {
                         var request =
                             JanusBaseRequest.GetRequestObject("keepalive", transaction, _context.ApiSecret,
                                 _context.Token);
-                        resp = this.GetViaRest(null, Method.Post, Utility.Utility.Stringify(request));
+                        this.GetViaRest(null, Method.Post, Utility.Utility.Stringify(request));
 
                     }
                     else if (_transport is WebSocketJanusTransport)
@@ -183,7 +181,7 @@ public class JanusSession: IDisposable
                                 _context.ApiSecret, _context.Token);
                         request.session_id = this.SessionId.Value;
                         var payload = JsonConvert.SerializeObject(request);
-                        resp = GetViaWebSocket(payload, null);
+                        GetViaWebSocket(payload, null);
                     }
                 
 
@@ -251,14 +249,14 @@ public class JanusSession: IDisposable
             
         }
 
-        private void AddToPlugins(string transaction, long pluginHandler)
+        private void AddToPlugins(string transaction, long handleId)
         {
             // Throws if the transaction is unknown; callers check IsPluginInTransactionList first.
             var plugin=_plugins_by_transaction[transaction];
-            plugin.HandleId = pluginHandler;
-            Plugins[pluginHandler] = plugin;
+            plugin.HandleId = handleId;
+            Plugins[handleId] = plugin;
             _plugins_by_transaction.Remove(transaction);
-            Log.Information($"\n{ResponseType.SUCCESS} -> HandleId: {pluginHandler} of {plugin.Plugin}");
+            Log.Information($"\n{ResponseType.SUCCESS} -> HandleId: {handleId} of {plugin.Plugin}");
         }
         private bool IsPluginInTransactionList(string transaction)
         {
