@@ -54,14 +54,14 @@ namespace Sharp.Janus.Client.Plugins
         /// </summary>
         protected JanusBaseResponse SendRegisterMessage(Payload payload)
         {
-            CallRequest nickname = CallRequest.GetCallRequest(MessageType.MESSAGE, payload, _context.ApiSecret, _context.Token);
+            CallRequest registerRequest = CallRequest.GetCallRequest(MessageType.MESSAGE, payload, _context.ApiSecret, _context.Token);
 
-            nickname.session_id = _session.SessionId.Value;
-            nickname.handle_id = this.HandleId.Value;
+            registerRequest.session_id = _session.SessionId.Value;
+            registerRequest.handle_id = this.HandleId.Value;
 
-            string jsonNickNameRequest = JsonConvert.SerializeObject(nickname);
+            string jsonRegisterRequest = JsonConvert.SerializeObject(registerRequest);
 
-            var response = _session.GetServerResponse(jsonNickNameRequest, this.HandleId, Method.Post);
+            var response = _session.GetServerResponse(jsonRegisterRequest, this.HandleId, Method.Post);
             return response;
         }
 
@@ -73,7 +73,7 @@ namespace Sharp.Janus.Client.Plugins
             detachRequest.handle_id = this.HandleId.Value;
 
             string jsonDetachRequest = JsonConvert.SerializeObject(detachRequest);
-            var r = _session.GetServerResponse(jsonDetachRequest, this.HandleId, Method.Post);
+            _session.GetServerResponse(jsonDetachRequest, this.HandleId, Method.Post);
 
         }
 
@@ -87,9 +87,9 @@ namespace Sharp.Janus.Client.Plugins
             callRequest.session_id = _session.SessionId.Value;
             callRequest.handle_id = this.HandleId.Value;
 
-            string jsonListRequest = JsonConvert.SerializeObject(callRequest);
+            string jsonHangUpRequest = JsonConvert.SerializeObject(callRequest);
 
-            var response = _session.GetServerResponse(jsonListRequest, this.HandleId, Method.Post);
+            _session.GetServerResponse(jsonHangUpRequest, this.HandleId, Method.Post);
         }
 
         protected void SendPeerListMessage()
@@ -103,7 +103,7 @@ namespace Sharp.Janus.Client.Plugins
 
             string jsonListRequest = JsonConvert.SerializeObject(callRequest);
 
-            var response = _session.GetServerResponse(jsonListRequest, this.HandleId, Method.Post);
+            _session.GetServerResponse(jsonListRequest, this.HandleId, Method.Post);
         }
 
         protected void SendSetRequestMessage(bool isVideo, bool isAudio)
@@ -111,14 +111,14 @@ namespace Sharp.Janus.Client.Plugins
             // Argument order flips here: the factory takes audio before video.
             SetMessage setMessage = SetMessage.GetSetMessage(MessageType.SET, isAudio, isVideo);
 
-            SetRequest payload = SetRequest.GetSetRequest(MessageType.MESSAGE, setMessage, _context.ApiSecret, _context.Token);
+            SetRequest setRequest = SetRequest.GetSetRequest(MessageType.MESSAGE, setMessage, _context.ApiSecret, _context.Token);
 
-            payload.session_id = _session.SessionId.Value;
-            payload.handle_id = this.HandleId.Value;
+            setRequest.session_id = _session.SessionId.Value;
+            setRequest.handle_id = this.HandleId.Value;
 
-            string jsonSetRequest = JsonConvert.SerializeObject(payload);
+            string jsonSetRequest = JsonConvert.SerializeObject(setRequest);
 
-            var response = _session.GetServerResponse(jsonSetRequest, this.HandleId, Method.Post);
+            _session.GetServerResponse(jsonSetRequest, this.HandleId, Method.Post);
         }
 
         protected JanusBaseResponse SendSdp(string data)
@@ -148,7 +148,7 @@ namespace Sharp.Janus.Client.Plugins
         public void SendIceCandidate(IceCadidateRequest candidateRequest)
         {
             string candidateStr = JsonConvert.SerializeObject(candidateRequest);
-            var response = _session.GetServerResponse(candidateStr, this.HandleId, Method.Post);
+            _session.GetServerResponse(candidateStr, this.HandleId, Method.Post);
         }
 
         public virtual void OnEventMessageHandle(string eventMessage)

@@ -28,7 +28,7 @@ namespace Sharp.Janus.Client.Plugins
 
             string json = JsonConvert.SerializeObject(request);
 
-            var response = _session.GetServerResponse(json, this.HandleId, RestSharp.Method.Post);
+            _session.GetServerResponse(json, this.HandleId, RestSharp.Method.Post);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Sharp.Janus.Client.Plugins
 
             string json = JsonConvert.SerializeObject(request);
 
-            var response = SendSdp(json);
+            SendSdp(json);
         }
 
         public override void OnEventMessageHandle(string eventMessage)
@@ -78,7 +78,7 @@ namespace Sharp.Janus.Client.Plugins
 
             string json = JsonConvert.SerializeObject(request);
 
-            var response = SendSdp(json);
+            SendSdp(json);
         }
     }
 

@@ -33,8 +33,7 @@ namespace Sharp.Janus.Client.Plugins
                 }
             }
 
-         Payload messageSending =   Payload.GetPayload("register", userName);
-            SendRegisterMessage(messageSending);
+            SendRegisterMessage(Payload.GetPayload("register", userName));
 
         }
         public void HangUpCall()
