@@ -38,12 +38,12 @@ namespace Sharp.Janus.Client.Plugins
             this.RoomId = roomId;
             // The create body is built with permanent false and an empty description; the factory
             // also turns on record and notify_joining.
-            VideoRoomMessage roomMsg = VideoRoomMessage.GetVideoRoomCreateMessage(VideoRoomRequestType.REQUEST, roomId, false, "");
+            VideoRoomMessage roomMsg = VideoRoomMessage.GetVideoRoomCreateMessage(VideoRoomRequestType.CREATE, roomId, false, "");
             var request = VideoRoomRequest.GetVideoRoomRequest("message", roomMsg);
             request.session_id = _session.SessionId.Value;
             request.handle_id = HandleId.Value;
-            var serializedResp = JsonConvert.SerializeObject(request);
-            _session.GetServerResponse(serializedResp, HandleId);
+            var json = JsonConvert.SerializeObject(request);
+            _session.GetServerResponse(json, HandleId);
 
         }
 
@@ -58,8 +58,8 @@ namespace Sharp.Janus.Client.Plugins
             var request = VideoRoomRequest.GetVideoRoomRequest("message", roomMsg);
             request.session_id =  _session.SessionId.Value;
             request.handle_id = HandleId.Value;
-            var serializeResp = JsonConvert.SerializeObject(request);
-            _session.GetServerResponse(serializeResp, HandleId);
+            var json = JsonConvert.SerializeObject(request);
+            _session.GetServerResponse(json, HandleId);
         }
         /// <summary>
         /// Sends unpublish with muted false and no jsep, so the server is asked to stop the feed
@@ -105,10 +105,10 @@ namespace Sharp.Janus.Client.Plugins
         public void UnSubscribe(long feed_id, JanusStream[] streams)
         {
             UnubscribeMessage unsubscribeMessage = UnubscribeMessage.GetUnubscribeMessage(RoomId, feed_id, streams);
-            UnSubscribeRequestMessage joinRequest = UnSubscribeRequestMessage.GetUnSubscribeRequestMessage(unsubscribeMessage);
-            joinRequest.session_id = _session.SessionId.Value;
-            joinRequest.handle_id = HandleId.Value;
-            var json = JsonConvert.SerializeObject(joinRequest);
+            UnSubscribeRequestMessage unsubscribeRequest = UnSubscribeRequestMessage.GetUnSubscribeRequestMessage(unsubscribeMessage);
+            unsubscribeRequest.session_id = _session.SessionId.Value;
+            unsubscribeRequest.handle_id = HandleId.Value;
+            var json = JsonConvert.SerializeObject(unsubscribeRequest);
             _session.GetServerResponse(json, HandleId);
         }
 
@@ -135,8 +135,8 @@ namespace Sharp.Janus.Client.Plugins
             var request = VideoRoomRequest.GetVideoRoomRequest("message", roomMsg);
             request.session_id =  _session.SessionId.Value ;
             request.handle_id = HandleId.Value;
-            var serializeResp = JsonConvert.SerializeObject(request);
-            _session.GetServerResponse(serializeResp, HandleId);
+            var json = JsonConvert.SerializeObject(request);
+            _session.GetServerResponse(json, HandleId);
         }
 
         /// <summary>
@@ -148,8 +148,8 @@ namespace Sharp.Janus.Client.Plugins
             var request = VideoRoomRequest.GetVideoRoomRequest("message", roomMsg);
             request.session_id = _session.SessionId.Value;
             request.handle_id = HandleId.Value;
-            var serializeResp = JsonConvert.SerializeObject(request);
-            _session.GetServerResponse(serializeResp, HandleId, Method.Post);
+            var json = JsonConvert.SerializeObject(request);
+            _session.GetServerResponse(json, HandleId, Method.Post);
         }
 
         public event EventHandler<VideoRoomEventMessage> Message_Handler;
@@ -202,8 +202,8 @@ namespace Sharp.Janus.Client.Plugins
             request.session_id =_session.SessionId.Value;
             request.handle_id = HandleId.Value;
             request.token = this.JanusClient.Token;
-            var serializedSdp = JsonConvert.SerializeObject(request);
-            _session.GetServerResponse(serializedSdp, HandleId);
+            var json = JsonConvert.SerializeObject(request);
+            _session.GetServerResponse(json, HandleId);
         }
         /// <summary>
         /// Sends configure with audio always false and video set to isMute, so the mute flag
@@ -216,8 +216,8 @@ namespace Sharp.Janus.Client.Plugins
             request.session_id =_session.SessionId.Value;
             request.handle_id = HandleId.Value;
             request.token = this.JanusClient.Token;
-            var serializedSdp = JsonConvert.SerializeObject(request);
-            _session.GetServerResponse(serializedSdp, HandleId);
+            var json = JsonConvert.SerializeObject(request);
+            _session.GetServerResponse(json, HandleId);
         }
 
        
@@ -231,7 +231,7 @@ namespace Sharp.Janus.Client.Plugins
     /// </summary>
     public class VideoRoomRequestType
     {
-        public const string REQUEST = "create";
+        public const string CREATE = "create";
         public const string JOIN = "join";
         public const string PUBLISH = "publish";
         public const string START = "start";
