@@ -1,7 +1,7 @@
 namespace Sharp.Janus.Client.Plugins
 {
     /// <summary>
-    /// The second factory argument is stored in muted despite being named record.
+    /// The second factory argument is stored in muted.
     /// </summary>
     public class MediaPayload
     {
@@ -9,11 +9,11 @@ namespace Sharp.Janus.Client.Plugins
         public bool muted { get; set; }
 
 
-        public static MediaPayload GetMediaPayload(string request, bool record)
+        public static MediaPayload GetMediaPayload(string request, bool muted)
         {
             MediaPayload msg = new MediaPayload();
             msg.request = request;
-            msg.muted = record;
+            msg.muted = muted;
             return msg;
         }
     }

@@ -34,11 +34,11 @@ public class SetRequest : JanusRequestWithSession
         string? token = null)
     {
         var transaction = Guid.NewGuid().ToString();
-        SetRequest callRequest = new SetRequest();
-        callRequest.janus = janus;
-        callRequest.transaction = transaction;
-        callRequest.body = payload;
-        return callRequest;
+        SetRequest setRequest = new SetRequest();
+        setRequest.janus = janus;
+        setRequest.transaction = transaction;
+        setRequest.body = payload;
+        return setRequest;
     }
 }
 
