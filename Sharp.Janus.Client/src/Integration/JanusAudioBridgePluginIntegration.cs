@@ -144,15 +144,15 @@ namespace Sharp.Janus.Client.Integration
         /// </summary>
         public void PluginReady(object sender, JanusBaseResponse e)
         {
-            long session_id = e.data.id;
-            if (_janusSession.Plugins[session_id] is JanusAudioBridgePlugin)
+            long handleId = e.data.id;
+            if (_janusSession.Plugins[handleId] is JanusAudioBridgePlugin)
             {
-                JanusAudioBridgePlugin _plugin = _janusSession.Plugins[session_id] as JanusAudioBridgePlugin;
+                JanusAudioBridgePlugin _plugin = _janusSession.Plugins[handleId] as JanusAudioBridgePlugin;
                 // The handler is added on each call, so a second ready notice for the same handle
                 // raises every event twice.
                 _plugin.Message_Handler += HandleAudioRoomMessage;
-                _plugin.HandleId = session_id;
-                _audio_Bridge_Handle_Id = session_id;
+                _plugin.HandleId = handleId;
+                _audio_Bridge_Handle_Id = handleId;
             }
         }
 

@@ -371,16 +371,16 @@ namespace Sharp.Janus.Client.Integration
         /// </summary>
         private void FireListParticipantsEvent(Participant[] participants)
         {
-            var eventArgs = participants.Where(w => w.publisher == true
+            var publisherIds = participants.Where(w => w.publisher == true
                                                     && w.id != _publisherId)
                                         .Select(s => s.id)
                                         .ToList();
-            if (eventArgs.Count > 0)
+            if (publisherIds.Count > 0)
             {
                 Log.Information("Participant List event has been fired from participants event.", nameof(FireListParticipantsEvent));
 
                 var e = new UpdateParticipantListEventArgs();
-                e.Participants = eventArgs;
+                e.Participants = publisherIds;
 
                 if (UPDATE_PARTICIPANT_LIST is not null)
                     UPDATE_PARTICIPANT_LIST(this, e);
