@@ -38,11 +38,10 @@ public class Candidate{
 
 public static Candidate GetCandidate(string sdpMid,int sdpMLineIndex,string candidate)
 {
-        Candidate candidate1 = new Candidate{
+        return new Candidate{
             sdpMid=sdpMid,
             sdpMLineIndex=sdpMLineIndex,
             candidate=candidate,
         };
-    return candidate1;
 }
 }

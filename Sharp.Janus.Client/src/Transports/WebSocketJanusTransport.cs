@@ -123,8 +123,7 @@ public class WebSocketJanusTransport : JanusTransport
 
     private void OnCloseCallback(ushort code,string message)
     {
-        var m = $"OnCloseCallback -> Code: {code}, Message: {message} {Environment.NewLine}Janus Server not connected.";
-        Log.Information(m);
+        Log.Information($"OnCloseCallback -> Code: {code}, Message: {message} {Environment.NewLine}Janus Server not connected.");
         isConnected = false;
         Log.Information($"Trying to reconnect {shouldReconnect}");
         // Cleared by StopReconnect and Dispose so an intended close does not start reconnecting.
