@@ -268,7 +268,7 @@ namespace Lordezo.Wrapper
         /// <summary>
         /// Verifies 6-digit OTP to produce access token.
         /// </summary>
-        /// <param name="phone">The OTP code.</param>
+        /// <param name="otp">The OTP code.</param>
         /// <param name="deviceId">The device identifier.</param>
         /// <param name="verifyToken">The verify token.</param>
         /// <returns>
@@ -276,10 +276,9 @@ namespace Lordezo.Wrapper
         /// On failure: result and message(is not null).
         /// </returns>
         /// <exception cref="Lordezo.Wrapper.Net.Http.Exceptions.ServiceException">VerifySms failed.</exception>
-        public async Task<TokenInfo> VerifySmsAsync(string phone, string deviceId, string verifyToken)
+        public async Task<TokenInfo> VerifySmsAsync(string otp, string deviceId, string verifyToken)
         {
-            // The parameter called phone carries the OTP code and goes into the otp field.
-            return await Auth.VerifySmsAsync(phone, deviceId, verifyToken);
+            return await Auth.VerifySmsAsync(otp, deviceId, verifyToken);
         }
 
         #endregion
