@@ -78,8 +78,7 @@ namespace Lordezo.Wrapper.Services
                     string content = await response.Content.ReadAsStringAsync();
 
                     // Cannot parse to TokenInfo because this response doesn't contain refresh_token
-                    VerifyTokenInfo tokenInfo = JsonConvert.DeserializeObject<VerifyTokenInfo>(content);
-                    return tokenInfo;
+                    return JsonConvert.DeserializeObject<VerifyTokenInfo>(content);
                 }
                 else
                 {
@@ -134,8 +133,7 @@ namespace Lordezo.Wrapper.Services
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string content = await response.Content.ReadAsStringAsync();
-                    TokenInfo tokenInfo = JsonConvert.DeserializeObject<TokenInfo>(content);
-                    return tokenInfo;
+                    return JsonConvert.DeserializeObject<TokenInfo>(content);
                 }
                 else
                 {
@@ -185,8 +183,7 @@ namespace Lordezo.Wrapper.Services
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string content = await response.Content.ReadAsStringAsync();
-                    TokenInfo tokenInfo = JsonConvert.DeserializeObject<TokenInfo>(content);
-                    return tokenInfo;
+                    return JsonConvert.DeserializeObject<TokenInfo>(content);
                 }
                 else
                 {

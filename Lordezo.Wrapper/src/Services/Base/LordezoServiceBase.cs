@@ -77,9 +77,8 @@ namespace Lordezo.Wrapper.Services.Base
         {
             // Five retries waiting x cubed seconds: 1, 8, 27, 64 and 125, or 225 seconds in all
             // before the last failure is rethrown.
-            var policy = Policy.Handle<HttpRequestException>().Or<OperationCanceledException>()
+            return Policy.Handle<HttpRequestException>().Or<OperationCanceledException>()
                 .WaitAndRetryAsync(5, x => TimeSpan.FromSeconds(Math.Pow(x, 3)));
-            return policy;
         }
     }
 }
