@@ -54,11 +54,9 @@ namespace MQTT.Client
              var options = ( _config.Ssl ? builder.WithTls().Build() : builder.Build());
 
              //managed options; the keepalive is set on the client options above
-             var managedOptions = new ManagedMqttClientOptionsBuilder()
+             return new ManagedMqttClientOptionsBuilder()
                         .WithClientOptions(options)
                         .Build();
-
-             return managedOptions;
         }
 
        private ManagedMqttClientOptions LoadWebSocketConfig(bool isPersistence) {
@@ -73,11 +71,9 @@ namespace MQTT.Client
              var options = ( _config.Ssl ? builder.WithTls().Build() : builder.Build());
 
              //managed options; the keepalive is set on the client options above
-             var managedOptions = new ManagedMqttClientOptionsBuilder()
+             return new ManagedMqttClientOptionsBuilder()
                         .WithClientOptions(options)
                         .Build();
-
-             return managedOptions;
         }
 
         private void DefinedMqttCommunicationEvents(IManagedMqttClient client) 
