@@ -789,7 +789,7 @@ namespace Comm.Net.ViewModels
                     // the local link id instead.
                     var participants = mqttStatus.participants.Where(w => w.user_id != _userArg.pwaUserId).ToList();
                     Callee = string.Join(',', participants.Select(s => s.user_id));
-                    CallDirection = 1;
+                    CallDirection = (int)CallDirectionEnum.Incoming;
 
                     var inCallParticipants = mqttStatus.participants.Where(w => w.link_id != _userArg.pwaLinkId).ToList();
                     var myPayload = mqttStatus.participants.FirstOrDefault(w => w.user_id == _userArg.pwaUserId);

@@ -234,7 +234,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         IsVideoCall = true;
 
         if (RoomResponse != null) RoomResponse.CallType = CallType.Video;
-        RequestedCallType = (int)CallType.Video;
+        RequestedCallType = Models.CallTypeConstants.Video;
         _pubViewModel.IsAudioCall = false;
         _pubViewModel.IsVideoCall = true;
 

@@ -104,7 +104,7 @@ namespace Comm.Net.ViewModels
 
                     // callType 1 means video; any other value is treated as audio. For outgoing
                     // video calls the camera state follows enableCamera.
-                    if (data.callType == 1)
+                    if (data.callType == CallTypeConstants.Video)
                     {
                         IsVideoCall = true;
 
@@ -130,7 +130,7 @@ namespace Comm.Net.ViewModels
                     IsCallInitiatedByMe = true;
                     // CallDirection 2 marks an outgoing call. CallMqtt_CallConnected uses it to
                     // stop the ringtone and start the duration timer.
-                    CallDirection = 2;
+                    CallDirection = (int)CallDirectionEnum.Outgoing;
                     Callee = string.Join(',', data.participantList.Select(s => s.linkId));
 
                     UpdateCallee(data.participantList);
@@ -243,7 +243,7 @@ namespace Comm.Net.ViewModels
                     IsCallInitiatedByMe = false;
                     RequestedCallType = data.callType;
 
-                    if (data.callType == 1)
+                    if (data.callType == CallTypeConstants.Video)
                     {
                         IsVideoCall = true;
                         IsVideoMuted = true;
@@ -264,7 +264,7 @@ namespace Comm.Net.ViewModels
                     Callee = string.Join(',', data.participantList.Select(s => s.id));
                     // CallDirection 3 marks a resumed call. When the call connects, any running
                     // duration timer is stopped and restarted.
-                    CallDirection = 3;
+                    CallDirection = (int)CallDirectionEnum.Continuity;
                     // The room already exists on the web side, so its id and web password are
                     // reused instead of creating a new room. The group id is passed as empty and
                     // the always_on and huddle_push flags are off.
@@ -444,7 +444,7 @@ namespace Comm.Net.ViewModels
 
             // At most 6 tiles are laid out, and never more than fit or than there are
             // participants.
-            var expected = Math.Min(Math.Min(maxParticipants, max), 6);
+            var expected = Math.Min(Math.Min(maxParticipants, max), MAX_PARTICIPANT_TO_SHOW);
 
             (int rowCount, int columnCount) decision = (1, expected);
             int minimumVariance = int.MaxValue;
@@ -452,7 +452,7 @@ namespace Comm.Net.ViewModels
             // Tries each row count up to 6 and keeps the shape closest to square that still fits
             // the columns and holds all expected tiles. Example: 5 tiles in a 4x4 space gives 2
             // rows by 3 columns. If nothing fits, the result is a single row of expected columns.
-            for (int row = 1; row <= Math.Min(rows, 6); row++)
+            for (int row = 1; row <= Math.Min(rows, MAX_PARTICIPANT_TO_SHOW); row++)
             {
                 int column = (int)Math.Ceiling((double)expected / row);
 
@@ -712,7 +712,7 @@ namespace Comm.Net.ViewModels
 
         private async void CallMqtt_CallConnected(object sender, EventArgs e)
         {
-            if (CallDirection == 2)
+            if (CallDirection == (int)CallDirectionEnum.Outgoing)
             {
                 // The connected message can repeat, so the flag ensures the duration is started
                 // only once per call.
@@ -724,7 +724,7 @@ namespace Comm.Net.ViewModels
                 await StartCallDurationCalculator();
             }
 
-            if (CallDirection == 3)
+            if (CallDirection == (int)CallDirectionEnum.Continuity)
             {
                 if (IsCallDurationCalculationStarted) return;
 

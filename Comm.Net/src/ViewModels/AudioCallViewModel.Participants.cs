@@ -937,14 +937,14 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
     private List<string> GetParticipantsForCreateRoom()
     {
         var participants = new List<string>();
-        // Only outgoing calls (2) pass callees when the room is created. Group calls (3) and other
+        // Only outgoing calls pass callees when the room is created. Continuity calls and other
         // directions pass an empty list.
         switch (CallDirection)
         {
-            case 2: // Outgoing
+            case (int)CallDirectionEnum.Outgoing:
                 participants.AddRange(Callee.Split(','));
                 break;
-            case 3: // Group Call
+            case (int)CallDirectionEnum.Continuity:
                 break;
         }
 
@@ -989,12 +989,12 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
     {
         if (RoomResponse == null) return;
         IsJanusSessionCreated = true;
-        // The session is kept alive, then audio starts before video. A requested call type of 0
-        // starts video muted.
+        // The session is kept alive, then audio starts before video. An audio call type starts
+        // video muted.
         _janusSession.StartKeepAlive();
         InitiateAudioCall();
 
-        if (RequestedCallType == 0)
+        if (RequestedCallType == CallTypeConstants.Audio)
         {
             IsVideoMuted = true;
         }
