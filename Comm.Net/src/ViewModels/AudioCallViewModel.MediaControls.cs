@@ -22,7 +22,6 @@ using Avalonia.Media;
 using Sharp.Janus.Client.ResponseRequest;
 using Timer = System.Timers.Timer;
 using CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Extensions;
-using ScreenConfig = Comm.Net.Configuration.Config;
 using Sharp.Janus.Client;
 using Sharp.Janus.Client.Plugins;
 using SysTimer = System.Timers.Timer;
@@ -107,7 +106,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         await UpdateStatus("Janus Server Down");
     }
 
-    public async Task UpdateParticipantData(bool isVideo, bool IsSharingScreen = false)
+    public async Task UpdateParticipantData(bool isVideo, bool isSharingScreen = false)
     {
         // Nothing is sent before a room exists.
         if (RoomResponse == null)
@@ -127,16 +126,16 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         if (string.IsNullOrEmpty(SelectedCameraDevice))
         {
             payLoad.Video = false;
-            payLoad.screen_share = IsSharingScreen;
+            payLoad.screen_share = isSharingScreen;
         }
         else
         {
             payLoad.Video = isVideo;
-            payLoad.screen_share = IsSharingScreen;
+            payLoad.screen_share = isSharingScreen;
         }
 
         // When the camera is in use and the screen is not shared, Video is always Off
-        if (IsCameraInUse && !IsSharingScreen)
+        if (IsCameraInUse && !isSharingScreen)
         {
             payLoad.Video = false;
             _videoRoomService.MutePubVideo(false);
@@ -238,8 +237,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         _pubViewModel.IsAudioCall = false;
         _pubViewModel.IsVideoCall = true;
 
-        List<VideoViewModel>? views = VideoViewModels.ToList();
-        foreach (VideoViewModel vm in views)
+        foreach (VideoViewModel vm in VideoViewModels.ToList())
         {
             vm.IsAudioCall = false;
             vm.IsVideoCall = true;
@@ -581,16 +579,16 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         {
             // The audio device names are copied from the saved file, so only the camera entry
             // changes.
-            ScreenConfig Config = ConfigLoader.LoadConfigFile();
+            Config config = ConfigLoader.LoadConfigFile();
 
-            DeviceConfig _deviceConfig = new DeviceConfig
+            DeviceConfig deviceConfig = new DeviceConfig
             {
-                AudioInputDeviceName = Config.Device.AudioInputDeviceName,
-                AudioOutputDeviceName = Config.Device.AudioOutputDeviceName,
+                AudioInputDeviceName = config.Device.AudioInputDeviceName,
+                AudioOutputDeviceName = config.Device.AudioOutputDeviceName,
                 VideoDeviceSourceName = SelectedCameraDevice
             };
 
-            ConfigLoader.SaveDeviceConfiguration(_deviceConfig);
+            ConfigLoader.SaveDeviceConfiguration(deviceConfig);
         }
 
         // The new availability is stored only after the old value has been used above.
@@ -765,8 +763,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             {
                 // The time is stored in whole seconds; RearrangeVideoViewModels and
                 // RemoveLeastActiveParticipant compare tiles by this value.
-                long currentTime = DateTimeOffset.Now.ToUnixTimeSeconds();
-                model.LastTalkingTime = currentTime;
+                model.LastTalkingTime = DateTimeOffset.Now.ToUnixTimeSeconds();
 
                 // A tile moves to the top only when it is not already in the grid and the first
                 // page is showing.
@@ -864,7 +861,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             // The first tile is held aside and put back at the front, so sorting never moves it.
-            VideoViewModel dispatcher = VideoViewModels[0];
+            VideoViewModel firstTile = VideoViewModels[0];
 
             // The most recent speakers come first. The times are Unix seconds, so tiles that spoke
             // within the same second keep no defined order between them.
@@ -874,7 +871,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
                 .ToList();
 
             VideoViewModels.Clear();
-            VideoViewModels.Add(dispatcher);
+            VideoViewModels.Add(firstTile);
             VideoViewModels.AddRange(viewModels);
         });
     }
@@ -893,14 +890,14 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
 
             for (int i = 1; i < viewModelCount; ++i)
             {
-                VideoViewModel tempModel = VideoViewModels[i];
+                VideoViewModel candidate = VideoViewModels[i];
 
                 // Screen-share tiles are never picked. The strict comparison means the first of
                 // several equal LastTalkingTime values wins. Example: times [self, 100, 50
                 // (share), 80] pick index 3.
-                if ((time > tempModel.LastTalkingTime) && (!tempModel.IsScreenShare))
+                if ((time > candidate.LastTalkingTime) && (!candidate.IsScreenShare))
                 {
-                    time = tempModel.LastTalkingTime;
+                    time = candidate.LastTalkingTime;
                     idx = i;
                 }
             }
@@ -910,9 +907,9 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             {
                 // The least active tile moves to the end of the list, which frees its old index
                 // for the new speaker.
-                VideoViewModel tempViewModel = VideoViewModels[idx];
+                VideoViewModel leastActive = VideoViewModels[idx];
                 VideoViewModels.RemoveAt(idx);
-                VideoViewModels.Add(tempViewModel);
+                VideoViewModels.Add(leastActive);
             }
         });
 
