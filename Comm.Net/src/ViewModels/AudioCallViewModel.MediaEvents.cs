@@ -218,13 +218,11 @@ namespace Comm.Net.ViewModels
             
             // Every size change of the participant grid repaginates. The observable also fires
             // once right away with the current bounds, which gives the first layout.
-            var observer1 = _participantPanel.GetObservable(Visual.BoundsProperty);            
-            observer1.Subscribe(async _ => {
+            _participantPanel.GetObservable(Visual.BoundsProperty).Subscribe(async _ => {
                 await UpdateParticipantGrid();
             });
             
-            var observer2 = _shareGrid.GetObservable(Visual.BoundsProperty);            
-            observer2.Subscribe(async @_ =>{
+            _shareGrid.GetObservable(Visual.BoundsProperty).Subscribe(async @_ =>{
                 await UpdateShareGrid();
             });         
         }
@@ -432,9 +430,9 @@ namespace Comm.Net.ViewModels
                 if(IsVideoMuted) await _videoRoomService.SendVideoSourceOffer();               
                 else
                 {
-                    var callerId = VideoViewModels.FirstOrDefault(w => w.PublisherId == Caller);
+                    var callerViewModel = VideoViewModels.FirstOrDefault(w => w.PublisherId == Caller);
                     if (CallDirection == (int)CallDirectionEnum.Incoming) await _videoRoomService.SendVideoSourceOffer();
-                    else await _videoRoomService.PublishVideo(callerId, SelectedCameraDevice);
+                    else await _videoRoomService.PublishVideo(callerViewModel, SelectedCameraDevice);
                 }            
 
             if (RequestedCallType == CallTypeConstants.Audio)
@@ -586,8 +584,7 @@ namespace Comm.Net.ViewModels
 
         private void UpdateDeviceConfig()
         {
-            DeviceConfig deviceConfig = null;
-            deviceConfig = new DeviceConfig
+            DeviceConfig deviceConfig = new DeviceConfig
             {
                 AudioInputDeviceName = SelectedAudioInputDevice,
                 AudioOutputDeviceName = SelectedAudioOutputDevice,
