@@ -304,27 +304,27 @@ namespace Comm.Net.ViewModels
                         {
                             if (p.status.ToLower() == "Disconnected".ToLower() || p.status.ToLower() == "Declined".ToLower())
                             {
-                                var status = GetParticipant(filterByLinkedId);
-                                if (status is not null)
+                                var replacement = GetParticipant(filterByLinkedId);
+                                if (replacement is not null)
                                 {
-                                    addedInView.UserId = status.user_id;
-                                    addedInView.Sequence = status.sequence;
-                                    addedInView.Status = status.status.ToLower() == "Waiting".ToLower() ? "Connecting" : status.status;
+                                    addedInView.UserId = replacement.user_id;
+                                    addedInView.Sequence = replacement.sequence;
+                                    addedInView.Status = replacement.status.ToLower() == "Waiting".ToLower() ? "Connecting" : replacement.status;
 
-                                    if (status.status.ToLower() == "Waiting".ToLower())
+                                    if (replacement.status.ToLower() == "Waiting".ToLower())
                                     {
                                         addedInView.Status = "Connecting";
                                     }
-                                    else if (status.status.ToLower() == "Ringing".ToLower())
+                                    else if (replacement.status.ToLower() == "Ringing".ToLower())
                                     {
                                         addedInView.Status = "Ringing";
                                     }
                                     else
                                     {
-                                        addedInView.Status = status.status;
+                                        addedInView.Status = replacement.status;
                                     }
 
-                                    parts.Add(status);
+                                    parts.Add(replacement);
                                     // The replacement entry is added and the rest of this group is
                                     // skipped, so the declined or disconnected entry is not added
                                     // as well.
@@ -349,10 +349,10 @@ namespace Comm.Net.ViewModels
 
                     // For a link that is not yet in the grid, one entry is picked by priority. If
                     // every entry on the link is, for example, Declined, nothing is added.
-                    var released = GetParticipant(filterByLinkedId);
-                    if (released is not null)
+                    var chosen = GetParticipant(filterByLinkedId);
+                    if (chosen is not null)
                     {
-                        parts.Add(released);
+                        parts.Add(chosen);
                     }
                 }
             }
