@@ -260,8 +260,7 @@ namespace Comm.Net.ViewModels
                 // keeps its previous value.
                 if (_globalLordezoService != null && IsInACall)
                 {
-                    var response = _globalLordezoService?.CreateWebRoomAsync(roomRequest);
-                    RoomResponse = await response;
+                    RoomResponse = await _globalLordezoService?.CreateWebRoomAsync(roomRequest);
                 }
             }
             catch (Exception exc)
@@ -292,8 +291,7 @@ namespace Comm.Net.ViewModels
             {
                 if (_globalLordezoService != null)
                 {
-                    var response = _globalLordezoService?.CreateRoomAsync(roomRequest, null);
-                    RoomResponse = await response;
+                    RoomResponse = await _globalLordezoService?.CreateRoomAsync(roomRequest, null);
                 }
             }
             catch (Exception exc)
@@ -391,11 +389,11 @@ namespace Comm.Net.ViewModels
                         // Takes the two characters at index 5 as the major version, so this
                         // assumes the string begins with a five-character prefix and the major
                         // version has exactly two digits; int.Parse throws on anything else.
-                        var getversion = osver.Substring(5, 2);
-                        Log.Information("Version: " + getversion, nameof(ShowUI));
+                        var majorVersion = osver.Substring(5, 2);
+                        Log.Information("Version: " + majorVersion, nameof(ShowUI));
                         // Applied after the debugger check, so on macOS 15 or later Topmost ends
                         // up false whatever the debugger state.
-                        if (int.Parse(getversion) >= 15)
+                        if (int.Parse(majorVersion) >= 15)
                         {
                             Window.Topmost = false;
                         }
