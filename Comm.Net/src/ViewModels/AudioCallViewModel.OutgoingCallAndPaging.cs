@@ -487,8 +487,7 @@ namespace Comm.Net.ViewModels
                 gridRowCount = (int)(_shareGrid.Bounds.Size.Height / 150);
             }
 
-            int maxParticipants = IsSharingScreen ? gridRowCount : (ParticipantGridColumnCount * ParticipantGridRowCount);
-            return maxParticipants;
+            return IsSharingScreen ? gridRowCount : (ParticipantGridColumnCount * ParticipantGridRowCount);
         }
 
         /// <summary>
@@ -849,8 +848,7 @@ namespace Comm.Net.ViewModels
             }
             else
             {
-                var subs = e.participants.Select(s => s.link_id);
-                return subs.Distinct().Count();
+                return e.participants.Select(s => s.link_id).Distinct().Count();
             }
         }
         #endregion
