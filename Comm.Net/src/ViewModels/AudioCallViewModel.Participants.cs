@@ -576,7 +576,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             {
                 var foundDevice =
                     ListOfAudioInputDevice.FirstOrDefault(s =>
-                        s.Contains(_config.Device.AudioInputDeviceName.ToString()));
+                        s.Contains(_config.Device.AudioInputDeviceName));
 
                 if (foundDevice != null)
                 {
@@ -825,12 +825,11 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
 
     private CallMessageRequest GetCallMessageRequest(string groupId, CallIncomingType callIncomingType)
     {
-        var requestMessage = new CallMessageRequest
+        return new CallMessageRequest
         {
             RoomId = RoomResponse.RoomId,
             Receivers = GetReceivers(groupId, callIncomingType),
         };
-        return requestMessage;
     }
 
     private List<MessageBin> GetReceivers(string groupId, CallIncomingType callIncomingType)
