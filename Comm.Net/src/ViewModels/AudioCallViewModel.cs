@@ -759,10 +759,10 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
     /// </summary>
     private string? GetInputDeviceName()
     {
-        var defaultInputDeviceName = ListOfAudioInputDevice.FirstOrDefault(s => s.Contains(SelectedAudioInputDevice));
-        if (defaultInputDeviceName != null)
+        var matchedInputDevice = ListOfAudioInputDevice.FirstOrDefault(s => s.Contains(SelectedAudioInputDevice));
+        if (matchedInputDevice != null)
         {
-            return defaultInputDeviceName;
+            return matchedInputDevice;
         }
 
         return null;
