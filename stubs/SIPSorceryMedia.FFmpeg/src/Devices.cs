@@ -43,7 +43,14 @@ namespace SIPSorceryMedia.FFmpeg
             if (string.IsNullOrEmpty(display)) return monitors;
             try
             {
+                // Xvfb at times drops a connection made right after another one closed, so a failed
+                // open is tried again a few times.
                 IntPtr dpy = X11.XOpenDisplay(display);
+                for (int retry = 0; dpy == IntPtr.Zero && retry < 5; retry++)
+                {
+                    System.Threading.Thread.Sleep(20);
+                    dpy = X11.XOpenDisplay(display);
+                }
                 if (dpy == IntPtr.Zero) return monitors;
                 int screen = X11.XDefaultScreen(dpy);
                 var rect = new Rectangle(0, 0, X11.XDisplayWidth(dpy, screen), X11.XDisplayHeight(dpy, screen));
