@@ -117,14 +117,14 @@ namespace Sharp.Janus.Client.Plugins
         /// </summary>
         public void Mute(bool muted)
         {
-            AudioMuteRequest audioMute = AudioMuteRequest.GetAudioMuteMessage("configure", this.RoomId, muted);
+            AudioMuteMessage audioMute = AudioMuteMessage.GetAudioMuteMessage("configure", this.RoomId, muted);
 
-            AudioMuteMessage audioMuteMessage = AudioMuteMessage.GetAudioMuteMessage(MessageType.MESSAGE, audioMute, null, null);
+            AudioMuteRequest audioMuteRequest = AudioMuteRequest.GetAudioMuteRequest(MessageType.MESSAGE, audioMute, null, null);
 
-            audioMuteMessage.session_id = _session.SessionId.Value;
-            audioMuteMessage.handle_id = this.HandleId.Value;
+            audioMuteRequest.session_id = _session.SessionId.Value;
+            audioMuteRequest.handle_id = this.HandleId.Value;
 
-            var payload = JsonConvert.SerializeObject(audioMuteMessage);
+            var payload = JsonConvert.SerializeObject(audioMuteRequest);
 
             _session.GetServerResponse(payload, this.HandleId, RestSharp.Method.Post);
         }
@@ -370,13 +370,13 @@ namespace Sharp.Janus.Client.Plugins
         }
     }
 
-    public class AudioMuteRequest : RoomMessage
+    public class AudioMuteMessage : RoomMessage
     {
         public bool muted { get; set; }
 
-        public static AudioMuteRequest GetAudioMuteMessage(string request, long roomId, bool muted)
+        public static AudioMuteMessage GetAudioMuteMessage(string request, long roomId, bool muted)
         {
-            var message = new AudioMuteRequest()
+            var message = new AudioMuteMessage()
             {
                 request = request,
                 room = roomId,
@@ -387,21 +387,21 @@ namespace Sharp.Janus.Client.Plugins
     }
 
 
-    public class AudioMuteMessage : JanusRequestWithSession
+    public class AudioMuteRequest : JanusRequestWithSession
     {
         [JsonProperty("handle_id")]
         public long handle_id { get; set; }
 
         [JsonProperty("body")]
-        public AudioMuteRequest body { get; set; }
+        public AudioMuteMessage body { get; set; }
 
         /// <summary>
         /// apiSecret and token are accepted but never placed on the message.
         /// </summary>
-        public static AudioMuteMessage GetAudioMuteMessage(string janus, AudioMuteRequest payload, string apiSecret = null, string token = null)
+        public static AudioMuteRequest GetAudioMuteRequest(string janus, AudioMuteMessage payload, string apiSecret = null, string token = null)
         {
             String transactionId = Guid.NewGuid().ToString();
-            var message = new AudioMuteMessage()
+            var message = new AudioMuteRequest()
             {
                 janus = janus,
                 transaction = transactionId,
