@@ -26,28 +26,28 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Extensions
 
         /// <summary>
         /// Returns null for any format other than Rgb or Bgr, including Bgra, I420 and NV12. When
-        /// isMutate is true the image is flipped vertically.
+        /// flipVertically is true the image is flipped vertically.
         /// </summary>
-        public Bitmap? ToAvaloniaBitmapUnsafe(RawImage rawImage, bool isMutate)
+        public Bitmap? ToAvaloniaBitmapUnsafe(RawImage rawImage, bool flipVertically)
         {
             PixelFormat? pixelFormat = MapRawImageFormatToAvaloniaFormat(rawImage.PixelFormat);
             if (pixelFormat is PixelFormat format)
             {
                 if (format == PixelFormats.Rgb24)
                 {
-                    return ToAvaloniaRgb24BitmapUnsafe(rawImage, isMutate);
+                    return ToAvaloniaRgb24BitmapUnsafe(rawImage, flipVertically);
                 }
 
                 if (format == PixelFormats.Bgr24)
                 {
-                    return ToAvaloniaBgr24BitmapUnsafe(rawImage, isMutate);
+                    return ToAvaloniaBgr24BitmapUnsafe(rawImage, flipVertically);
                 }
             }
 
             return null;
         }
 
-        public unsafe Bitmap? ToAvaloniaRgb24BitmapUnsafe(RawImage rawImage, bool isMutate)
+        public unsafe Bitmap? ToAvaloniaRgb24BitmapUnsafe(RawImage rawImage, bool flipVertically)
         {
             // ================= THESE WILL LOCK THE THREAD, WAIT TILL FINSIH=================
             lock (_lockObject)
@@ -90,7 +90,7 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Extensions
                     rawImage.Width,
                     rawImage.Height);
 
-                if (isMutate)
+                if (flipVertically)
                 {
                     image.Mutate(x => x.Flip(FlipMode.Vertical));
                 }
@@ -133,7 +133,7 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Extensions
         /// Reads the unmanaged sample directly without an intermediate copy, so the sample must
         /// stay valid until this returns.
         /// </summary>
-        public unsafe Bitmap? ToAvaloniaBgr24BitmapUnsafe(RawImage rawImage, bool isMutate)
+        public unsafe Bitmap? ToAvaloniaBgr24BitmapUnsafe(RawImage rawImage, bool flipVertically)
         {
             // ================= THESE WILL LOCK THE THREAD, WAIT TILL FINSIH=================
             lock (_lockObject)
@@ -156,7 +156,7 @@ namespace CSharp.WebRTC.FFmpeg.CrossPlatform.Integration.Extensions
                     rawImage.Width,
                     rawImage.Height);
 
-                if (isMutate)
+                if (flipVertically)
                 {
                     image.Mutate(x => x.Flip(FlipMode.Vertical));
                 }

@@ -203,7 +203,7 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
         });
     }
 
-    private Bitmap? GetAvaloniaBitmap(RawImage rawImage, bool isMutate)
+    private Bitmap? GetAvaloniaBitmap(RawImage rawImage, bool flipVertically)
     {
         try
         {
@@ -211,8 +211,8 @@ public partial class AudioCallViewModel : ViewModelBase, IVideoCall, IAudioCall,
             if (rawImage != null && !IsCallEnded)
             {
                 RawImageExtension rawImageExtension = new RawImageExtension();
-                // isMutate applies only while the local screen share is off.
-                if (IsLocalScreenShareOff) return rawImageExtension.ToAvaloniaBgr24BitmapUnsafe(rawImage, isMutate);
+                // flipVertically applies only while the local screen share is off.
+                if (IsLocalScreenShareOff) return rawImageExtension.ToAvaloniaBgr24BitmapUnsafe(rawImage, flipVertically);
                 // Don't mutate if user actually shared the screen
                 else return rawImageExtension.ToAvaloniaBgr24BitmapUnsafe(rawImage, false);
             }

@@ -33,7 +33,7 @@ public class RawImageExtensionTests
             var frame = new RawImage { Width = 2, Height = 2, Stride = 6, PixelFormat = VideoPixelFormatsEnum.Bgr, Sample = pin.AddrOfPinnedObject() };
             var converter = new RawImageExtension();
             Assert.Equal(new[] { Red, Green, Blue, White }, Pixels(converter.ToAvaloniaBitmapUnsafe(frame, false)));
-            // isMutate (the local camera view) flips it upside down.
+            // flipVertically (the local camera view) flips it upside down.
             Assert.Equal(new[] { Blue, White, Red, Green }, Pixels(converter.ToAvaloniaBgr24BitmapUnsafe(frame, true)));
 
             // Padded rows and formats it cannot draw give no bitmap.
